@@ -1,0 +1,20 @@
+using System.Text.Json.Serialization;
+using SF2.Core.Battle;
+using SF2.Core.Game;
+
+namespace SF2.Core.Serialization;
+
+/// <summary>
+/// A Source-Generated Json Context
+/// </summary>
+[JsonSourceGenerationOptions(
+    WriteIndented = true,
+    UseStringEnumConverter = true              // Picks string for enums over number
+)]
+[JsonSerializable(typeof(GameState))]
+[JsonSerializable(typeof(BattleState))]
+[JsonSerializable(typeof(SaveDocument))]
+[JsonSerializable(typeof(SaveGame.Envelope))]
+public partial class Sf2JsonContext : JsonSerializerContext
+{
+}

@@ -1,0 +1,13 @@
+using System.Text.Json.Serialization;
+using SF2.Core.Battle;
+using SF2.Core.Game;
+
+namespace SF2.Core.Serialization;
+
+[JsonSourceGenerationOptions(WriteIndented = true, UseStringEnumConverter = true)]
+[JsonSerializable(typeof(GameState))]
+[JsonSerializable(typeof(BattleState))]
+// A slot file is its GameState inside a {Version, Slot, GameCompleted} envelope
+[JsonSerializable(typeof(SaveDocument))]
+[JsonSerializable(typeof(SaveGame.Envelope))]
+public partial class Sf2JsonContext : JsonSerializerContext;

@@ -1,0 +1,19 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using SF2.Core.Battle;
+using SF2.Core.Game;
+
+namespace SF2.Core.Serialization;
+
+// AOT-friendly System.Text.Json source generation context. The set of types
+// below is the round-trip-serializable surface of the engine.
+[JsonSourceGenerationOptions(
+    WriteIndented = true,
+    UseStringEnumConverter = true)]
+[JsonSerializable(typeof(GameState))]
+[JsonSerializable(typeof(BattleState))]
+[JsonSerializable(typeof(SaveDocument))]
+[JsonSerializable(typeof(SaveGame.Envelope))]
+public partial class Sf2JsonContext : JsonSerializerContext
+{
+}

@@ -1,0 +1,22 @@
+namespace
+SF2.Core.Battle.Loop;
+
+using SF2.Core.Sound;
+
+public sealed record SetWindow (int Combatant,
+    int
+    Hp, int
+    Mp) :
+    BattlesceneStep
+{
+    /// <summary>
+    /// This stays null unless set in an object initializer.
+    /// </summary>
+    public SoundCommand? Sound { get; init; }
+
+    /// <summary>
+    /// This is default(StatusEffects) unless set; it counts in equality.
+    /// </summary>
+    public
+    StatusEffects Status { get; init; }
+}
