@@ -1,3 +1,4 @@
+using SF2.Core.Data.Graphics;
 using System.Collections.Immutable;
 
 namespace SF2.Core.Data;

@@ -1,3 +1,4 @@
+using SF2.Core.Data;
 using SF2.Core.Data.Graphics;
 using SF2.Core.Data.MapSetups;
 using SF2.Core.Data.Maps;

@@ -1,3 +1,5 @@
+using SF2.Core.Data.Graphics;
+using SF2.Core.Data;
 namespace SF2.Core.Graphics;
 
 /// <summary>

@@ -1,3 +1,4 @@
+using SF2.Core.Data.Graphics;
 using SF2.Core.Grass;
 
 namespace SF2.Core.Graphics;

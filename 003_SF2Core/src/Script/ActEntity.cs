@@ -1,3 +1,4 @@
+using SF2.Core.Data;
 using SF2.Core.Data.Graphics;
 
 namespace SF2.Core.Script;

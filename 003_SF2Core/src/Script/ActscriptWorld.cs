@@ -1,3 +1,4 @@
+using SF2.Core.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using static SF2.Core.Script.Disassembler;
 
 #pragma warning disable IDE1006 // Naming Styles
 #pragma warning disable CS0659 // Type overrides Object.Equals(object o) but does not override Object.GetHashCode()

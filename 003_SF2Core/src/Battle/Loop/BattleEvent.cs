@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using SF2.Core.Battle.Rules;
-using SF2.Core.Battle.Skills;
 
 namespace SF2.Core.Battle.Loop;
 

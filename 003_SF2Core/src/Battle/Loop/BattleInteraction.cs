@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SF2.Core.Battle.Domain;
 
 namespace SF2.Core.Battle.Loop;
 

@@ -56,3 +56,8 @@ public sealed class RomLevelUp(BattleData data) : ILevelUp
 
 /// <summary>The cells a combatant moves along.</summary>
 public sealed record MovePath(int Actor, IReadOnlyList<GridPoint> Cells);
+
+/// <summary>The public face of a battle: the player's and the AI's turns, run by the battle machine.</summary>
+public sealed partial class BattleSession
+{
+}

@@ -1,7 +1,5 @@
 using SF2.Core.Data.Graphics;
-using SF2.Core.Data.Tables;
 using SF2.Core.Text;
-using SF2.Core.Utilities.Graphics;
 
 namespace SF2.Core.Battle.Loop;
 

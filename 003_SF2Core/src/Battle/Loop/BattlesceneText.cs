@@ -1,3 +1,4 @@
+using SF2.Core.Data.Graphics;
 using System.Collections.Immutable;
 using SF2.Core.Text;
 

@@ -1,5 +1,4 @@
 using SF2.Core.Battle.Rules;
-using SF2.Core.Domain;
 
 namespace SF2.Core.Battle.Loop;
 

@@ -1,4 +1,3 @@
-using SF2.Core.Domain;
 
 namespace SF2.Core.Battle.Loop;
 

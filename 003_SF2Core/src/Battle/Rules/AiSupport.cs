@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Immutable;
-using SF2.Core.Actions;
-using SF2.Core.Content;
 using SF2.Core.Data;
 using SF2.Core.Data.Battles;
-using SF2.Core.IO;
 
 namespace SF2.Core.Battle.Rules;
 

@@ -1,8 +1,5 @@
 using SF2.Core.Data;
-using SF2.Core.Data.BattleMaps;
 using SF2.Core.Data.Battles;
-using SF2.Core.Data.Spells;
-using SF2.Core.Data.Support;
 
 namespace SF2.Core.Battle.Rules;
 

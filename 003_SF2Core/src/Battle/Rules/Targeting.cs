@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SF2.Core.Battle.Events;
 using SF2.Core.Data;
 using SF2.Core.Random;
 

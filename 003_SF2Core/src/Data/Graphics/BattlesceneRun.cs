@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using SF2.Core.Battle.Loop;
 using SF2.Core.Battle.Rules;
-using SF2.Core.Content;
 using SF2.Core.Sound;
 using SF2.Core.Text;
 

@@ -1,3 +1,4 @@
+using SF2.Core.Battle.Loop;
 using System;
 using SF2.Core.Battle;
 using SF2.Core.Battle.Rules;

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using SF2.Core.Data.Graphics;
-using SF2.Core.Utilities.Graphics;
 
 namespace SF2.Core.Data.Graphics;
 

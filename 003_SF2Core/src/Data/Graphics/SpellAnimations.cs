@@ -1,4 +1,3 @@
-using SF2.Core.Data.Compression;
 using static System.Math;
 
 namespace SF2.Core.Data.Graphics;

@@ -2,7 +2,6 @@ using System;
 using SF2.Core.Battle;
 using SF2.Core.Data.Battles;
 using SF2.Core.Data.Graphics;
-using SF2.Core.Data.Items;
 using SF2.Core.Data.Maps;
 using SF2.Core.Game;
 using SF2.Core.Script;

@@ -1,0 +1,4 @@
+namespace SF2.Core.Battle.Loop;
+
+/// <summary>Ends the battlescene.</summary>
+public sealed record EndScene : BattlesceneStep;

@@ -1,0 +1,4 @@
+namespace SF2.Core.Battle.Loop;
+
+/// <summary>Hides the enemy figure.</summary>
+public sealed record HideEnemy : BattlesceneStep;

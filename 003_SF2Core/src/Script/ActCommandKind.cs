@@ -1,0 +1,6 @@
+namespace SF2.Core.Script;
+
+/// <summary>The opcode of an actscript command.</summary>
+public enum ActCommandKind
+{
+}

@@ -1,0 +1,8 @@
+namespace SF2.Core.Script;
+
+/// <summary>Axis along which an area layer scrolls.</summary>
+public enum ScrollAxis
+{
+    X,
+    Y,
+}
