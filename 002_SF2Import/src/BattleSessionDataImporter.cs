@@ -51,12 +51,12 @@ public static class BattleSessionDataImporter
     /// region scripts.</summary>
     public static ScriptSet ImportBattleStartScripts(RomImage rom) =>
         new ScriptDecoder(rom).Decode(BattleCutsceneTables.Entries(rom)
-            .Where(e => e.Action.StartsWith("BattleStart/", StringComparison.Ordinal))).Set;
+            .Where(e => e.Label.StartsWith("BattleStart/", StringComparison.Ordinal))).Set;
 
     /// <summary>The EnemyDefeated scripts, imported like the region scripts.</summary>
     public static ScriptSet ImportDefeatedScripts(RomImage rom) =>
         new ScriptDecoder(rom).Decode(BattleCutsceneTables.Entries(rom)
-            .Where(e => e.Action.StartsWith("EnemyDefeated/", StringComparison.Ordinal))).Set;
+            .Where(e => e.Label.StartsWith("EnemyDefeated/", StringComparison.Ordinal))).Set;
 
     /// <summary>
     /// The RegionActivated cutscenes, decoded from the entries listed in
@@ -64,5 +64,5 @@ public static class BattleSessionDataImporter
     /// </summary>
     public static ScriptSet ImportRegionScripts(RomImage rom) =>
         new ScriptDecoder(rom).Decode(BattleCutsceneTables.Entries(rom)
-            .Where(e => e.Action.StartsWith("RegionActivated/", StringComparison.Ordinal))).Set;
+            .Where(e => e.Label.StartsWith("RegionActivated/", StringComparison.Ordinal))).Set;
 }

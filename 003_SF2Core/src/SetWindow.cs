@@ -19,4 +19,11 @@ public sealed record SetWindow (int Combatant,
     /// </summary>
     public
     StatusEffects Status { get; init; }
+
+    /// <summary>
+    /// The window is written over a full-screen fill: the background returns to its rest
+    /// position, and an enemy's window marks the enemy as moved, so the next
+    /// <see cref="EndAnimation"/> puts it back. False unless set in an object initializer.
+    /// </summary>
+    public bool Fill { get; init; }
 }

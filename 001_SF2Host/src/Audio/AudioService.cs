@@ -128,7 +128,7 @@ public sealed partial class AudioService : Node, IGameFrameTick
         {
             return;
         }
-        if (!EffectsOn && SoundCommand.FromWord(word).Kind == SoundKind.Effect)
+        if (!EffectsOn && SoundCommand.FromWord(word).Kind == SoundKind.Sfx)
         {
             return;
         }

@@ -119,28 +119,28 @@ public static class EnemyDefinitionImporter
 
         return new EnemyDefinition(
             Index: index,
-            Unknown: rom.U8(a + OffUnknownByte),
+            UnknownByte: rom.U8(a + OffUnknownByte),
             SpellPower: rom.U8(a + OffSpellPower),
             Level: rom.U8(a + OffLevel),
             MaxHp: rom.U16(a + OffMaxHp),
             MaxMp: rom.U8(a + OffMaxMp),
             Attack: rom.U8(a + OffAtt),
-            Defence: rom.U8(a + OffDef),
+            Defense: rom.U8(a + OffDef),
             Agility: rom.U8(a + OffAgi),
-            Movement: rom.U8(a + OffMov),
+            Move: rom.U8(a + OffMov),
             Resistance: rom.U16(a + OffResistance),
             Prowess: rom.U8(a + OffProwess),
             Items: items.MoveToImmutable(),
             Spells: spells.MoveToImmutable(),
-            Status: rom.U16(a + OffStatus),
-            Movetype: movetype >> 4,
+            InitialStatus: rom.U16(a + OffStatus),
+            MoveType: movetype >> 4,
             AiBitfield: rom.U16(a + OffAiBitfield));
     }
 
     internal static ItemSlot ReadItem(ushort w, string what)
     {
-        // ItemSlot has no field for bits 8-12. Bits 0-6 are the item, bit 7 is labelled, and bits
-        // 13-15 are flags. For example, $A085 is item 5, labelled, wielded and crystal.
+        // ItemSlot has no field for bits 8-12. Bits 0-6 are the item, bit 7 is equipped, and bits
+        // 13-15 are flags. For example, $A085 is item 5, equipped, AI-usable and broken.
         if ((w & 0x1F00) != 0)
         {
             throw new InvalidDataException($"{what}: item word {w:X4} sets bits with no known meaning.");
@@ -148,10 +148,10 @@ public static class EnemyDefinitionImporter
 
         return new ItemSlot(
             Item: w & 0x7F,
-            Labelled: (w & 0x80) != 0,
-            Wielded: (w & 0x2000) != 0,
-            PowerUse: (w & 0x4000) != 0,
-            Crystal: (w & 0x8000) != 0);
+            Equipped: (w & 0x80) != 0,
+            AiUsable: (w & 0x2000) != 0,
+            DroppedByEnemy: (w & 0x4000) != 0,
+            Broken: (w & 0x8000) != 0);
     }
 
     /// <summary>

@@ -187,8 +187,8 @@ public static class AllyTableImporter
 	/// <summary>One level-up-bonus entry: a curve kind plus two stat bytes.</summary>
 	static StatGrowth Growth(RomImage rom, uint at)
 	{
-		// The kind byte must lie in the Normal..Slow range of GrowthCurveKind.
-		if (rom.U8(at) is < (byte)GrowthCurveKind.Normal or > (byte)GrowthCurveKind.Slow)
+		// The kind byte must lie in the None..EarlyAndLate range of GrowthCurveKind.
+		if (rom.U8(at) is < (byte)GrowthCurveKind.None or > (byte)GrowthCurveKind.EarlyAndLate)
 			throw new InvalidDataException(
 				$"Growth curve byte {rom.U8(at)} at 0x{at:X} is not a GrowthCurveKind.");
 

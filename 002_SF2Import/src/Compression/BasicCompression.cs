@@ -81,14 +81,18 @@ public static class BasicCompression
 }
 
 /// <summary>Reads big-endian words; bits are taken from the high end of each word in turn.</summary>
-ref struct WordBitReader(ReadOnlySpan<byte> source)
+ref struct WordBitReader
 {
+    readonly ReadOnlySpan<byte> source;
     int _position;
     int _word;
     int _bitsLeft;
 
     public readonly int Position => _position;
     public readonly bool Exhausted => _bitsLeft == 0;
+
+    /// <summary>Starts at the first word of <paramref name="source"/>.</summary>
+    public WordBitReader(ReadOnlySpan<byte> source) => this.source = source;
 
     public ushort ReadWord()
     {

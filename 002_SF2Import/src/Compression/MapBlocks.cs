@@ -182,10 +182,19 @@ public static class MapBlocks
     ];
 
     /// <summary>Takes bits big-endian from each word, reading the next word only once every bit of the current one is spent.</summary>
-    ref struct BitReader(ReadOnlySpan<byte> rom, int position)
+    ref struct BitReader
     {
+        readonly ReadOnlySpan<byte> rom;
+        int position;
         uint _word;
         int _remaining;
+
+        /// <summary>Starts at byte <paramref name="position"/> of <paramref name="rom"/>.</summary>
+        public BitReader(ReadOnlySpan<byte> rom, int position)
+        {
+            this.rom = rom;
+            this.position = position;
+        }
 
         public readonly int Position => position;
 

@@ -10,9 +10,11 @@ public enum MapLayoutBranch
     /// </summary>
     NewBlock = 0,
 
-    CopyAbove = 1,
+    /// <summary>A run of cells, each a copy of the cell one row up.</summary>
+    RunFromAbove = 1,
 
-    CopyLeft = 2,
+    /// <summary>A run of cells, each a copy of its left neighbour.</summary>
+    RunFromLeft = 2,
 
     LeftHistory = 3,
 

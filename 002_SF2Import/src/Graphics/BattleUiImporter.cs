@@ -195,11 +195,11 @@ public static class BattleUiImporter
     /// bit 15 is the priority: $A805 is cell 5, flipped horizontally, palette row 1, high priority.
     /// </summary>
     public static MapTile DecodeTile(ushort word) => new(
-        cellIndex: word & 0x07FF,
-        flipX: (word & 0x0800) != 0,
-        flipY: (word & 0x1000) != 0,
-        priority: (word & 0x8000) != 0,
-        paletteRow: (word >> 13) & 0x3);
+        TileIndex: word & 0x07FF,
+        HFlip: (word & 0x0800) != 0,
+        VFlip: (word & 0x1000) != 0,
+        Priority: (word & 0x8000) != 0,
+        Palette: (word >> 13) & 0x3);
 
     private static ImmutableArray<MapTile> ReadTiles(RomImage rom, uint address, int count)
     {

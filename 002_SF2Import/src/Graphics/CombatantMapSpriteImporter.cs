@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using System.IO;
 using System.Text;
+using SF2.Core.Data;
 using SF2.Core.Data.Graphics;
 
 namespace SF2.Import.Graphics;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Immutable;
 using System.IO;
+using SF2.Core.Data;
 using SF2.Core.Data.Graphics;
 using SF2.Import.Compression;
 

@@ -13,16 +13,16 @@ public static class MapCellInfoReader
     public const int PassageMask = 0b11 << 14;
 
     /// <summary>
-    /// Read and Write round-trip: block 5, trigger 2 and EastWest make $8805. A passage of 0 reads
+    /// Read and Write round-trip: block 5, trigger 2 and StairsUp make $8805. A passage of 0 reads
     /// as Open.
     /// </summary>
     public static MapCellInfo Read(ushort word) => new(
         Block: word & 0x3FF,
         Passage: (word & PassageMask) switch
         {
-            1 << 14 => MapCellPassage.NorthSouth,
-            2 << 14 => MapCellPassage.EastWest,
-            3 << 14 => MapCellPassage.Both,
+            1 << 14 => MapCellPassage.StairsDown,
+            2 << 14 => MapCellPassage.StairsUp,
+            3 << 14 => MapCellPassage.Blocked,
             _ => MapCellPassage.Open,
         },
         Trigger: (MapCellTrigger)((word & TriggerMask) >> 10));
@@ -39,9 +39,9 @@ public static class MapCellInfoReader
         var passageBits = cell.Passage switch
         {
             MapCellPassage.Open => 0,
-            MapCellPassage.NorthSouth => 1 << 14,
-            MapCellPassage.EastWest => 2 << 14,
-            MapCellPassage.Both => 3 << 14,
+            MapCellPassage.StairsDown => 1 << 14,
+            MapCellPassage.StairsUp => 2 << 14,
+            MapCellPassage.Blocked => 3 << 14,
             _ => throw new ArgumentOutOfRangeException(nameof(cell), cell.Passage, "Unknown passage."),
         };
         return (ushort)(passageBits | ((int)cell.Trigger << 10) | cell.Block);

@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using System.IO;
 using System.Runtime.InteropServices;
+using SF2.Core.Data;
 using SF2.Core.Data.Graphics;
 using SF2.Import.Compression;
 
@@ -170,7 +171,7 @@ public static class SpellGraphicsImporter
         var colors = ImmutableArray.CreateBuilder<MdColor>(3);
         // The 0x0EEE mask keeps only bits 1 to 3 of the low three nibbles of each colour.
         for (int i = 0; i < 3; i++)
-            colors.Add(new MdColor((ushort)(rom.U16(entry + 2 + 2 * i) & 0x0EEE)));
+            colors.Add(new MdColor((ushort)(rom.U16(entry + 2 + (uint)(2 * i)) & 0x0EEE)));
 
         // The stream gets the rest of the image and ends where its own data says, not at a bound
         // set here.

@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using SF2.Core.Data;
 using SF2.Core.Data.Graphics;
 
 namespace SF2.Import.Graphics;

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using SF2.Core.Data.MapSetups;
 using SF2.Core.Field.Events;
 using SF2.Core.Script;
-using SF2.Import.Rom;
 
 namespace SF2.Import.MapSetups;
 

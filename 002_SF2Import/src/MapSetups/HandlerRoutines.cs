@@ -32,7 +32,7 @@ public static class HandlerRoutines
         (0x00020004, MapEventRoutine.ChurchMenu, "code/common/tech/jumpinterfaces/s05_jumpinterface.asm:j_ChurchMenu -> code/common/menus/church/churchactions_1.asm:ChurchMenu"),
         (0x0002000C, MapEventRoutine.BlacksmithMenu, "code/common/tech/jumpinterfaces/s05_jumpinterface.asm:j_BlacksmithMenu -> code/common/menus/blacksmith/blacksmithactions.asm:BlacksmithMenu"),
         (0x00020010, MapEventRoutine.CaravanMenu, "code/common/tech/jumpinterfaces/s05_jumpinterface.asm:j_CaravanMenu -> code/common/menus/caravan/caravanactions_1.asm:CaravanMenu"),
-        (0x00020044, MapEventRoutine.FadeOutWaitForPlayer1Input, "code/common/tech/jumpinterfaces/s05_jumpinterface.asm:j_FadeOut_WaitForP1Input"),
+        (0x00020044, MapEventRoutine.FadeOutWaitForPlayerInput, "code/common/tech/jumpinterfaces/s05_jumpinterface.asm:j_FadeOut_WaitForP1Input"),
         (0x0001003C, MapEventRoutine.ClosePortraitWindow, "code/common/tech/jumpinterfaces/s03_jumpinterface_1.asm:j_ClosePortraitWindow"),
         (0x00010078, MapEventRoutine.YesNoPrompt, "code/common/tech/jumpinterfaces/s03_jumpinterface_1.asm:j_YesNoPrompt -> code/common/menus/yesnoprompt.asm:YesNoPrompt"),
         (0x00010074, MapEventRoutine.AltYesNoPrompt, "code/common/tech/jumpinterfaces/s03_jumpinterface_1.asm:j_alt_YesNoPrompt -> code/common/menus/yesnoprompt.asm:alt_YesNoPrompt"),

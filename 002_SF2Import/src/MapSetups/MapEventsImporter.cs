@@ -46,7 +46,7 @@ public static class MapEventsImporter
         // handler decoding first references each script.
         ScriptLabel LabelAt(uint address)
         {
-            if (!labelAt.TryGetValue(address, out ScriptLabel? label))
+            if (!labelAt.TryGetValue(address, out ScriptLabel label))
             {
                 label = new(labelAt.Count);
                 labelAt[address] = label;

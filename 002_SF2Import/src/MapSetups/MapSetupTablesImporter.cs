@@ -202,8 +202,8 @@ public static class MapSetupTablesImporter
                         "six bits (mapfunctions.asm:50, :53): the cell the data means is not the byte it holds");
 
                 // Bit 31 clear: the whole word is an actscript address. Top byte $FF: random walk,
-                // e.g. $FF030205 gives width 3, height 2, speed 5. Otherwise the top byte is the
-                // rate and the low 24 bits a path, e.g. $82012345 gives rate 130 and path $012345.
+                // e.g. $FF030205 gives origin X 3, origin Y 2, range 5. Otherwise the top byte is the
+                // tag and the low 24 bits a path, e.g. $82012345 gives tag 130 and path $012345.
                 var word = rom.U32(at + 4);
 
                 EntityBehavior behavior;
@@ -214,15 +214,15 @@ public static class MapSetupTablesImporter
                 else if (word >> 24 == 0xFF)
                 {
                     behavior = new RandomWalk(
-                        width: (int)(word >> 16 & 0xFF),
-                        height: (int)(word >> 8 & 0xFF),
-                        speed: (int)(word & 0xFF));
+                        OriginX: (int)(word >> 16 & 0xFF),
+                        OriginY: (int)(word >> 8 & 0xFF),
+                        Range: (int)(word & 0xFF));
                 }
                 else
                 {
                     behavior = new WalksPath(
-                        rate: (int)(word >> 24),
-                        path: new WalkPathRef(Intern(_walkPaths, word & 0x00FF_FFFF)));
+                        Tag: (int)(word >> 24),
+                        Path: new WalkPathRef(Intern(_walkPaths, word & 0x00FF_FFFF)));
                 }
 
                 entities.Add(new MapEntity(x, y, frame, facing, behavior));
@@ -369,7 +369,7 @@ public static class MapSetupTablesImporter
 
                 AreaDescriptionAction action;
                 // A nonzero type makes bytes 4-5 a handler offset from the entry table's start.
-                // Type zero makes them a flag and a required item.
+                // Type zero makes them an investigation kind and a description index.
                 if (type != 0)
                 {
                     action = new RunsAreaDescriptionHandler(
@@ -378,8 +378,8 @@ public static class MapSetupTablesImporter
                 else
                 {
                     action = new InvestigatedArea(
-                        Flag: rom.U8(at + 4),
-                        RequiredItem: rom.U8(at + 5));
+                        InvestigationKind: rom.U8(at + 4),
+                        DescriptionIndex: rom.U8(at + 5));
                 }
 
                 entries.Add(new MapSetupAreaDescription(left, top, right, action));

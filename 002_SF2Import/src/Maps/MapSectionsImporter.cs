@@ -123,19 +123,19 @@ public static class MapSectionsImporter
 
         for (var at = address; rom.U16(at) != 0xFFFF; at += WarpSize)
         {
-            // An entry is x trigger, y trigger, side, map, tile x, tile y, area index; its eighth
+            // An entry is x trigger, y trigger, side, map, tile x, tile y, facing; its eighth
             // byte is not read.
             var side = rom.U8(at + 2);
 
             warps.Add(new MapWarpEvent(
                 AnyOrValue(rom.U8(at)),
                 AnyOrValue(rom.U8(at + 1)),
-                arrivingFrom: side != 0,
-                destinationMap: KeepOrValue(rom.U8(at + 3)),
-                destinationTileX: KeepOrValue(rom.U8(at + 4)),
-                destinationTileY: KeepOrValue(rom.U8(at + 5)),
-                destinationAreaIndex: KeepOrValue(rom.U8(at + 6)),
-                arrivingDirection: side == 0
+                Scroll: side != 0,
+                Map: KeepOrValue(rom.U8(at + 3)),
+                DestX: KeepOrValue(rom.U8(at + 4)),
+                DestY: KeepOrValue(rom.U8(at + 5)),
+                Facing: KeepOrValue(rom.U8(at + 6)),
+                Direction: side == 0
                     ? null
                     : (FieldDirection)(side & WarpDirectionMask)));
 

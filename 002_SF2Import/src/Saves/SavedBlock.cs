@@ -411,7 +411,7 @@ public static class SavedBlock
         Broken: (word & ItemBroken) != 0);
 
     private static ushort ItemWord(ItemSlot? slot) => slot is null
-        ? EmptyItem
+        ? (ushort)EmptyItem
         : (ushort)((slot.Item & ItemIndexMask)
             | (slot.Equipped ? ItemEquipped : 0)
             | (slot.AiUsable ? ItemUsableByAi : 0)
@@ -477,9 +477,9 @@ public static class SavedBlock
         for (int entry = 0; entry < TurnOrderEntries; entry++)
         {
             // Unused entries get 0xFF in both bytes, which is what stops ReadTurnOrder.
-            byte combatant = entry < entries.Length ? (byte)entries[entry].Combatant : NoBattle;
+            byte combatant = entry < entries.Length ? (byte)entries[entry].Combatant : (byte)NoBattle;
             block[TurnOrder + 2 * entry] = combatant;
-            block[TurnOrder + 2 * entry + 1] = entry < entries.Length ? (byte)entries[entry].Score : NoBattle;
+            block[TurnOrder + 2 * entry + 1] = entry < entries.Length ? (byte)entries[entry].Score : (byte)NoBattle;
         }
     }
 

@@ -16,7 +16,7 @@ public static class NativeRoutines
     /// </summary>
     private static readonly (uint Address, NativeRoutine Routine, string Placement)[] Table =
         [
-            (0x4CD56, NativeRoutine.JaroForcesJoin,       "data/battles/entries/battle32/cs_regiontriggered_1.asm:csub_JaroJoinForce"),
+            (0x4CD56, NativeRoutine.JaroJoinsForce,       "data/battles/entries/battle32/cs_regiontriggered_1.asm:csub_JaroJoinForce"),
             (0x0458E, NativeRoutine.BbcsGateInit,         "code/common/scripting/map/bbcs_11_function.asm:csub_458E"),
             (0x49816, NativeRoutine.Battle03Battle,       "data/battles/entries/battle03/cs_beforebattle.asm:csub_49816"),
             (0x4B1CA, NativeRoutine.Battle16AfterScene,   "data/battles/entries/battle16/cs_afterbattle.asm:csub_4B1CA"),
@@ -28,7 +28,7 @@ public static class NativeRoutines
             (0x54714, NativeRoutine.NazcaFlees,           "data/maps/entries/map44/mapsetups/scripts.asm:csub_54714"),
             (0x00CEA, NativeRoutine.FadeInFromWhite,      "code/common/tech/interrupts/fadingcommands.asm:FadeInFromWhite"),
             (0x00CF4, NativeRoutine.FadeOutToWhite,       "code/common/tech/interrupts/fadingcommands.asm:FadeOutToWhite"),
-            (0x20044, NativeRoutine.FadeOutToBlack,       "code/common/tech/jumpinterfaces/s05_jumpinterface.asm:j_FadeOut_WaitForP1Input"),
+            (0x20044, NativeRoutine.WaitForPlayerInput,   "code/common/tech/jumpinterfaces/s05_jumpinterface.asm:j_FadeOut_WaitForP1Input"),
             (0x5CDDC, NativeRoutine.BowieJogs,            "data/maps/entries/map63/mapsetups/scripts.asm:csub_5CDDC"),
             (0x5CDE4, NativeRoutine.BowieStands,          "data/maps/entries/map63/mapsetups/scripts.asm:sub_5CDE4"),
             (0x5CDEC, NativeRoutine.BowieWaits,           "data/maps/entries/map63/mapsetups/scripts.asm:sub_5CDEC"),
@@ -54,7 +54,7 @@ public static class NativeRoutines
             (0x5D73E, NativeRoutine.BlackDog,             "data/maps/entries/map31/mapsetups/scripts.asm:sub_5D73E"),
             (0x6269C, NativeRoutine.MasksRise,            "data/maps/entries/map59/mapsetups/s6_initfunction_543.asm:csub_6269C"),
             (0x56632, NativeRoutine.Man08IdleFight,       "data/maps/entries/map08/mapsetups/scripts.asm:j_csub_40F2"),
-            (0x47948, NativeRoutine.NazcaShipForceMembers,"code/common/scripting/map/headquartersfunctions.asm:InitializeNazcaShipForceMembers"),
+            (0x47948, NativeRoutine.ParkAbsentForceMembers,"code/common/scripting/map/headquartersfunctions.asm:InitializeNazcaShipForceMembers"),
         ];
 
     /// <summary>

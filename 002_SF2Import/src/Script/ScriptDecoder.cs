@@ -138,7 +138,7 @@ public sealed partial class ScriptDecoder
                 segmentStart = address;
             }
             // LabelFor keeps one label per address, so a line carries at most one label.
-            lines.Add(new ScriptLine(_labels.TryGetValue(address, out ScriptLabel? label) ? new[] { label } : Array.Empty<ScriptLabel>(), command));
+            lines.Add(new ScriptLine(_labels.TryGetValue(address, out ScriptLabel label) ? new[] { label } : Array.Empty<ScriptLabel>(), command));
             expected = end;
         }
         close();
@@ -171,6 +171,22 @@ public sealed partial class ScriptDecoder
             label = new ScriptLabel(_labels.Count);
             _labels[address] = label;
             _work.Push(address);
+        }
+        return label;
+    }
+
+    /// <summary>
+    /// One entity list per distinct address, so every command that loads the
+    /// same address shares its label. A new address is read at once.
+    /// </summary>
+    private EntityListLabel ListFor(uint address, bool withHeader)
+    {
+        if (!_listLabels.TryGetValue(address, out EntityListLabel label))
+        {
+            // List ids follow the order the lists are first met.
+            label = new EntityListLabel(_listLabels.Count);
+            _listLabels[address] = label;
+            _lists[address] = ReadEntityList(address, label, withHeader);
         }
         return label;
     }

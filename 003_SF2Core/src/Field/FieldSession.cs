@@ -664,7 +664,7 @@ public sealed class FieldSession
     {
         var field = FieldOf(state);
         var kind = state.PlayerType == PlayerVehicle.OnFoot
-            ? EntityActscriptKind.Walk : EntityActscriptKind.Fast;
+            ? EntityActscriptKind.PlayerControl : EntityActscriptKind.VehicleControl;
         field.Entities[PlayerEntity] = PlayerOf(field) with
         {
             Script = new EntityActscript(kind, null),

@@ -17,6 +17,12 @@ public enum EntityActscriptKind
     Init,
     Other,
     Patrol,
+
+    /// <summary>An actscript that starts in a script's own inline actscript text.</summary>
+    Inline,
+
+    /// <summary>An actscript that starts in the entity library, other than a patrol.</summary>
+    Library,
 }
 
 /// <summary>

@@ -149,7 +149,7 @@ public static class BattleScripts
         // acts on the party the cutscene left behind.
         ForceMembership.JoinForce(game.Saved, exits.AfterBattleJoins[battle]);
         // The choice rests on the flag as it stood before the script ran.
-        return new AfterBattleResult(completed ? AfterBattleScript.AfterBattleEscape : AfterBattleScript.AfterBattleCompleted, events);
+        return new AfterBattleResult(completed ? AfterBattleScript.AlreadyCompleted : AfterBattleScript.Ran, events);
     }
 
     private static IReadOnlyList<ScriptEvent> Run(
@@ -164,10 +164,10 @@ public static class BattleScripts
         var world = new FieldScriptWorld(
             game,
             cutscene.Actscripts,
-            Items: data.Items,
-            AllyMapSprite: data.AllyMapSprite is null ? null : ally => data.AllyMapSprite(game, ally),
-            WorldMaps: data.Maps,
-            ActscriptAt: cutscene.ActscriptAt);
+            items: data.Items,
+            allyMapSprite: data.AllyMapSprite is null ? null : ally => data.AllyMapSprite(game, ally),
+            maps: data.Maps,
+            actscriptAt: cutscene.ActscriptAt);
         var machine = new ScriptMachine(cutscene.Scripts, cutscene.Entry, world);
         // Resume runs until the script ends or stops on a question; a pending question throws, and
         // the events gathered so far are dropped.

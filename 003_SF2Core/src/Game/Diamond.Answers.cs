@@ -26,7 +26,7 @@ public abstract record Answer;
 /// <summary>
 /// The diamond icon-menu question: the engine hands the menu and its initial choice as the cursor seed.
 /// </summary>
-public sealed record DiamondMenuQuestion(DiamondMenu Menu, DiamondChoice Initial) : Question<DiamondMenuAnswer>;
+public sealed record DiamondMenuQuestion(DiamondMenu Menu, DiamondChoice Initial = DiamondChoice.Up) : Question<DiamondMenuAnswer>;
 
 /// <summary>The host's reply: null means B / no selection.</summary>
 public sealed record DiamondMenuAnswer(DiamondChoice? Choice) : Answer;

@@ -11,9 +11,13 @@ public abstract record GameEvent;
 /// </summary>
 public sealed record MessageShown(
     int Line,
-    IReadOnlyList<int> Names,
+    IReadOnlyList<int>? Names = null,
     long? Number = null,
-    int? Portrait = null) : GameEvent;
+    int? Portrait = null) : GameEvent
+{
+    /// <summary>The names the line substitutes; none when the caller gives none.</summary>
+    public IReadOnlyList<int> Names { get; init; } = Names ?? [];
+}
 
 /// <summary>The text window closed.</summary>
 public sealed record MessageWindowClosed : GameEvent;

@@ -303,7 +303,7 @@ public sealed class GameSession : IGameSession
         // The script runs only on a win whose script has not run, and before the placement is read
         // and the field is rebuilt. It reads the flags Leave just wrote, and anything it leaves in
         // next, a pending warp included, has to be there before Explore.
-        if (exit.Outcome is BattleOutcome.Won && exit.AfterBattleScript is AfterBattleScript.NotRun)
+        if (exit.Outcome is BattleOutcome.Victory && exit.AfterBattleScript is AfterBattleScript.NotRun)
             RunAfterBattleScript(next, exit.Battle, log);
 
         // The egress's event map (egresseventstartup.asm:95-96, the
@@ -444,7 +444,7 @@ public sealed class GameSession : IGameSession
         {
             PendingEvent = new MapEvent(
                 MapEventKind.Warp, start.Map, start.X, start.Y, start.Facing ?? StartFacing,
-                ChangesShop: false, ChangesMusic: false),
+                Scroll: false, Reload: false),
         };
         var field = FieldSession.Enter(next, _data.Field);
         events.AddRange(field.Events);
@@ -605,10 +605,11 @@ public sealed class GameSession : IGameSession
     private void StartBattle(GameState state, BattleTrigger trigger, List<GameEvent> events)
     {
         var scripted = new List<ScriptEvent>();
-        // Field-started battles are never boss battles, and they always heal to the maximum.
+        // Field-started battles play their before-battle script here, and the battle's start
+        // cutscene is left to the session, whose options play it (BattleOptions).
         GameState next = BattleStart.FromGame(
-            GameStateCopy.Clone(state), trigger.Battle, _data.Battle, _data.Scripts, bossBattle: false, scripted,
-            healToMax: true);
+            GameStateCopy.Clone(state), trigger.Battle, _data.Battle, _data.Scripts, skipBeforeBattleScript: false, scripted,
+            deferBattleStartCutscene: true);
         // A MapScriptPlayed is added only when the script produced anything, and its message lines
         // follow it.
         if (scripted.Count > 0)
@@ -645,7 +646,7 @@ public sealed class GameSession : IGameSession
         AfterBattleResult result = BattleScripts.AfterBattle(next, battle, scripts, exits);
         GameFlags.Set(next.Saved, BattleScripts.CompletedFlagOf(battle));
         if (result.Events.Count > 0)
-            events.Add(new MapScriptPlayed(result.Events, battle: null));
+            events.Add(new MapScriptPlayed(result.Events, BeforeBattleOf: null));
         events.AddRange(ToGameEvents(result.Events));
     }
 

@@ -384,7 +384,7 @@ public sealed class MarathonSession : IGameSession
     }
 
     private BattleSessionOptions BattleOptions(GameState state) =>
-        GameBattleOptions.WithEgress(_data.BattleOptions, state, suppressArena: true);
+        GameBattleOptions.WithEgress(_data.BattleOptions, state, playBattleStartCutscene: true);
 
     /// <summary>
     /// Applies the joins a battle brings: an ally joins the force once, and its

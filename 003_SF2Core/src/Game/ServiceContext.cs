@@ -79,13 +79,15 @@ public sealed class ServiceContext
     }
 
     /// <summary>What the screen is told, in the order it is told it</summary>
-    public void Emit(GameEvent gameEvent)
+    /// <returns>The event told.</returns>
+    public GameEvent Emit(GameEvent gameEvent)
     {
         ArgumentNullException.ThrowIfNull(gameEvent);
 
         // Events are rebuilt from scratch on every replay; ServiceRun keeps only those past the
         // last count.
         _events.Add(gameEvent);
+        return gameEvent;
     }
 
     /// <summary>
@@ -108,6 +110,15 @@ public sealed class ServiceContext
 /// </summary>
 public sealed class AnswerKindException : ArgumentException
 {
+    /// <summary>The answer at <paramref name="index"/> is not the kind <paramref name="question"/> takes.</summary>
+    public AnswerKindException(int index, Question question, Answer answer)
+        : base($"answer {index} is a {answer.GetType().Name}, and the question {question.GetType().Name} takes a {question.AnswerType.Name}")
+    {
+        Index = index;
+        Question = question;
+        Answer = answer;
+    }
+
     public int Index { get; }
 
     public Question Question { get; }

@@ -13,7 +13,7 @@ public static class ActionResolver
         ILevelUp levelUp, int actor)
     {
         // No AI policy is passed, so the queued action resolves as it stands.
-        var machine = new BattleMachine(state, data, new BattleSessionOptions(levelUp: levelUp));
+        var machine = new BattleMachine(state, data, new BattleSessionOptions(LevelUp: levelUp));
 
         machine.WriteBattlesceneScript(actor);
         return machine.Events;

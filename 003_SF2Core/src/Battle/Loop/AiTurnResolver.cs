@@ -44,6 +44,6 @@ public static class AiTurnResolver
     }
 
     private static BattleSessionOptions OptionsOf(BattleState state, IAiTurnPolicy? policy = null,
-        ILevelUp? levelUp = null) => new(levelUp: levelUp, aiPolicy: policy,
-            autoBattle: state.Options.AutoBattle, controlOpponent: state.Options.ControlOpponent);
+        ILevelUp? levelUp = null) => new(LevelUp: levelUp, Ai: policy,
+            AutoBattle: state.Options.AutoBattle, ControlOpponent: state.Options.ControlOpponent);
 }

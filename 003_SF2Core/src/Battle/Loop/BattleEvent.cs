@@ -83,7 +83,7 @@ public static class BattleEventText
                 name(q.Actor) + " equips " + itemName(item) + ".",
             ItemEquipped q =>
                 name(q.Actor) + " takes off the " +
-                (q.Kind == EquipmentKind.Weapon ? "weapon" : "ring") + ".",
+                (q.Kind == EquipKind.Weapon ? "weapon" : "ring") + ".",
             ExpGained g => $"{name(g.Combatant)} earned {g.Exp} EXP." +
                 (g.Gold > 0 ? $" Found {g.Gold} gold." : ""),
             LeveledUp l => $"{name(l.Combatant)} became level {l.NewLevel}!" + Gains(l, spellName),

@@ -16,6 +16,6 @@ public sealed record BattleExit(
     int Battle,
     MapPlacement Placement,
     int MapEntryCode,
-    RaftPlacement RaftReset,
+    RaftPlacement? RaftReset,
     AfterBattleScript AfterBattleScript,
-    EgressMethod? EgressBy);
+    EgressMethod? EgressBy = null);

@@ -83,6 +83,8 @@ public enum ItemLoss
     UsedUp,
     Broke,
     Destroyed,
+    /// <summary>The item stays with its user.</summary>
+    Kept,
 }
 
 public enum MenuMode
@@ -98,4 +100,6 @@ public enum SkipReason
 {
     Dead,
     CannotAct,
+    /// <summary>No reason: the skip is not described.</summary>
+    None,
 }

@@ -381,7 +381,7 @@ internal sealed class BattleMachine
         }
     }
 
-    GridPoint[] MovableCells()
+    internal GridPoint[] MovableCells()
     {
         byte[] grid = State.Scratch.MovableGrid;
         var cells = new List<GridPoint>();
@@ -900,7 +900,7 @@ internal sealed class BattleMachine
     internal void BuildItemRange(int actor, int itemWord)
     {
         int use = Data.Items[itemWord & ItemEntryMask].UseSpell.Raw;
-        if (use == NoSpell)
+        if ((use & SpellEntryMask) == NoSpell)
             State.Scratch.Targets = Array.Empty<byte>();
         else
             BuildSpellRange(actor, use);
@@ -1689,7 +1689,7 @@ internal sealed class BattleMachine
         if (exit.Outcome == BattleOutcome.Defeat)
         {
             Events.Add(new DefeatTextStarted());
-            Events.Add(new CutsceneEvent(new DialogueShown(DefeatText)));
+            Events.Add(new CutsceneEvent(new DialogueShown(DefeatText, Speaker: null, Portrait: 0xFF)));
         }
 
         Events.Add(new BattleEnded(exit.Outcome, exit));

@@ -129,7 +129,7 @@ public static class BattlesceneScript
         // returned as Sounds.
         events = events.Where(e => e is not SoundCommandPlayed).ToArray();
         // The sounds that can stand in the scene's place; music changes and fades cannot.
-        Queue<SoundCommand> sceneSounds = new(cues.Where(s => s.Kind is not (SoundKind.Music or SoundKind.Stop or SoundKind.FadeOut)));
+        Queue<SoundCommand> sceneSounds = new(cues.Where(s => s.Kind is not (SoundKind.Music or SoundKind.StopMusic or SoundKind.FadeOut)));
 
         int? actor = null;
         int? target = null;
@@ -265,7 +265,7 @@ public static class BattlesceneScript
             // of Build. The flag makes sure it adds its steps only once.
             if (ended) return;
             Idle();
-            steps.Add(new EndAnimation(BrightenSooner: false));
+            steps.Add(new EndAnimation(MakeActorIdle: false));
             if (actor is { } who) Cross(who, 3);
             ended = true;
         }
@@ -289,13 +289,13 @@ public static class BattlesceneScript
                 // it slides in after a wait.
                 if (ranged || (lastEnemy != -1 && laserPlayed))
                 {
-                    steps.Add(new SwitchToAlone(Enemies: false, who));
+                    steps.Add(new SwitchToAlone(Enemy: false, who));
                     lastEnemy = -1;
                 }
                 else
                 {
                     steps.Add(new Wait(SpellApollo));
-                    steps.Add(new SwitchFigure(Enemies: false, who, toward));
+                    steps.Add(new SwitchFigure(Enemy: false, who, toward));
                 }
             }
             else
@@ -304,13 +304,13 @@ public static class BattlesceneScript
                 lastEnemy = who;
                 if (ranged || (lastAlly != -1 && laserPlayed))
                 {
-                    steps.Add(new SwitchToAlone(Enemies: true, who));
+                    steps.Add(new SwitchToAlone(Enemy: true, who));
                     lastAlly = -1;
                 }
                 else
                 {
                     steps.Add(new Wait(SpellApollo));
-                    steps.Add(new SwitchFigure(Enemies: true, who, toward));
+                    steps.Add(new SwitchFigure(Enemy: true, who, toward));
                 }
             }
         }
@@ -440,7 +440,7 @@ public static class BattlesceneScript
                     if (a.Kind is not AttackKind.Explosion and not AttackKind.First)
                     {
                         EndScript();
-                        steps.Add(new EndAnimation(BrightenSooner: true));
+                        steps.Add(new EndAnimation(MakeActorIdle: true));
                         steps.Add(new CloseDialogue());
                         Cross(a.Attacker, 2);
                     }

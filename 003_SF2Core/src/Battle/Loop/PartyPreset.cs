@@ -61,7 +61,7 @@ public static class PartyPreset
                 nameof(battle), battle, $"there are battles 0 to {data.Setups.Length - 1}");
         // An enemy index outside the definitions throws here rather than being skipped.
         int[] levels = data.Setups[battle].Enemies
-                           .Select(e => data.EnemyDefinitions[e.EnemyIndex].Level)
+                           .Select(e => (int)data.EnemyDefinitions[e.EnemyIndex].Level)
                            .Where(level => level != EnemyLevelNoExp)
                            .Order()
                            .ToArray();

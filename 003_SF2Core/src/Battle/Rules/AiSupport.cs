@@ -78,12 +78,12 @@ public static class AiSupport
 
 		// Occupancy has to be set before BuildMovementArrays reads the grid; the enemy flags are
 		// cleared only after the arrays exist.
-		BattlefieldOccupancy.UpdateOccupiedByAllies(state, occupied: true);
+		BattlefieldOccupancy.UpdateOccupiedByAllies(state, set: true);
 		var (moveTotal, casterX, casterY) = InitializeMovementArrays(state, data, caster);
 		BattlefieldMovement.BuildMovementArrays(state.Scratch.TotalMoveCostGrid,
 			state.Scratch.MovableGrid, state.Scratch.Terrain, state.Scratch.MoveCosts,
 			moveTotal, casterX, casterY);
-		BattlefieldOccupancy.UpdateOccupiedByEnemies(state, occupied: false);
+		BattlefieldOccupancy.UpdateOccupiedByEnemies(state, set: false);
 
 		BattlefieldRanges.BuildTargetsArray(state, false);
 
@@ -299,12 +299,12 @@ public static class AiSupport
 		// ── The target pass ─────────────────────────────────────────────────
 		bool isEnemy = BattlefieldGrid.IsEnemy(caster);
 		BattlefieldRanges.BuildTargetsArray(state, isEnemy);
-		BattlefieldOccupancy.UpdateOccupiedByAllies(state, occupied: true);
+		BattlefieldOccupancy.UpdateOccupiedByAllies(state, set: true);
 		var (moveTotal, casterX, casterY) = InitializeMovementArrays(state, data, caster);
 		BattlefieldMovement.BuildMovementArrays(state.Scratch.TotalMoveCostGrid,
 			state.Scratch.MovableGrid, state.Scratch.Terrain, state.Scratch.MoveCosts,
 			moveTotal, casterX, casterY);
-		BattlefieldOccupancy.UpdateOccupiedByAllies(state, occupied: false);
+		BattlefieldOccupancy.UpdateOccupiedByAllies(state, set: false);
 
 		// Enemy caster: the enemy bank (0x80..), 32 slots; player caster:
 		// bank 0, 30 slots.

@@ -92,6 +92,68 @@ public static class AiTurn
     private const int CommandFailed = 0xFF;
 
     /// <summary>
+    /// StartAiControl: chooses the action of an AI-controlled combatant's turn and leaves it,
+    /// with its move string, in <see cref="BattleScratch.Action"/> and
+    /// <see cref="BattleScratch.MoveString"/> for <see cref="ExecuteAiControl"/>.
+    /// </summary>
+    /// <remarks>
+    /// The combatant starts out staying put. An enemy whose primary order names a defeated
+    /// combatant takes its secondary order; a swarm combatant that still waits stays put; an
+    /// enemy not yet activated by its regions (low two activation bits clear) takes its standby
+    /// movement; the exploder and the line attacker run their own routines. Every other
+    /// combatant walks its AI commandset in order, and the first command that does not fail
+    /// (return <c>0xFF</c>) decides the turn; when every command fails, the last one's
+    /// outcome stands.
+    /// </remarks>
+    /// <param name="combatant">d0; must fit a byte.</param>
+    public static void StartAiControl(BattleState state, AiTurnData data, int combatant, ClassPriorityPolicy classPriority = ClassPriorityPolicy.Refuse)
+    {
+        RequireByte(combatant, nameof(StartAiControl));
+        var c = BattlefieldGrid.CombatantAt(state, combatant);
+        StayPut(state);
+
+        bool enemy = BattlefieldGrid.IsEnemy(combatant);
+        if (enemy)
+            FollowSecondaryOrderIfPrimaryTargetIsDead(state, c);
+
+        if (SwarmWaits(state, data, combatant))
+            return;
+
+        if (enemy && (c.Activation & ActivationRegionsMask) == 0)
+        {
+            AiMovement.DetermineAiStandbyMovement(state, data.Attack.Movement, AiMovement.TargetingAttackPosition, combatant);
+            return;
+        }
+
+        switch (enemy ? c.EnemyType : null)
+        {
+            case EnemyBurstRock:
+                AiAttack.ProcessExploder(state, data.Attack, AiMovement.TargetingAttackPosition, combatant, classPriority);
+                return;
+            case EnemyPrismFlower:
+                AiAttack.ProcessLineAttacker(state, data.Attack, combatant);
+                return;
+        }
+
+        var sets = data.Commands.Commandsets;
+        if ((uint)c.AiCommandSet >= (uint)sets.Length)
+            throw new NotSupportedException(
+                $"StartAiControl of combatant {combatant}: AI commandset {c.AiCommandSet}, the table holds {sets.Length}");
+        foreach (var command in sets[c.AiCommandSet])
+        {
+            if (ExecuteAiCommand(state, data, combatant, command, classPriority) != CommandFailed)
+                return;
+        }
+    }
+
+    /// <summary>The stay-put action with an empty move string.</summary>
+    private static void StayPut(BattleState state)
+    {
+        state.Scratch.Action = state.Scratch.Action with { Type = ActionStay };
+        state.Scratch.MoveString = [ EndOfString ];
+    }
+
+    /// <summary>
     /// Swarm enemies hold back only while at full HP and fewer enemies are down than the battle's
     /// table entry; any other set or any damage lets them act.
     /// </summary>

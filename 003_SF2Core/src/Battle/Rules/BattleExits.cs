@@ -111,7 +111,7 @@ public static class BattleExits
         return new BattleExit(
             BattleOutcome.Victory, battle,
             new MapPlacement(state.Map, x, y, leaderFacing),
-            FieldPartyPosition: 1, Raft: null, script);
+            MapEntryCode: 1, RaftReset: null, script);
     }
 
     /// <summary>
@@ -213,8 +213,8 @@ public static class BattleExits
         (MapPlacement position, RaftPlacement? raft) =
             GetEgressPositionForBattle(state, data, battle, egressMap);
         return new BattleExit(
-            BattleOutcome.Egress, battle, position, FieldPartyPosition: 0, raft,
-            AfterBattleScript.NotApplicable, Method: method);
+            BattleOutcome.Egress, battle, position, MapEntryCode: 0, raft,
+            AfterBattleScript.NotApplicable, EgressBy: method);
     }
 
     /// <summary>CURRENT_BATTLE, set by the dispatch (battlefunctions.asm:91-117).</summary>
@@ -260,7 +260,7 @@ public static class BattleExits
                 $"table_AfterBattleJoins has no entry for battle {battle}");
         // Joiners are added on every victory, whether first or repeated.
         ForceMembership.JoinForce(state, data.AfterBattleJoins[battle]);
-        return alreadyCompleted ? AfterBattleScript.Already : AfterBattleScript.First;
+        return alreadyCompleted ? AfterBattleScript.AlreadyCompleted : AfterBattleScript.NotRun;
     }
 
     /// <summary>

@@ -150,7 +150,7 @@ public static class EnemyActivation
     private static bool IsRegionTriggered(BattleState state, AiRegion region)
     {
         var corners = region.Corners;
-        if (region.Type is AiRegionType.Triangle)
+        if (region.IsTriangle)
             return AreAnyAlliesInTriangle(state, corners[0], corners[1], corners[2]);
 
         // A square is split along the corner 1 to corner 3 diagonal.

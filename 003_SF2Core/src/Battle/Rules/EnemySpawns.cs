@@ -211,7 +211,7 @@ public static class EnemySpawns
         var enemy = data.Enemies[enemyIndex];
 
         // An initial status is not modelled.
-        if (enemy.InitialStatus != StatusEffects.None)
+        if (enemy.InitialStatus != 0)
         {
             throw new NotSupportedException(
                 $"enemy definition {enemyIndex} starts with status ${enemy.InitialStatus:X4}: the copy of an initial status word is not modelled");

@@ -298,7 +298,7 @@ public static class ItemMenuActions
             {
                 // A cursed item stays on. Choosing the same cursed slot reports no change, and any
                 // other choice reports that it could not be removed.
-                return oldSlot == newSlot ? EquipResult.CursedUnchanged : EquipResult.CursedNotRemoved;
+                return oldSlot == newSlot ? EquipResult.Unchanged : EquipResult.BlockedByCurse;
             }
         }
 

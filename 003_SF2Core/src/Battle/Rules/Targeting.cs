@@ -68,7 +68,7 @@ public static class Targeting
     /// Walks the caster's spell slots from <paramref name="startSlot"/> and stops at the
     /// first one whose spell is cast as an attack: its index is not SPELL_NOTHING, a muddled
     /// caster (or one not on the enemy side) only takes the muddled attack spells, and the
-    /// spell's kind is <see cref="TargetKind.Tile"/>.
+    /// spell's kind is <see cref="SpellKind.Attack"/>.
     ///
     /// For the stopping slot it then picks the caster's highest level of that spell whose MP
     /// cost the caster can afford; if none is affordable the entry is SPELL_NOTHING.
@@ -84,7 +84,7 @@ public static class Targeting
             if (index == SpellNothing) continue;
             if (muddled && !IsMuddledAttackSpell(index)) continue;
             var definition = data.Spells.Find(new SpellEntry((byte)entry));
-            if (definition.Properties.Kind != TargetKind.Tile) continue;
+            if (definition.Properties.Kind != SpellKind.Attack) continue;
             // The level returned may be SPELL_NOTHING when none is affordable. The slot is still
             // returned, and PrioritizeTargetsForAttackAiCommand then skips the spell step.
             return new UsableAttackAction(GetHighestUsableSpellLevel(data, combatant, entry, index), slot);
@@ -120,7 +120,7 @@ public static class Targeting
     /// and items that are not used as a spell. The first remaining item decides the answer:
     /// unless it is equipped or a key item, nothing is returned; a muddled caster (or one not
     /// on the enemy side) only uses items that cast Blaze to Blast; and the item's spell must
-    /// be of kind <see cref="TargetKind.Tile"/>.
+    /// be of kind <see cref="SpellKind.Attack"/>.
     /// </summary>
     public static UsableAttackAction? GetNextUsableAttackItem(BattleState state, BattleData data, int caster, int startSlot)
     {
@@ -138,7 +138,7 @@ public static class Targeting
 
             int spell = definition.UseSpell.Raw;
             if (muddled && (spell & 0b111111) is not (>= SpellBlaze and <= SpellBlast)) return null;
-            if (data.Spells.Find(definition.UseSpell).Properties.Kind != TargetKind.Tile) return null;
+            if (data.Spells.Find(definition.UseSpell).Properties.Kind != SpellKind.Attack) return null;
             return new UsableAttackAction(entry, slot);
         }
         return null;
@@ -182,7 +182,7 @@ public static class Targeting
         var combatant = BattlefieldGrid.CombatantAt(state, target);
         var targets = new List<byte>();
         for (int radius = spell.Radius; radius >= lastRing; radius--)
-            BattlefieldRanges.ApplyRing(state, data.Spells.AreaShapes[radius], combatant.X, combatant.Y, targets, reposition: false);
+            BattlefieldRanges.ApplyRing(state, data.Spells.AreaShapes[radius], combatant.X, combatant.Y, targets, markMovable: false);
         state.Scratch.Targets = targets.ToArray();
     }
 
@@ -385,7 +385,7 @@ public static class Targeting
     private static void BuildMovementGrids(BattleState state, TargetingData data, int attacker)
     {
         var combatant = BattlefieldGrid.CombatantAt(state, attacker);
-        BattlefieldOccupancy.UpdateOccupiedByOpponents(state, attacker, wide: true);
+        BattlefieldOccupancy.UpdateOccupiedByOpponents(state, attacker, set: true);
         BattlefieldMovement.PopulateMoveCostsTable(state.Scratch.MoveCosts, data.LandEffects, combatant.MoveType);
         int range = combatant.Move.Current * 2;
         BattlefieldMovement.BuildMovementArrays(state.Scratch.TotalMoveCostGrid, state.Scratch.MovableGrid,
@@ -393,8 +393,8 @@ public static class Targeting
         // The occupant grid is marked again after the movement arrays are built.
         // DetermineAttackPosition's free-square test sees this marking, not the wide one made at
         // the start.
-        if ((range & EnemySideFirst) != 0) BattlefieldOccupancy.UpdateOccupiedByAllies(state, wide: false);
-        else BattlefieldOccupancy.UpdateOccupiedByEnemies(state, wide: false);
+        if ((range & EnemySideFirst) != 0) BattlefieldOccupancy.UpdateOccupiedByAllies(state, set: false);
+        else BattlefieldOccupancy.UpdateOccupiedByEnemies(state, set: false);
     }
 
     /// <summary>

@@ -100,7 +100,7 @@ public static class AllyStart
         for (int slot = 0; slot < ItemSlots; slot++)
         {
             StartingItem item = start.Items[slot];
-            items[slot] = new ItemSlot(item.Index, item.Equipped, Cursed: false, Repair: false, Charged: false);
+            items[slot] = new ItemSlot(item.Index, item.Equipped, AiUsable: false, DroppedByEnemy: false, Broken: false);
         }
 
         entry.Items = items;
@@ -250,7 +250,7 @@ public static class AllyStart
                 combatant.Hp = combatant.HpMax;
                 combatant.Mp = combatant.MpMax;
                 // Only Stun, Poison and Curse carry over; every other status is cleared.
-                combatant.Status = new StatusEffects(combatant.Status.Stun, combatant.Status.Poison, combatant.Status.Curse);
+                combatant.Status = StatusEffects.None with { Stun = combatant.Status.Stun, Poison = combatant.Status.Poison, Curse = combatant.Status.Curse };
                 DerivedStats.UpdateCombatantStats(state, ally, items);
             }
         }

@@ -257,7 +257,7 @@ public static class BattleStart
         {
             Combatants = combatants,
             TurnOrder = [],
-            Options = options ?? new BattleOptions(ShowHealth: false, Calculation: false, HpMp: false),
+            Options = options ?? new BattleOptions(AutoBattle: false, ControlOpponent: false, DebugMode: false),
             Scratch = EmptyScratch(),
         };
     }

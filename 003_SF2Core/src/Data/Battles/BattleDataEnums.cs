@@ -6,6 +6,10 @@ public enum MoveOrderKind
     FollowAlly,
     FollowEnemy,
     MoveToAiPoint,
+    /// <summary>Bit 0x40 set: guard an area.</summary>
+    AreaGuard,
+    /// <summary>Bit 0x80 set without 0x40: move to the coordinates the order names.</summary>
+    MoveToCoordinates,
 }
 
 /// <summary>

@@ -25,7 +25,7 @@ public sealed class ArrowsAndSpearsAnimation(SpellStage stage) : SpellAnimation(
         _second = Variation == 0 ? 0 : 1;
         // Builds one piece for a single volley and two for a double volley, starting at sprite 38.
         // The second volley's sprite is 39.
-        S.ConstructComplex(Graphics, (S.Mirrored ? 6 : 0) + 2 * Variation, _second + 1, 38);
+        S.ConstructComplex(Graphics, (S.Mirrored ? 6 : 0) + 2 * Variation, _second + 1, 38, 0, 0);
         _slot = S.Allocate(1);
         S.Countdown = 114;
         S.State = 1; // flying only — the animation has no impact/END phase

@@ -54,7 +54,7 @@ public sealed record BattleSelectionGraphics(ImmutableArray<MapTile> MagicLayout
     /// </summary>
     public TileSet ComposeMenuTiles(IndexedImage up, IndexedImage left, IndexedImage right, IndexedImage down)
     {
-        byte[] pixels = new byte[MenuTileCount * Tile.PixelCount];
+        byte[] pixels = new byte[MenuTileCount * TileSet.PixelsPerTile];
         PutIcon(pixels, UpAt, up);
         PutSide(pixels, LeftAt, left, SideBorders[0], SideBorders[1]);
         PutIcon(pixels, DownAt, down);
@@ -83,7 +83,7 @@ public sealed record BattleSelectionGraphics(ImmutableArray<MapTile> MagicLayout
         for (int square = 0; square < 2 * (image.Height / 8); square++)
             for (int row = 0; row < 8; row++)
                 for (int column = 0; column < 8; column++)
-                    pixels[(firstTile + square) * Tile.PixelCount + row * Tile.Size + column]
+                    pixels[(firstTile + square) * TileSet.PixelsPerTile + row * TileSet.TileSize + column]
                         = image.Pixels[(square / 2 * 8 + row) * 16 + square % 2 * 8 + column];
     }
 }

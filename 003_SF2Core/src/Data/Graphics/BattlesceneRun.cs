@@ -170,7 +170,7 @@ public sealed class BattlesceneRun
         {
             AnimationHeader? header = null;
             if (Side(step.Combatant) == 1 && _g.Ally != null)
-                header = _animations.Ally(step.Type, _g.Ally.Index, _g.Weapon?.Graphics.Index ?? -1).Header;
+                header = _animations.Ally(step.Type, _g.Ally.Index, _g.Weapon?.Sprite.Index ?? -1).Header;
             else if (Side(step.Combatant) == 2 && _g.Enemy != null)
                 header = _animations.Enemy(step.Type, _g.Enemy.Index).Header;
             if (header == null) continue;
@@ -487,7 +487,7 @@ public sealed class BattlesceneRun
         _spellSprites.Enqueue((_stage?.Snapshot() ?? ImmutableArray<SpellSprite>.Empty, _stage?.Tileset));
         var spellState = _spellSprites.Count > 1 ? _spellSprites.Dequeue() : _spellSprites.Peek();
         var tiles = _stage?.InvocationTiles;
-        _invocationSprites.Enqueue((_stage?.SnapshotInvocation() ?? ImmutableArray<SpellSprite>.Empty, tiles?.Tiles, tiles?.First ?? 256));
+        _invocationSprites.Enqueue((_stage?.SnapshotInvocation() ?? ImmutableArray<SpellSprite>.Empty, tiles?.Frames, tiles?.Base ?? 256));
         var invocationState = _invocationSprites.Count > 1 ? _invocationSprites.Dequeue() : _invocationSprites.Peek();
         var palette = ImmutableArray.CreateBuilder<PaletteOverride>();
         var tileset = _stage?.Tileset; if (tileset != null) for (int i = 0; i < SpellTileset.PaletteIndexes.Length; i++) palette.Add(new PaletteOverride(2, SpellTileset.PaletteIndexes[i], tileset.Colors[i]));
@@ -580,39 +580,40 @@ public sealed class BattlesceneRun
                 foreach (var w in Show(m)) yield return w;
                 if (m.ClosesAfter) foreach (var w in Close()) yield return w;
                 break;
+            case CloseDialogue: foreach (var w in Close()) yield return w; break;
             // This ends only the current step; later steps and Exit still run.
             case EndScene: yield break;
             case Animate a:
                 // The side to clear is taken from the grid, not from who is on screen.
                 if (BattlefieldGrid.IsEnemy(a.Combatant)) _enemyStatusKind = 0; else _allyStatusKind = 0;
-                _marks.Add(BattlesceneMark.StatusCleared);
+                _marks.Add(BattlefieldGrid.IsEnemy(a.Combatant) ? BattlesceneMark.EnemyStatusCleared : BattlesceneMark.AllyStatusCleared);
                 foreach (var w in Animation(a)) yield return w; break;
             case AnimateSpell s:
                 if (BattlefieldGrid.IsEnemy(s.Combatant)) _enemyStatusKind = 0; else _allyStatusKind = 0;
-                _marks.Add(BattlesceneMark.StatusCleared);
-                var animate = new Animate { Combatant = s.Combatant, Type = 4, Spell = s.Spell }; foreach (var w in Animation(animate)) yield return w; break;
+                _marks.Add(BattlefieldGrid.IsEnemy(s.Combatant) ? BattlesceneMark.EnemyStatusCleared : BattlesceneMark.AllyStatusCleared);
+                var animate = new Animate(s.Combatant, 4, s.Spell); foreach (var w in Animation(animate)) yield return w; break;
             case React r: foreach (var w in Reaction(r)) yield return w; break;
             case MakeIdle i:
-                _marks.Add(BattlesceneMark.StatusCleared);
+                _marks.Add(BattlefieldGrid.IsEnemy(i.Combatant) ? BattlesceneMark.EnemyStatusCleared : BattlesceneMark.AllyStatusCleared);
                 foreach (var w in Idle(i.Combatant)) yield return w; break;
             case EndAnimation:
                 // Stops the idle of whichever side animated last. It then returns the enemy to
                 // rest if a switch, heal or spell had moved it.
-                if (_actorToMakeIdle == 1) { _allyIdle = false; _marks.Add(BattlesceneMark.StatusCleared); }
-                else if (_actorToMakeIdle == 2) { _enemyIdle = false; _marks.Add(BattlesceneMark.StatusCleared); }
+                if (_actorToMakeIdle == 1) { _allyIdle = false; _marks.Add(BattlesceneMark.AllyStatusCleared); }
+                else if (_actorToMakeIdle == 2) { _enemyIdle = false; _marks.Add(BattlesceneMark.EnemyStatusCleared); }
                 PutEnemyBack(); break;
             case HideEnemy: foreach (var w in CutOffSetup()) yield return w; break;
             case SetWindow s:
-                _marks.Add(BattlesceneMark.StatusApplied);
+                _marks.Add(BattlefieldGrid.IsEnemy(s.Combatant) ? BattlesceneMark.EnemyStatusApplied : BattlesceneMark.AllyStatusApplied);
                 if (BattlefieldGrid.IsEnemy(s.Combatant)) { _enemyWindow = true; _enemyWindowCombatant = s.Combatant; _enemyWindowLeft = !_enemyMirrored; }
                 else { _allyWindow = true; _allyWindowCombatant = s.Combatant; _allyWindowLeft = _allyMirrored; }
                 if (s.Fill)
                 { if (s.Fill) _backgroundX = 0; if (BattlefieldGrid.IsEnemy(s.Combatant)) _enemyMovedBySwitch = true; }
                 break;
-            case PlaySound s: _sounds.Add(SoundCommand.FromWord(s.Sound)); break;
+            case PlaySound s: _sounds.Add(s.Sound); break;
             // Waits count in pairs of ticks plus one pair, so Frames 3 waits 8 ticks.
             case Wait w: foreach (var _ in Wait((w.Frames + 1) * 2)) yield return true; break;
-            case Settle: _settled = true; break;
+            case SettleWindows: _settled = true; break;
             case InitialStatus: break;
             case ClearInitialStatus: _currentStatus.Clear(); break;
             case SwitchFigure f: foreach (var w in SwitchFigureStep(f)) yield return w; break;
@@ -833,7 +834,7 @@ public sealed class BattlesceneRun
         int side = Side(a.Combatant);
         if (side == 1 && _allyPresent)
         {
-            _actorToMakeIdle = 1; _allyIdle = false; _allyOutsideAnimation = false; var animation = _animations.Ally(a.Type, _g.Ally!.Index, _g.Weapon?.Graphics.Index ?? -1);
+            _actorToMakeIdle = 1; _allyIdle = false; _allyOutsideAnimation = false; var animation = _animations.Ally(a.Type, _g.Ally!.Index, _g.Weapon?.Sprite.Index ?? -1);
             // The ally's dodge plays only with ground shown and the figure not mirrored. It runs
             // at the spell start frame or, without one, before the first frame.
             _weaponInIdle = false; bool dodging = a.Type == 1 && _hasGround && !_allyMirrored;

@@ -86,12 +86,25 @@ public enum MapBlockCopyKind
     Hide,
 }
 
+/// <summary>
+/// The passage of a map cell. Open to Blocked are the layout word's two passage bits (bits
+/// 14-15) as codes 0 to 3.
+/// </summary>
 public enum MapCellPassage
 {
     Open,
     StairsDown,
     StairsUp,
     Blocked,
+
+    /// <summary>
+    /// A second staircase rising to the right, which matches only its own kind. No passage code
+    /// decodes to it.
+    /// </summary>
+    StairsUpAlt = 4,
+
+    /// <summary>The same staircase as <see cref="StairsUpAlt"/>.</summary>
+    Stairs = StairsUpAlt,
 }
 
 public enum MapCellTrigger

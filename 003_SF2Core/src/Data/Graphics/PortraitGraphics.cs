@@ -47,8 +47,8 @@ public sealed record PortraitGraphics(
             }
         }
 
-        const int width = VisibleWidth * TileSet.TileWidth;
-        const int height = Height * TileSet.TileHeight;
+        const int width = VisibleWidth * TileSet.TileSize;
+        const int height = Height * TileSet.TileSize;
         var pixels = new byte[width * height];
         for (var ty = 0; ty < Height; ty++)
         {
@@ -56,10 +56,10 @@ public sealed record PortraitGraphics(
             {
                 var tile = Tiles.Tile(shown[ty * VisibleWidth + tx]);
                 // Copies the tile row by row into its place in the full image.
-                for (var y = 0; y < TileSet.TileHeight; y++)
+                for (var y = 0; y < TileSet.TileSize; y++)
                 {
-                    for (var x = 0; x < TileSet.TileWidth; x++)
-                        pixels[((ty * TileSet.TileHeight + y) * width) + tx * TileSet.TileWidth + x] = tile[y * TileSet.TileWidth + x];
+                    for (var x = 0; x < TileSet.TileSize; x++)
+                        pixels[((ty * TileSet.TileSize + y) * width) + tx * TileSet.TileSize + x] = tile[y * TileSet.TileSize + x];
                 }
             }
         }

@@ -27,7 +27,7 @@ public static class PromotedPortraits
         }
 
         // Only the first ally with this index counts. Enemies that share the index are ignored.
-        Combatant? combatant = combatants.FirstOrDefault(c => c.Side == Game.Allies && c.Index == portrait);
+        Combatant? combatant = combatants.FirstOrDefault(c => c.Side == Side.Ally && c.Index == portrait);
         // With no matching ally, Class is null and falls to the default arm, which returns the
         // portrait as given.
         return combatant?.Class switch

@@ -124,7 +124,7 @@ public sealed record SceneFrame
     public BattlesceneMessage? Message { get; init; }
 
     /// <summary>Composed dialogue lines; placement per the draw order below.</summary>
-    public DialoguePage Page { get; init; } = new();
+    public DialoguePage Page { get; init; } = new(ImmutableArray<ImmutableArray<DialogueGlyph>>.Empty);
 
     /// <summary>
     /// False on a fresh frame. It takes part in record equality, so two frames differing only here

@@ -257,9 +257,9 @@ public static class MapEventRunner
                 continue;
             }
 
-            // An entry in FieldMenu mode matches from any source. Every other entry matches only
-            // when the search comes from the field menu.
-            if (entry.Mode != AreaDescriptionMode.FieldMenu && !fromFieldMenu)
+            // An entry in mode 0 (InspectOnly) matches from any source. Every other entry matches
+            // only when the search comes from the field menu.
+            if (entry.Mode != AreaDescriptionMode.InspectOnly && !fromFieldMenu)
             {
                 continue;
             }
@@ -825,7 +825,7 @@ public static class MapEventRunner
                 CheckRandomBattle(context, Require(argument, routine), zoneCell);
                 return false;
             case MapEventRoutine.ReceiveMandatoryItem:
-                Inventory.ReceiveMandatoryItem(context, Require(argument, routine));
+                Inventory.ReceiveMandatoryItem(context, Require(argument, routine), discardAllowed: 0);
                 return false;
             case MapEventRoutine.YesNoPrompt or MapEventRoutine.AltYesNoPrompt:
                 // A yes answer returns false, so only a no makes JumpIfAnsweredNo jump.

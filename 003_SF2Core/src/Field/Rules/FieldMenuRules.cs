@@ -143,7 +143,7 @@ public static class FieldMenuRules
     {
         GameState game = context.State;
         FieldText.Say(context, UseMagicOnWhom, []);
-        MembersListAnswer target = context.Ask(new MembersListQuestion(MembersListPage.Item, members, ItemAction.None));
+        MembersListAnswer target = context.Ask(new MembersListQuestion(MembersListPage.Items, members, ItemAction.None));
         if (target.Member is not { } member)
             return false;
 
@@ -240,7 +240,7 @@ public static class FieldMenuRules
         IReadOnlyList<int> members = CaravanList.Members(game.Saved, CaravanList.MemberGroup.All);
         while (true)
         {
-            MembersListAnswer user = context.Ask(new MembersListQuestion(MembersListPage.Item, members, ItemAction.Use));
+            MembersListAnswer user = context.Ask(new MembersListQuestion(MembersListPage.Items, members, ItemAction.Use));
             if (user.Member is not { } member)
                 return false;
             int userPick = RequireSlot(user, "the field menu's USE");
@@ -290,7 +290,7 @@ public static class FieldMenuRules
         IReadOnlyList<int> members = CaravanList.Members(game.Saved, CaravanList.MemberGroup.All);
         while (true)
         {
-            MembersListAnswer giver = context.Ask(new MembersListQuestion(MembersListPage.Item, members, ItemAction.Use));
+            MembersListAnswer giver = context.Ask(new MembersListQuestion(MembersListPage.Items, members, ItemAction.Use));
             if (giver.Member is not { } member)
                 return;
             int slot = RequireSlot(giver, "the field menu's GIVE");
@@ -316,7 +316,7 @@ public static class FieldMenuRules
         {
             FieldText.Say(context, PassTheItemToWhom, [entry]);
             MembersListAnswer recipient = context.Ask(new MembersListQuestion(
-                MembersListPage.Item, members, ItemAction.Drop, StartingEntry: entry));
+                MembersListPage.Items, members, ItemAction.Receive, Item: entry));
             if (recipient.Member is not { } other)
                 return false;
             // A slot holding ItemNothing counts as empty, so the recipient is full only when all
@@ -374,7 +374,7 @@ public static class FieldMenuRules
         IReadOnlyList<int> members = CaravanList.Members(game.Saved, CaravanList.MemberGroup.All);
         while (true)
         {
-            MembersListAnswer member = context.Ask(new MembersListQuestion(MembersListPage.Item, members, ItemAction.Equip));
+            MembersListAnswer member = context.Ask(new MembersListQuestion(MembersListPage.Items, members, ItemAction.Equip));
             if (member.Member is not { } picked)
                 return;
             // True from the equip windows leaves the equip menu. False reopens the member list.
@@ -391,7 +391,7 @@ public static class FieldMenuRules
         IReadOnlyList<int> members = CaravanList.Members(game.Saved, CaravanList.MemberGroup.All);
         while (true)
         {
-            MembersListAnswer dropper = context.Ask(new MembersListQuestion(MembersListPage.Item, members, ItemAction.Use));
+            MembersListAnswer dropper = context.Ask(new MembersListQuestion(MembersListPage.Items, members, ItemAction.Use));
             if (dropper.Member is not { } member)
                 return;
             int slot = RequireSlot(dropper, "the field menu's DROP");

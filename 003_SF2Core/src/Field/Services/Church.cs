@@ -83,7 +83,7 @@ public static class Church
             // class. A level 15 member costs 150 unpromoted and 350 promoted.
             long cost = fallen.Level * 10L;
             if (IndexIn(promotions.RegularBaseClasses, ClassOf(fallen)) < 0) cost += 200;
-            context.Emit(new MessageShown(RecallTheSoul, l: cost));
+            context.Emit(new MessageShown(RecallTheSoul, Number: cost));
             if (!context.Ask(new YesNoQuestion()).Yes)
             {
                 context.Emit(new MessageShown(YouDontNeedMyHelp));
@@ -117,7 +117,7 @@ public static class Church
             poisoned++;
             context.Emit(new MessageShown(IsPoisoned, new[] { member }));
             const long cost = 10;
-            context.Emit(new MessageShown(ButICanTreatYou, l: cost));
+            context.Emit(new MessageShown(ButICanTreatYou, Number: cost));
             if (!context.Ask(new YesNoQuestion()).Yes) { context.Emit(new MessageShown(YouDontNeedMyHelp)); continue; }
             // Running short of gold ends the poison pass at once: the rest of the poisoned members
             // are not offered a cure. The paralysis and curse passes still run afterwards.
@@ -136,7 +136,7 @@ public static class Church
             stunned++;
             context.Emit(new MessageShown(IsParalyzed, new[] { member }));
             const long cost = 20;
-            context.Emit(new MessageShown(ButICanTreatYou, l: cost));
+            context.Emit(new MessageShown(ButICanTreatYou, Number: cost));
             if (!context.Ask(new YesNoQuestion()).Yes) { context.Emit(new MessageShown(YouDontNeedMyHelp)); continue; }
             if (saved.Gold < cost) { context.Emit(new MessageShown(CantAffordIt)); break; }
             Gold.DecreaseGold(saved, (uint)cost);
@@ -164,7 +164,7 @@ public static class Church
                 // the cost is 0, the gold check always passes and nothing is taken.
                 cost += items[entry.Item].Price >> 2;
             }
-            context.Emit(new MessageShown(ButICanTreatYou, l: cost));
+            context.Emit(new MessageShown(ButICanTreatYou, Number: cost));
             if (!context.Ask(new YesNoQuestion()).Yes) { context.Emit(new MessageShown(YouDontNeedMyHelp)); continue; }
             if (saved.Gold < cost) { context.Emit(new MessageShown(CantAffordIt)); break; }
             Gold.DecreaseGold(saved, (uint)cost);

@@ -14,7 +14,7 @@ namespace SF2.Core.Field.Services;
 ///
 /// Five siblings: Buy (<see cref="Buy"/>), Sell (<see cref="Sell"/>), Repair (<see
 /// cref="Repair"/>), Deals (<see cref="Deals"/>), Leave. The page's looping actions are
-/// members lists (<see cref="MembersListPage.Item"/>).
+/// members lists (<see cref="MembersListPage.Items"/>).
 ///
 /// Every pick rebuilds the whole ally force from the party tables
 /// (<see cref="ForceMembership.UpdateForce"/>) - the port of <c>MenuUpdatePartyList</c>.
@@ -201,7 +201,7 @@ public static class Shop
     /// <summary>
     /// The Buy page (<c>B_Main</c>): "What do you want to buy?", pick a line, confirm with
     /// "&lt;item&gt; costs X coins.  OK?", pick a buyer on the
-    /// <see cref="MembersListPage.Item" /> page, counter refusals (can't be equipped;
+    /// <see cref="MembersListPage.Items" /> page, counter refusals (can't be equipped;
     /// hands full - with the code's "Oh, shucks!" too when that follow-up is declined),
     /// payment (<see cref="Gold.DecreaseGold" />), inventory add
     /// (<see cref="Inventory.AddItem" />) and - weapons and rings only - "Equip it now?" and
@@ -221,7 +221,7 @@ public static class Shop
             // The position indexes the list passed to the screen, so it must be within that list.
             int item = offered[position];              // the code's B_SelectedItem
             var definition = items[item];
-            _ = context.Emit(new MessageShown(ItemCosts, [item], Price: Price(definition)));
+            _ = context.Emit(new MessageShown(ItemCosts, [item], Number: Price(definition)));
             if (!context.Ask<YesNoAnswer>(new YesNoQuestion()).Yes)
             {
                 _ = context.Emit(new MessageShown(OhShucks, Array.Empty<int>()));
@@ -359,8 +359,8 @@ public static class Shop
             bool rare = (definition.Type & ItemTypeFlags.Rare) != 0;
             // A rare item gets a different line but the same three-quarter price.
             _ = context.Emit(rare
-                ? new MessageShown(RareItemPrice, Array.Empty<int>(), Price: sellPrice)
-                : new MessageShown(PriceOffer, Array.Empty<int>(), Price: sellPrice));
+                ? new MessageShown(RareItemPrice, Array.Empty<int>(), Number: sellPrice)
+                : new MessageShown(PriceOffer, Array.Empty<int>(), Number: sellPrice));
             if (!context.Ask<YesNoAnswer>(new YesNoQuestion()).Yes)
             {
                 _ = context.Emit(new MessageShown(TooBad, Array.Empty<int>()));
@@ -378,7 +378,7 @@ public static class Shop
             // A sold rare item goes into the deals, where it can later be bought back.
             if (rare)
             {
-                _ = Inventory.AddItemToDeals(saved, item);
+                Inventory.AddItemToDeals(saved, item);
             }
             _ = context.Emit(new MessageShown(IGotIt, Array.Empty<int>()));
         }
@@ -409,7 +409,7 @@ public static class Shop
                 _ = context.Emit(new MessageShown(NotDamaged, Array.Empty<int>()));
                 continue;
             }
-            _ = context.Emit(new MessageShown(WillYouPayToRepair, Array.Empty<int>(), Price: repairPrice));
+            _ = context.Emit(new MessageShown(WillYouPayToRepair, Array.Empty<int>(), Number: repairPrice));
             if (!context.Ask<YesNoAnswer>(new YesNoQuestion()).Yes)
             {
                 _ = context.Emit(new MessageShown(TooBad, Array.Empty<int>()));
@@ -464,7 +464,7 @@ public static class Shop
             int position = answer.Position.Value;
             int item = dealsItems[position];
             var definition = items[item];
-            _ = context.Emit(new MessageShown(ItemCosts, [item], Price: Price(definition)));
+            _ = context.Emit(new MessageShown(ItemCosts, [item], Number: Price(definition)));
             if (!context.Ask<YesNoAnswer>(new YesNoQuestion()).Yes)
             {
                 _ = context.Emit(new MessageShown(OhShucks, Array.Empty<int>()));
@@ -580,14 +580,14 @@ public static class Shop
     /// <summary>
     /// The shop's buyer prompt (<c>MenuPreparePage_BuyTargets</c>): rebuilds the ally force
     /// (<see cref="ForceMembership.UpdateForce"/>, the port of <c>MenuUpdatePartyList</c>),
-    /// asks on <see cref="MembersListPage.Item"/> and, when the bought item is a weapon or
+    /// asks on <see cref="MembersListPage.Items"/> and, when the bought item is a weapon or
     /// ring, updates the derived stats of every member who can equip it.
     /// </summary>
     private static int? PickRecipient(ServiceContext context, BattleState saved, ImmutableArray<ItemDefinition> items, ItemAction action, int item)
     {
-        _ = ForceMembership.UpdateForce(saved);
+        ForceMembership.UpdateForce(saved);
         var slots = saved.Scratch.Targets.Select(static ally => (int)ally).ToArray();
-        var answer = context.Ask<MembersListAnswer>(new MembersListQuestion(MembersListPage.Item, slots, action, item));
+        var answer = context.Ask<MembersListAnswer>(new MembersListQuestion(MembersListPage.Items, slots, action, item));
         // Stats are refreshed after the answer, whoever was picked and even on an escape, for
         // every listed ally the weapon or ring fits. Other kinds skip this.
         if (items[item].IsWeapon || items[item].IsRing)
@@ -596,7 +596,7 @@ public static class Shop
             {
                 if (IsEquippableBy(BattlefieldGrid.CombatantAt(saved, ally), items[item]))
                 {
-                    _ = DerivedStats.UpdateCombatantStats(saved, ally, items);
+                    DerivedStats.UpdateCombatantStats(saved, ally, items);
                 }
             }
         }
@@ -606,14 +606,14 @@ public static class Shop
     /// <summary>
     /// Sell's and repair's item pick (<c>MenuPreparePage_ItemList_SellItem</c>): forces an
     /// update (<c>MenuPreparePage_LoadTargetList</c>), asks on
-    /// <see cref="MembersListPage.Item"/> in item-action mode, and resolves the answer to
+    /// <see cref="MembersListPage.Items"/> in item-action mode, and resolves the answer to
     /// the member, the slot and the item id held there.
     /// </summary>
     private static (int Member, int Slot, int Item)? PickHeldItem(ServiceContext context, BattleState saved, ItemAction action, int? preview = null)
     {
-        _ = ForceMembership.UpdateForce(saved);
+        ForceMembership.UpdateForce(saved);
         var slots = saved.Scratch.Targets.Select(static ally => (int)ally).ToArray();
-        var answer = context.Ask<MembersListAnswer>(new MembersListQuestion(MembersListPage.Item, slots, action, preview));
+        var answer = context.Ask<MembersListAnswer>(new MembersListQuestion(MembersListPage.Items, slots, action, preview));
         if (answer.Member is not int member)
         {
             return null;

@@ -212,7 +212,7 @@ public static class CaravanDepot
             var members = CaravanList.Members(context.State.Saved, CaravanList.MemberGroup.All);
             CaravanList.SayWithPortrait(context, 83);
             var depositee = context
-                .Ask(new MembersListQuestion(MembersListPage.Item, members, ItemAction.Give));
+                .Ask(new MembersListQuestion(MembersListPage.Items, members, ItemAction.Give));
             if (depositee.Member is not { } member)
             {
                 ChangedYourMind(context);
@@ -265,7 +265,7 @@ public static class CaravanDepot
 
             var members = CaravanList.Members(context.State.Saved, CaravanList.MemberGroup.All);
             CaravanList.SayWithPortrait(context, 84, [item]);
-            var taker = context.Ask(new MembersListQuestion(MembersListPage.Item, members, ItemAction.Drop, item));
+            var taker = context.Ask(new MembersListQuestion(MembersListPage.Items, members, ItemAction.Receive, item));
             // Backing out of the member list returns to the stored items without the
             // changed-your-mind line.
             if (taker.Member is not { } member)

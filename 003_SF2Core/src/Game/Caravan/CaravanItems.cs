@@ -174,7 +174,7 @@ public static class CaravanItems
         {
             // Members are read again on every pass, since earlier uses may have changed their
             // items.
-            owner = context.Ask(new MembersListQuestion(MembersListPage.Item,
+            owner = context.Ask(new MembersListQuestion(MembersListPage.Items,
                     CaravanList.Members(context.State.Saved, CaravanList.MemberGroup.All), ItemAction.Give));
             if (owner.Member is not { } someone)
             {
@@ -232,7 +232,7 @@ public static class CaravanItems
         MembersListAnswer recipient;
         do
         {
-            owner = context.Ask(new MembersListQuestion(MembersListPage.Item,
+            owner = context.Ask(new MembersListQuestion(MembersListPage.Items,
                     CaravanList.Members(previousOwnership, CaravanList.MemberGroup.All), ItemAction.Give));
             if (owner.Member is not { } that)
             {
@@ -252,7 +252,7 @@ public static class CaravanItems
 
             CaravanList.SayWithPortrait(context, PassTheItemToWhom, [item]);
 
-            recipient = context.Ask(new MembersListQuestion(MembersListPage.Item, CaravanList.Members(previousOwnership, CaravanList.MemberGroup.All), ItemAction.Drop, item));
+            recipient = context.Ask(new MembersListQuestion(MembersListPage.Items, CaravanList.Members(previousOwnership, CaravanList.MemberGroup.All), ItemAction.Receive, item));
             if (recipient.Member is not { } hand)
             {
                 CaravanList.SayInline(context, 4);
@@ -316,7 +316,7 @@ public static class CaravanItems
         CaravanList.SayWithPortrait(context, WhoWillYouEquip);
         do
         {
-            var who = context.Ask(new MembersListQuestion(MembersListPage.Item,
+            var who = context.Ask(new MembersListQuestion(MembersListPage.Items,
                     CaravanList.Members(context.State.Saved, CaravanList.MemberGroup.All), ItemAction.Equip));
             if (who.Member is not { } member)
             {
@@ -346,7 +346,7 @@ public static class CaravanItems
         int member;
         do
         {
-            owner = context.Ask(new MembersListQuestion(MembersListPage.Item, CaravanList.Members(previousOwnership, CaravanList.MemberGroup.All), ItemAction.Give));
+            owner = context.Ask(new MembersListQuestion(MembersListPage.Items, CaravanList.Members(previousOwnership, CaravanList.MemberGroup.All), ItemAction.Give));
             if (owner.Member is not { } someone)
             {
                 CaravanList.SayInline(context, 4);

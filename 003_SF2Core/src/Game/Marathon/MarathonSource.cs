@@ -70,7 +70,7 @@ public sealed record MarathonShop(
     public MarathonShopKind Kind => Name switch
     {
         _ when Name.StartsWith("SHOP_WEAPON_", StringComparison.Ordinal) => MarathonShopKind.Weapon,
-        _ when Name.StartsWith("SHOP_ITEM_", StringComparison.Ordinal) => MarathonShopKind.Item,
+        _ when Name.StartsWith("SHOP_ITEM_", StringComparison.Ordinal) => MarathonShopKind.Items,
         _ => throw new NotSupportedException($"shop {Shop} ({Name}) is neither a SHOP_WEAPON_ nor a SHOP_ITEM_ shop"),
     };
 }

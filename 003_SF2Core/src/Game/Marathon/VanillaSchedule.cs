@@ -312,9 +312,9 @@ internal static class VanillaSchedule
             battle, optional, unlock, At(file, line), joins,
             new[]
             {
-                new MarathonBattleFlag(400 + battle, required: true, At(file, line),
+                new MarathonBattleFlag(400 + battle, Set: true, At(file, line),
                     "Unlocked: CheckBattle needs it before it will start the battle (getbattle.asm:42)."),
-                new MarathonBattleFlag(500 + battle, required: false,
+                new MarathonBattleFlag(500 + battle, Set: false,
                     At("code/gameflow/battle/battleloop_2.asm", 35),
                     "First attempt: a victory sets it (BattleExits), and a defeat or an Egress "
                     + "leaves it clear for the retry."),
@@ -326,13 +326,13 @@ internal static class VanillaSchedule
     /// site, as for the four Creed's Mansion allies after battle 23, each with two sites.
     /// </summary>
     private static MarathonJoin Join(int ally, MarathonJoinKind kind, params MarathonSource[] sources)
-        => new(ally, kind, sad: false, sources);
+        => new(ally, kind, SadJoin: false, sources);
 
     /// <summary>
     /// Always of kind Join and marked sad; only ally 4, after battle 3, uses it.
     /// </summary>
     private static MarathonJoin SadJoin(int ally, params MarathonSource[] sources)
-        => new(ally, MarathonJoinKind.Join, sad: true, sources);
+        => new(ally, MarathonJoinKind.Join, SadJoin: true, sources);
 
     /// <summary>
     /// First and last are battle numbers, not list positions. ShopsBefore maps them through story

@@ -31,7 +31,7 @@ public static class Inventory
     {
         Combatant target = BattlefieldGrid.CombatantAt(state, combatant);
 
-        var slot = new ItemSlot(entry & IndexMask, Equipped: false, Broken: false, Revealed: false, (entry & BrokenBit) != 0);
+        var slot = new ItemSlot(entry & IndexMask, Equipped: false, AiUsable: false, DroppedByEnemy: false, Broken: (entry & BrokenBit) != 0);
         // A false from AddItem means all four slots are taken, so the result is 1.
         return ItemMenuActions.AddItem(target, slot) ? 0 : 1;
     }
@@ -156,7 +156,7 @@ public static class Inventory
 
             ItemMenuActions.AddItem(
                 target,
-                new ItemSlot(item & IndexMask, Equipped: false, Broken: false, Revealed: false, (item & BrokenBit) != 0));
+                new ItemSlot(item & IndexMask, Equipped: false, AiUsable: false, DroppedByEnemy: false, Broken: (item & BrokenBit) != 0));
 
             // The message's words: receiver, then the item with its broken bit.
             context.Emit(new MessageShown(
