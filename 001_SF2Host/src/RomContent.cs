@@ -29,6 +29,7 @@ using SF2.Import.Script;
 using SF2.Import.Services;
 using SF2.Import.Text;
 using SF2.Host.Options;
+using SF2.Core.Grass;
 
 /// <summary>The ROM content the host plays: the battle map, the palettes, the combatant-screen
 /// graphics, the menus and the rules the engine runs by.
@@ -1049,9 +1050,9 @@ public sealed partial class RomContent
     private ImmutableArray<SpellTileset> _spellTilesets;
 
     /// <summary>The spell tables.</summary>
-    public SpellTables SpellTables =>
+    public SF2.Core.Data.Graphics.SpellTables SpellTables =>
         _spellTables ??= SpellGraphicsImporter.ImportTables(_rom);
-    private SpellTables? _spellTables;
+    private SF2.Core.Data.Graphics.SpellTables? _spellTables;
 
     /// <summary>The invocation sprites.</summary>
     public ImmutableArray<InvocationSprite> Invocations =>

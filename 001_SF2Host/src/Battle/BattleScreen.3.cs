@@ -1,12 +1,7 @@
 using System.Collections.Immutable;
 using Godot;
-using SF2.Core.Audio;
 using SF2.Core.Battle;
-using SF2.Core.Data.Formats;
 using SF2.Core.Data.Graphics;
-using SF2.Core.Encounter;
-using SF2.Core.Geodata;
-using SF2.Core.Input;
 using SF2.Core.Script;
 using SF2.Core.Text;
 using Color = Godot.Color;

@@ -5,7 +5,6 @@ using SF2.Core.Data;
 using SF2.Core.Data.Graphics;
 using Godot;
 using SF2.Core.Text;
-using SF2.Import.Rom;
 
 namespace SF2.Host.Battle;
 

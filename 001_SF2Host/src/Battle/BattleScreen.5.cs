@@ -8,9 +8,7 @@ using SF2.Core.Battle.Loop;
 using SF2.Core.Battle.Rules;
 using SF2.Core.Data;
 using SF2.Core.Data.Graphics;
-using SF2.Core.Session;
 using SF2.Core.Text;
-using SF2.Host.Battle.View;
 
 namespace SF2.Host.Battle;
 

@@ -1,23 +1,14 @@
 using SF2.Core;
 using SF2.Core.Battle;
 using SF2.Core.Data;
-using SF2.Core.Data.Battle;
-using SF2.Core.Data.Characters;
 using SF2.Core.Data.Graphics;
 using SF2.Core.Data.Maps;
-using SF2.Core.Data.Towns;
-using SF2.Core.Data.Items;
-using SF2.Core.Data.Magic;
-using SF2.Core.Maps;
-using SF2.Core.Scripting;
 using SF2.Core.Sound;
 using SF2.Core.Text;
-using SF2.Core.Towns;
-using SF2.Core.Encounters;
-using SF2.Import.Assets;
-using EgressHost.Movies;
 using Godot;
 using System.Collections.Generic;
+using SF2.Core.Grass;
+using SF2.Core.Graphics;
 
 namespace SF2.Host.Battle;
 

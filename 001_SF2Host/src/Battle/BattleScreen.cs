@@ -6,6 +6,7 @@ using SF2.Core;
 using SF2.Core.Battle.Loop;
 using SF2.Core.Battle.Rules;
 using SF2.Core.Data.Graphics;
+using SF2.Core.Data;
 
 namespace SF2.Host.Battle;
 

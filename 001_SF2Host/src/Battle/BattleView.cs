@@ -4,9 +4,7 @@ using SF2.Core.Battle.Loop;
 using SF2.Core.Battle.Rules;
 using SF2.Core.Data;
 using SF2.Core.Field;
-using SF2.Core.Interpreter;
 using SF2.Core.Sound;
-using SF2.Core.World;
 
 namespace SF2.Host.Battle;
 

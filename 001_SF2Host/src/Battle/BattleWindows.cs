@@ -4,9 +4,7 @@ using System.Linq;
 using SF2.Core.Battle;
 using SF2.Core.Battle.Loop;
 using SF2.Core.Data.Graphics;
-using SF2.Core.Maps.Field;
 using SF2.Core.Script;
-using SF2.Core.State;
 using SF2.Core.Text;
 
 namespace SF2.Host.Battle;

@@ -1,7 +1,6 @@
 using SF2.Core;
 using SF2.Core.Battle;
 using SF2.Core.Data;
-using SF2.Core.Interpreter;
 
 namespace SF2.Host.Battle;
 

@@ -35,7 +35,7 @@ public static class MemberRender
     /// </summary>
     public static ImageTexture Window(TileWindow win, BattleUiGraphics ui, Palette uiPalette,
         IReadOnlyList<IconSlot>? icons = null, PortraitGraphics? portrait = null,
-        bool eyesClosed = false, TileSet? menuTiles = null, bool mouthOpen = false)
+        bool eyesClosed = false, SF2.Core.Data.Graphics.TileSet? menuTiles = null, bool mouthOpen = false)
     {
         // Tiles are 8 by 8 pixels, so a 10 by 4 window gives an 80 by 32 image.
         int pw = win.Width * 8, ph = win.Height * 8;

@@ -3,6 +3,7 @@ using SF2.Core.Battle;
 using SF2.Core.Battle.Loop;
 using SF2.Core.Data.Graphics;
 using SF2.Core.Text;
+using SF2.Core.Data;
 
 namespace SF2.Host.Battle;
 

@@ -5,18 +5,13 @@ using Godot;
 using SF2.Core;
 using SF2.Core.Battle;
 using SF2.Core.Data;
-using SF2.Core.Data.Overlays;
 using SF2.Core.Game;
 using SF2.Core.Field;
-using SF2.Core.Map;
-using SF2.Core.Data.Map;
-using SF2.Core.Music;
 using SF2.Core.Script;
 using SF2.Core.Sound;
 using SF2.Core.Text;
 using SF2.Import;
 using SF2.Host.Battle;
-using SF2.Host.Render;
 
 namespace SF2.Host.Field;
 

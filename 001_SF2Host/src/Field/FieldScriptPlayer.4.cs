@@ -4,7 +4,6 @@ using SF2.Core.Data;
 using SF2.Core.Data.Graphics;
 using SF2.Core.Field;
 using SF2.Core.Game;
-using SF2.Core.Maps;
 using SF2.Core.Script;
 using SF2.Core.Text;
 using SF2.Host.Battle;

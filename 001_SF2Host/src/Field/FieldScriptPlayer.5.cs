@@ -5,12 +5,9 @@ using SF2.Core.Data.Graphics;
 using SF2.Core.Field;
 using SF2.Core.Game;
 using SF2.Core.Graphics;
-using SF2.Core.Rom;
 using SF2.Core.Script;
 using SF2.Core.Sound;
 using SF2.Host.Battle;
-using SF2.Host.Data;
-using SF2.Host.Graphics;
 
 namespace SF2.Host.Field;
 

@@ -4,6 +4,7 @@ using Godot;
 using SF2.Core.Data.Graphics;
 using System;
 using System.Collections.Generic;
+using SF2.Core.Data;
 
 // the marathon's ending fade (Game.GotoEnding_2: GoSub ThreeSecondFade, a black
 // screen, ClearDisp, BlankPage + StopCD): the same foot-first SetGradient steps

@@ -13,9 +13,10 @@ namespace SF2.Import.Graphics;
 /// A diamond menu is one entry of <c>pt_tiles_Menu</c>
 /// (<see cref="BattleUiImporter.MenuTilesPointerTable"/>) and one of the menu name table
 /// (<see cref="BattleUiImporter.MenuNamesPointerTable"/>), drawn from the icon tiles that
-/// a long cell points at. The code names that cell for two menus only
-/// (<see cref="TilePointerCell"/>); the field menu and the shop screen have no address in
-/// the code at all.
+/// a long cell points at. The code names that cell for two menus only: the battle's main
+/// menu (<see cref="BattleUiImporter.PointerToMainMenuTiles"/>) and the item menu
+/// (<see cref="BattleSelectionImporter.PointerToItemMenuTiles"/>). The field menu and the
+/// shop screen have no address in the code at all.
 /// </remarks>
 public static class ServiceScreenImporter
 {

@@ -118,10 +118,10 @@ public static class HandlerEncoder
             case MapEventRestoreAllyToMax restore:
                 if (encoding.Argument == HandlerArgumentForm.MoveQuick) Word(bytes, 0x7000 | (restore.Ally & 0xFF));
                 else { Word(bytes, 0x303C); Word(bytes, restore.Ally); }
-                WriteCall(bytes, MapEventRoutine.SetAllyStats, encoding, tail: false, addresses);
-                WriteCall(bytes, MapEventRoutine.CalcDeriveRoutineStats, encoding, tail: false, addresses);
-                WriteCall(bytes, MapEventRoutine.GiveFullHpMp, encoding, tail: false, addresses);
-                WriteCall(bytes, MapEventRoutine.ResetAnimationTimers, encoding, tail: false, addresses);
+                WriteCall(bytes, MapEventRoutine.GetMaxHp, encoding, tail: false, addresses);
+                WriteCall(bytes, MapEventRoutine.SetCurrentHp, encoding, tail: false, addresses);
+                WriteCall(bytes, MapEventRoutine.GetMaxMp, encoding, tail: false, addresses);
+                WriteCall(bytes, MapEventRoutine.SetCurrentMp, encoding, tail: false, addresses);
                 break;
             case MapEventSetItemConsumed consumed:
                 switch (encoding.Result)
@@ -167,7 +167,7 @@ public static class HandlerEncoder
                 break;
             case MapEventOpenShop shop:
                 ByteImmediateToAbsWord(bytes, 0x11FC, shop.Shop, 0xB6D2);    // move.b #n, $ffb6d2
-                WriteCall(bytes, MapEventRoutine.OpenShop, encoding, shop.TailCall, addresses);
+                WriteCall(bytes, MapEventRoutine.ShopMenu, encoding, shop.TailCall, addresses);
                 break;
             case MapEventSetEgressMap egress:
                 ByteImmediateToAbsWord(bytes, 0x11FC, egress.Map, 0xF719);   // move.b #n, $fff719
@@ -204,7 +204,7 @@ public static class HandlerEncoder
                 break;
             case MapEventSpeaker speaker:
                 Word(bytes, 0x303C); Word(bytes, speaker.Entity);            // move.w #e, d0
-                WriteCall(bytes, MapEventRoutine.DrawTextBox, encoding, tail: false, addresses);
+                WriteCall(bytes, MapEventRoutine.GetEntityPortaitAndSpeechSfx, encoding, tail: false, addresses);
                 // These stores come after the call, so they write whatever the routine left in d1
                 // and d2.
                 Word(bytes, 0x31C1); Word(bytes, 0xB0A0);                    // move.w d1, <abs>

@@ -308,7 +308,7 @@ public static class MapSetupHandlerPrograms
                 && MoveQuick(b + 4, 3, out int facing)))
                 return false;
             if (!TryCall(b + 6, out var routine, out var routineForm, out _, out int callLength)
-                || routine != MapEventRoutine.RideWalk)
+                || routine != MapEventRoutine.MakeEntityWalk)
                 return false;
             var instruction = new MapEventMakeEntityWalk(entity, fromRow, fromColumn, facing);
             // Example: the MOVEQ argument (2), three MOVEQs (6) and JSR abs.w (4) make 12 bytes.
@@ -424,10 +424,10 @@ public static class MapSetupHandlerPrograms
                 if (TryRestoreAllyToMax(a, 4, argument, HandlerArgumentForm.MoveWord, out var restore)) return restore;
                 if (TryCall(a + 4, out var routine, out var form, out bool tail, out int callLength))
                 {
-                    // A SetSpeaker call followed by its two stores becomes one Speaker line, and
+                    // A GetEntityPortaitAndSpeechSfx call followed by its two stores becomes one Speaker line, and
                     // without the stores it stays a call with argument. This shape records no
                     // argument form.
-                    if (routine == MapEventRoutine.SetSpeaker && TrySpeakerTail(a + 4 + (uint)callLength, out int tailLength))
+                    if (routine == MapEventRoutine.GetEntityPortaitAndSpeechSfx && TrySpeakerTail(a + 4 + (uint)callLength, out int tailLength))
                         return new Match(new MapEventSpeaker(argument), 4 + callLength + tailLength,
                             new HandlerLineEncoding(null, null, form, null));
                     return new Match(new MapEventCallWithArgument(routine, argument, tail), 4 + callLength,
@@ -474,12 +474,12 @@ public static class MapSetupHandlerPrograms
                 switch (o)
                 {
                     case 0x11FC:
-                        // A byte store to $B6D2 counts only when an OpenShop call follows it, and
+                        // A byte store to $B6D2 counts only when a ShopMenu call follows it, and
                         // alone it is undecoded.
                         if (destination == 0xB6D2)
                         {
                             if (TryCall(a + 6, out var shop, out var shopForm, out bool shopTail, out int shopLength)
-                                && shop == MapEventRoutine.OpenShop)
+                                && shop == MapEventRoutine.ShopMenu)
                                 return new Match(new MapEventOpenShop(value, shopTail), 6 + shopLength,
                                     new HandlerLineEncoding(null, null, shopForm, null));
                             return new Match(null, 6);
@@ -534,19 +534,19 @@ public static class MapSetupHandlerPrograms
             // Each of the four calls must be a JSR to the expected routine, in this order, so a
             // JMP anywhere leaves the pattern unmatched.
             if (!TryCall(at, out var rest, out var routineForm, out bool tail, out int length) || tail
-                || rest != MapEventRoutine.AllySyncRestToMax)
+                || rest != MapEventRoutine.GetMaxHp)
                 return false;
             at += (uint)length;
             if (!TryCall(at, out var clear, out _, out tail, out length) || tail
-                || clear != MapEventRoutine.ClearAllyTripState)
+                || clear != MapEventRoutine.SetCurrentHp)
                 return false;
             at += (uint)length;
             if (!TryCall(at, out var travel, out _, out tail, out length) || tail
-                || travel != MapEventRoutine.AllySetTravelFlagsToMax)
+                || travel != MapEventRoutine.GetMaxMp)
                 return false;
             at += (uint)length;
             if (!TryCall(at, out var dispatch, out _, out tail, out length) || tail
-                || dispatch != MapEventRoutine.HeroInteractionDispatch)
+                || dispatch != MapEventRoutine.SetCurrentMp)
                 return false;
             var instruction = new MapEventRestoreAllyToMax(ally);
             // The length runs from the argument through the last call. MOVEQ plus four JSR abs.w
@@ -763,7 +763,7 @@ public static class MapSetupHandlerPrograms
 
         private static bool IsAsk(MapEventInstruction instruction) => instruction switch
         {
-            MapEventCall call => call.Routine is MapEventRoutine.InteractionAsk or MapEventRoutine.AskYesNo,
+            MapEventCall call => call.Routine is MapEventRoutine.AltYesNoPrompt or MapEventRoutine.YesNoPrompt,
             _ => false,
         };
 

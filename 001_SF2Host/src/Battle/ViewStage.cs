@@ -1,0 +1,15 @@
+namespace SF2.Host.Battle;
+
+/// <summary>What the battle view is doing.</summary>
+public enum ViewStage
+{
+    None,
+    Idle,
+    Observe,
+    Steer,
+    Menu,
+    MenuAction,
+    Target,
+    Scene,
+    Result,
+}
