@@ -12,9 +12,9 @@ public sealed partial class DrawnTrace : Node
 {
     /// <summary>Set by <c>SF2_DRAWN_TRACE=1</c>.</summary>
     public static readonly bool Enabled =
-        Environment.GetEnvironmentVariable("SF2_DRAWN_TRACE") == "1";
+        System.Environment.GetEnvironmentVariable("SF2_DRAWN_TRACE") == "1";
 
-    private static readonly string PngPath = Environment.GetEnvironmentVariable("SF2_DRAWN_PNG") ?? "";
+    private static readonly string PngPath = System.Environment.GetEnvironmentVariable("SF2_DRAWN_PNG") ?? "";
 
     /// <summary>Game frame last read, so each frame is logged once.</summary>
     private long _drawn = -1;

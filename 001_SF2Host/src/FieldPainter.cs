@@ -1,4 +1,5 @@
 using System;
+using TileSet = SF2.Core.Data.Graphics.TileSet;
 using System.Collections.Generic;
 using SF2.Core.Data.Graphics;
 using Godot;

@@ -15,6 +15,9 @@ public enum PacingMode
 
 	/// <summary>One game frame per frame period of real time.</summary>
 	Accumulate,
+
+	/// <summary>One game frame per physics tick; the game clock steps it, not the pacer.</summary>
+	Physics,
 }
 
 /// <summary>

@@ -9,7 +9,7 @@ namespace SF2.Host;
 
 /// <summary>How the pad, and the keyboard through its actions, reach the game. One <see cref="Pad"/>
 /// per process, polled once per frame.</summary>
-public static class PadInput
+public static partial class PadInput
 {
     /// <summary>Off by default: when on, every change of the held buttons is printed.</summary>
     public static bool DebugLog { get; set; }

@@ -110,7 +110,7 @@ public sealed partial class PadRouter : Node
             $"pad layout option {OptionsState.DefOf(OptionKey.PadLayout).Tokens[HostOptions.State.Get(OptionKey.PadLayout)]} -> {binding.Profile} ({binding.Why}).");
         // Add runs only for an M30, and only the first time for that index.
         if (KnownPads.IsM30(identity) && _hinted.Add(device))
-            GD.Print($"SF2 pad: device {device}: {KnownPads.M30Mode}");
+            GD.Print($"SF2 pad: device {device}: {KnownPads.M30Hint}");
     }
 
     private PadBinding BindingOf(int device)

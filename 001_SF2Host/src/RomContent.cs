@@ -243,7 +243,7 @@ public sealed partial class RomContent
     /// <summary>The shop tables, with tester shops when the host runs tester apples.</summary>
     public ServiceTables ServiceTables =>
         _serviceTables ??= Options.HostOptions.State.TesterApples
-            ? TesterApples.Shops(ServiceTablesImporter.Import(_rom, BattleData.Classes), Marathon.MarathonSchedule.Vanilla)
+            ? TesterApples.Shops(ServiceTablesImporter.Import(_rom, BattleData.Classes), SF2.Core.Game.Marathon.MarathonSchedule.Vanilla)
             : ServiceTablesImporter.Import(_rom, BattleData.Classes);
     private ServiceTables? _serviceTables;
 
@@ -551,7 +551,7 @@ public sealed partial class RomContent
         {
             throw new InvalidDataException($"the follower script at 0x{address:X} was not decoded");
         }
-        return new(ActscriptProgramKind.Generic, line);
+        return new(ActscriptProgramKind.GameData, line);
     }
 
     private ActscriptLibrary DecodeFieldActscripts()
@@ -758,7 +758,7 @@ public sealed partial class RomContent
         var field = FieldData;
         var scripts = BattleScripts;
         var battleOptions = new BattleSessionOptions(
-            EnemyPolicy.Ai,
+            EnemyPolicy.RefuseUntilAiPorted,
             AiPolicy(), new RomLevelUp(BattleData), autoBattle, false, EnemyNames);
         return new GameSessionData(battle, field, scripts, battleOptions, VisitAt);
     });
@@ -769,7 +769,7 @@ public sealed partial class RomContent
         Action<int> soundCommand, bool releaseStandOffs) =>
         new(FieldSceneActscripts(map), isFlagSet, mapCell, map, raisedLayerStart, null,
             [FieldEntityActscripts], bytes => FieldSceneInlineActscript(map, bytes),
-            soundCommand, ReleaseStandOffs: releaseStandOffs, WalkingActscripts: FieldEntityActscripts);
+            soundCommand, ReleaseStandOffs: releaseStandOffs, EntityLibrary: FieldEntityActscripts);
 
     /// <summary>The actors of a map load: the map's setup against the state's set flags, map cells
     /// and raised layer, with the declared walkers.</summary>
@@ -802,6 +802,12 @@ public sealed partial class RomContent
             ally => AllyMapSpriteOf(state, ally), BattleData, maps,
             FieldActscriptAt, FieldFollowerScripts), FieldFollowerScripts);
     }
+
+    /// <summary>The field menu's data on the state's map: the battle tables, the shops, the battle exits,
+    /// the map's chests and other items, and its setup's area descriptions.</summary>
+    private FieldMenuData FieldMenuData(GameState state, MapEventEnvironment events) =>
+        new(BattleData, ServiceTables, BattleExits, FieldMap(state.Saved.Map).ChestBlocks,
+            FieldSections(state.Saved.Map).OtherItems, events.Setup.AreaDescriptions, events);
 
     /// <summary>An ally's map sprite, decided by its class.</summary>
     private int AllyMapSpriteOf(GameState state, int ally)
@@ -841,7 +847,7 @@ public sealed partial class RomContent
         {
             throw new InvalidDataException($"the follower script at 0x{address:X} was not decoded in the field's entity actscripts");
         }
-        return new(ActscriptProgramKind.Generic, line);
+        return new(ActscriptProgramKind.GameData, line);
     }
 
     /// <summary>The field entities' actscripts by address; null for one not decoded.</summary>
@@ -906,7 +912,7 @@ public sealed partial class RomContent
         // tables.
         uint address = entry.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
             ? uint.Parse(entry[2..], NumberStyles.HexNumber, CultureInfo.InvariantCulture)
-            : BattleCutsceneTables.Entries(_rom).FirstOrDefault(e => e.Name == entry).Address;
+            : BattleCutsceneTables.Entries(_rom).FirstOrDefault(e => e.Label == entry).Address;
         // Address 0 is taken as no script, so a literal "0x0" is refused as well.
         if (address == 0)
         {

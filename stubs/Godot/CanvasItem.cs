@@ -142,6 +142,9 @@ public class Sprite2D : Node2D
     /// <summary>Mirrors the texture horizontally.</summary>
     public bool FlipH { get; set; }
 
+    /// <summary>Mirrors the texture vertically.</summary>
+    public bool FlipV { get; set; }
+
     /// <summary>Shows only <see cref="RegionRect"/> of the texture.</summary>
     public bool RegionEnabled { get; set; }
 

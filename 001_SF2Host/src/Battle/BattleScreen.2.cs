@@ -1,5 +1,6 @@
 using SF2.Core;
 using SF2.Core.Battle;
+using SF2.Core.Battle.Loop;
 using SF2.Core.Data;
 using SF2.Core.Data.Graphics;
 using SF2.Import;
@@ -172,7 +173,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick
 
     private UnitSprite? ActorUnit() => _units.GetValueOrDefault(_view.Actor);
 
-    private IReadOnlyList<(int, int)> Targets() =>
+    private IReadOnlyList<(int X, int Y)> Targets() =>
         Highlights.Where(h => h.Kind == HighlightKind.Target).Select(h => (h.X, h.Y)).ToArray();
 
     // Movement cells show only once the waits are over and the mini and land windows are up; the

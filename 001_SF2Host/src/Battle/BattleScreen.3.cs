@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using Godot;
 using SF2.Core.Battle;
+using SF2.Core.Data;
 using SF2.Core.Data.Graphics;
 using SF2.Core.Script;
 using SF2.Core.Text;
@@ -27,14 +28,14 @@ public partial class BattleScreen : Node2D, IGameFrameTick
                 case EntityActionKind.MoveLeft: x -= n; facing = 2; break;
                 case EntityActionKind.MoveDown: y += n; facing = 3; break;
                 // Diagonal steps keep the facing left by the last straight step or facing action.
-                case EntityActionKind.MoveRightUp: x += n; y -= n; break;
-                case EntityActionKind.MoveLeftUp: x -= n; y -= n; break;
-                case EntityActionKind.MoveLeftDown: x -= n; y += n; break;
-                case EntityActionKind.MoveRightDown: x += n; y += n; break;
-                case EntityActionKind.FacingRight: facing = 0; break;
-                case EntityActionKind.FacingUp: facing = 1; break;
-                case EntityActionKind.FacingLeft: facing = 2; break;
-                case EntityActionKind.FacingDown: facing = 3; break;
+                case EntityActionKind.MoveUpRight: x += n; y -= n; break;
+                case EntityActionKind.MoveUpLeft: x -= n; y -= n; break;
+                case EntityActionKind.MoveDownLeft: x -= n; y += n; break;
+                case EntityActionKind.MoveDownRight: x += n; y += n; break;
+                case EntityActionKind.FaceRight: facing = 0; break;
+                case EntityActionKind.FaceUp: facing = 1; break;
+                case EntityActionKind.FaceLeft: facing = 2; break;
+                case EntityActionKind.FaceDown: facing = 3; break;
             }
         }
         unit.Place(x, y);
@@ -85,16 +86,16 @@ public partial class BattleScreen : Node2D, IGameFrameTick
                 () =>
                 {
                     ImageTexture shown = MemberRender.Window(MemberScreen.PortraitWindow(_members),
-                        Ui, UiPalette, null, _content.Portrait(index), closed, mouth: mouth);
+                        Ui, UiPalette, null, _content.Portrait(index), closed, mouthOpen: mouth);
                     return mirrored ? MemberRender.Mirrored(shown) : shown;
                 });
             var place = onRight ? CutscenePortraitRight : CutscenePortraitLeft;
-            _slides.Show("cut-portrait", texture, 51, place.Exit, place.Up, null, 4, 1, null, true, false, false, null);
+            _slides.Show("cut-portrait", texture, 51, place.Item2, place.Item1, null, 4, 1, null, true, false, false, null);
         }
         if (cutscene.DialogueUp && cutscene.Page is { } page)
         {
             _slides.Show("cut-dialogue", CutsceneDialogue(page),
-                45, FieldWindowPlaces.Dialogue.Exit, FieldWindowPlaces.Dialogue.Exit,
+                45, FieldWindowPlaces.Dialogue.Home, FieldWindowPlaces.Dialogue.Home,
                 null, 1, 0, null, false, false, false, null);
         }
     }
@@ -221,8 +222,8 @@ public partial class BattleScreen : Node2D, IGameFrameTick
             $"fdiamond|{selected}|{frame}",
             () => BattleWindows.Diamond(Ui, graphics.Names[selected])
                 .Render(Ui, UiPalette, graphics.DiamondMenuTiles[selected * 2 + frame]));
-        var places = FieldWindowPlaces.Diamond(stripTop: false);
-        _slides.Show("field-menu", texture, 40, places.Exit, places.Up,
+        var places = FieldWindowPlaces.Diamond(fromRight: false);
+        _slides.Show("field-menu", texture, 40, places.Home, places.FromSide,
             () => FieldWindowPlaces.DiamondExit(!(_field.Mode is FieldMode.Menu or FieldMode.Minimap)),
             4, 3, null, true, false, false, null);
     }
@@ -245,7 +246,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick
         if (_members.PortraitIndex(who) >= 0)
         {
             _slides.Show("list-portrait", PortraitWindow(who, false), 51,
-                FieldWindowPlaces.MembersListPortrait.Exit, FieldWindowPlaces.MembersListPortrait.Up,
+                FieldWindowPlaces.MembersListPortrait.Home, FieldWindowPlaces.MembersListPortrait.From,
                 null, 4, 2, "list", true, false, false, null);
         }
         // The summary the list's hand rests on, under the portrait.
@@ -253,7 +254,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick
         {
             MemberWindow summary = MemberScreen.Summary(_members, who);
             return MemberRender.Window(summary.Window, Ui, UiPalette, summary.Icons);
-        }), 52, FieldWindowPlaces.MembersListSummary.Exit, FieldWindowPlaces.MembersListSummary.Up,
+        }), 52, FieldWindowPlaces.MembersListSummary.Home, FieldWindowPlaces.MembersListSummary.From,
             null, 4, 2, "list", true, false, false, null);
         int first = _field.ListFirst, page = _field.ListPage;
         IReadOnlyList<Combatant> members = _field.ListMembers;
@@ -263,7 +264,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick
             string.Join("/", members.Skip(first).Take(5).Select(Signature));
         _slides.Show("list", Window(key, () => MemberRender.Window(
             MemberScreen.List(_members, members, first, page), Ui, UiPalette)),
-            50, FieldWindowPlaces.MembersList.Exit, FieldWindowPlaces.MembersList.Up,
+            50, FieldWindowPlaces.MembersList.Home, FieldWindowPlaces.MembersList.From,
             null, 4, 2, "list", true, false, false, null);
         // The hand and arrows wait until the list has finished sliding in.
         if (!_slides.IsUp("list"))
@@ -332,17 +333,17 @@ public partial class BattleScreen : Node2D, IGameFrameTick
                 MemberWindow window = MemberScreen.Status(_members, who);
                 return MemberRender.Window(window.Window, Ui, UiPalette, window.Icons);
             }),
-            50, FieldWindowPlaces.MemberStatus.Exit, FieldWindowPlaces.MemberStatus.Up,
+            50, FieldWindowPlaces.MemberStatus.Home, FieldWindowPlaces.MemberStatus.From,
             null, 4, 9, "screen", true, false, false, null);
         if (portraitShown)
         {
             _slides.Show("status-portrait", PortraitWindow(who, _field.EyesClosed),
-                51, FieldWindowPlaces.MemberPortrait.Exit, FieldWindowPlaces.MemberPortrait.Up,
+                51, FieldWindowPlaces.MemberPortrait.Home, FieldWindowPlaces.MemberPortrait.From,
                 null, 4, 9, "screen", true, false, false, null);
         }
         _slides.Show("status-kd", Window($"kd|{key}", () =>
                 MemberRender.Window(MemberScreen.KillDefeat(_members, who), Ui, UiPalette)),
-            52, FieldWindowPlaces.MemberKillsDefeats.Exit, FieldWindowPlaces.MemberKillsDefeats.Up,
+            52, FieldWindowPlaces.MemberKillsDefeats.Home, FieldWindowPlaces.MemberKillsDefeats.From,
             null, 4, 9, "screen", true, false, false, null);
         // The gold window appears only together with a portrait, and its key is the gold amount
         // alone.
@@ -350,7 +351,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick
         {
             _slides.Show("status-gold", Window($"gold|{_view.State.Gold}",
                 () => MemberRender.Window(MemberScreen.Gold(_members), Ui, UiPalette)),
-                53, FieldWindowPlaces.MemberGold.Exit, FieldWindowPlaces.MemberGold.Up,
+                53, FieldWindowPlaces.MemberGold.Home, FieldWindowPlaces.MemberGold.From,
                 null, 4, 9, "screen", true, false, false, null);
         }
         // The sprite is drawn only once the kill/defeat window is up, for a unit that is active or

@@ -5,6 +5,8 @@ using SF2.Core.Data;
 using SF2.Core.Data.Graphics;
 using Godot;
 using SF2.Core.Text;
+using SF2.Core.Grass;
+using SF2.Core.Graphics;
 
 namespace SF2.Host.Battle;
 
@@ -51,8 +53,8 @@ public partial class BattleScreen : Node2D, IGameFrameTick
         }
         _slides.Show(
             "dialogue", text, 45,
-            FieldWindowPlaces.Dialogue.Visible, FieldWindowPlaces.Dialogue.Hidden,
-            backdropHue: 8);
+            FieldWindowPlaces.Dialogue.Home, FieldWindowPlaces.Dialogue.From,
+            length: 8);
         if (_field.Mode == FieldMode.SuspendPrompt)
             DrawYesNo(c);
     }
@@ -89,11 +91,11 @@ public partial class BattleScreen : Node2D, IGameFrameTick
                 // face uses set 2 or 3, with the yes face first in the overlay.
                 for (int i = 0; i < 9; i++) faces.AddRange(graphics.Faces.Tile(yes * 9 + i).ToArray());
                 for (int i = 0; i < 9; i++) faces.AddRange(graphics.Faces.Tile((2 + no) * 9 + i).ToArray());
-                return MemberRender.Window(tw, Ui, UiPalette, overlay: new TileSet([.. faces]));
+                return MemberRender.Window(tw, Ui, UiPalette, menuTiles: new SF2.Core.Data.Graphics.TileSet([.. faces]));
             }),
-            60, FieldWindowPlaces.YesNo.Visible, FieldWindowPlaces.YesNo.Hidden,
-            exitPlace: () => FieldWindowPlaces.YesNoExit,
-            backdropHue: 4, settleFrames: 2, autoClear: true);
+            60, FieldWindowPlaces.YesNo.Home, FieldWindowPlaces.YesNo.From,
+            exit: () => FieldWindowPlaces.YesNoExit,
+            length: 4, lead: 2, sound: true);
     }
 
     public bool ShowLog { get; set; }
@@ -131,8 +133,15 @@ public partial class BattleScreen : Node2D, IGameFrameTick
         if (_view!.Actor >= 0 && (_view.Stage != ViewStage.Menu || _view.Busy))
             return _view.State.Combatants.FirstOrDefault(c => c.Index == _view.Actor);
         var (x, y) = FocusCell();
-        return _view.State.Combatants.FirstOrDefault(c => c.IsActive && c.X == x && c.Y == y);
+        return ActiveAt(x, y);
     }
+
+    /// <summary>
+    /// The active combatant on a cell. The actor stands on its destination cell, where its sprite is;
+    /// the state still has it on its start cell until its action is played.
+    /// </summary>
+    Combatant? ActiveAt(int x, int y) => _view.State.Combatants.FirstOrDefault(c => c.IsActive
+        && (c.Index == _view.Actor && ActorUnit() is { } actor ? actor.DestinationCell == (x, y) : c.X == x && c.Y == y));
 
     Combatant? TargetCombatant()
     {
@@ -146,13 +155,13 @@ public partial class BattleScreen : Node2D, IGameFrameTick
             return null;
         // The index is clamped in case the target list has shrunk below the last selection.
         var (x, y) = targets[Math.Min(_targetIndex, targets.Count - 1)];
-        return _view.State.Combatants.FirstOrDefault(c => c.IsActive && c.X == x && c.Y == y);
+        return ActiveAt(x, y);
     }
 
 
     void DrawOverlay(CanvasItem canvas)
     {
-        if ((_view!.Stage is ViewStage.Menu or ViewStage.Target) && !_view.Busy
+        if ((_view!.Stage is ViewStage.Menu or ViewStage.Target || FreeLookActive) && !_view.Busy
             && (!_field.Active || _field.CursorVisible))
         {
             // Positions are stored at 16 units per pixel, the same scale that minimap markers are
@@ -210,7 +219,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick
     {
         string name = NameOf(who);
         // A class name is shown only for party members whose class index is within range.
-        string? cls = who.Side == Side.Party && who.Class is { } index && index < _content.ClassNames.Count ? _content.ClassNames[index] : null;
+        string? cls = who.Side == SF2.Core.Battle.Side.Ally && who.Class is { } index && index < _content.ClassNames.Count ? _content.ClassNames[index] : null;
         // The width depends only on level and maximum HP/MP, so damage does not resize or move the
         // window. The key still includes current values so the texture is rebuilt.
         width = BattleWindows.MiniStatusWidth(name, cls, who.Level, who.HpMax, who.MpMax);
@@ -238,10 +247,10 @@ public partial class BattleScreen : Node2D, IGameFrameTick
         {
             ImageTexture mini = MiniStatus(focus, out width);
             // FieldWindowPlaces returns (hidden, visible). The tuple is swapped here.
-            var (offPt, onPt) = FieldWindowPlaces.MiniStatus(width, enemy: false);
+            var (offPt, onPt) = FieldWindowPlaces.MiniStatus(width, target: false);
             ((int X, int Y) Visible, (int X, int Y) Hidden) places = (onPt, offPt);
             _slides.Show("mini", mini, 10, places.Visible, places.Hidden,
-                exitPlace: () => places.Hidden, backdropHue: 4, settleFrames: 2, autoClear: true);
+                exit: () => places.Hidden, length: 4, lead: 2, sound: true);
         }
 
         if (restingView && freshFocus && _view.Actor >= 0
@@ -256,20 +265,20 @@ public partial class BattleScreen : Node2D, IGameFrameTick
                 var (offPt, onPt) = FieldWindowPlaces.LandEffect(width);
                 ((int X, int Y) Visible, (int X, int Y) Hidden) places = (onPt, offPt);
                 _slides.Show("land", land, 20, places.Visible, places.Hidden,
-                    exitPlace: () => places.Hidden, backdropHue: 4, settleFrames: 1, autoClear: true);
+                    exit: () => places.Hidden, length: 4, lead: 1, sound: true);
             }
         }
 
         if (restingView && TargetCombatant() is { } target)
         {
             ImageTexture mini = MiniStatus(target, out int targetWidth);
-            var (offPt, onPt) = FieldWindowPlaces.MiniStatus(targetWidth, enemy: true);
+            var (offPt, onPt) = FieldWindowPlaces.MiniStatus(targetWidth, target: true);
             ((int X, int Y) Visible, (int X, int Y) Hidden) places = (onPt, offPt);
             _slides.Show("target", mini, 30, places.Visible, places.Hidden,
-                exitPlace: () => places.Hidden, backdropHue: 4, settleFrames: 1, autoClear: true);
+                exit: () => places.Hidden, length: 4, lead: 1, sound: true);
         }
 
-        bool selecting = stage == ViewStage.Menu && SelectionMode(_view.MenuMode) && _sub != Sub.Menu;
+        bool selecting = stage == ViewStage.Menu && SelectionMode(_view.MenuMode) && _sub != Sub.None;
         int selectionDepth = -1;
         if (restingView && selecting)
         {

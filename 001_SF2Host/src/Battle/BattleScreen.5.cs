@@ -111,7 +111,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick
         SF2.Core.Data.Graphics.Palette palette, int level, out int width)
     {
         string name = NameOf(who);
-        string? cls = who.Side == Side.Ally && who.Class is { } code && code < _content.ClassNames.Count
+        string? cls = who.Side == SF2.Core.Battle.Side.Ally && who.Class is { } code && code < _content.ClassNames.Count
             ? _content.ClassNames[code] : null;
         width = BattleWindows.MiniStatusWidth(name, cls, who.Level, who.HpMax, who.MpMax);
         // The serial and the shown HP and MP are part of the key. A new show never reuses a
@@ -180,25 +180,25 @@ public partial class BattleScreen : Node2D, IGameFrameTick
 
         (_sub, _selChoice, _selD6) = mode switch
         {
-            MenuMode.SpellList => (Sub.SpellList, 0, 30),
-            MenuMode.ItemList => (_resumeSub ?? Sub.ItemActions, 0, 30),
-            MenuMode.TradeList => (Sub.TradeList, 0, 30),
+            MenuMode.Spell => (Sub.SpellList, 0, 30),
+            MenuMode.Item => (_resumeSub ?? Sub.ItemActions, 0, 30),
+            MenuMode.Trade => (Sub.TradeList, 0, 30),
             _ => (Sub.None, 0, 30),
         };
         // The resume target is used once. Later entries open on the item actions.
-        if (mode == MenuMode.ItemList)
+        if (mode == MenuMode.Item)
             _resumeSub = null;
-        if (mode == MenuMode.Command)
+        if (mode == MenuMode.Action)
             _giveTargeting = false;
-        if (mode == MenuMode.ItemList && _sub == Sub.ItemList)
+        if (mode == MenuMode.Item && _sub == Sub.ItemList)
             ItemWindowsOpened++;
-        if (mode == MenuMode.TradeList)
+        if (mode == MenuMode.Trade)
             ItemWindowsOpened++;
-        if (mode == MenuMode.Command)
+        if (mode == MenuMode.Action)
             _menuSelection = Math.Min(_view.MenuStart, Math.Max(0, _view.Menu.Count - 1));
-        if (mode == MenuMode.SpellList)
+        if (mode == MenuMode.Spell)
             SpellWindowsOpened++;
-        if (mode == MenuMode.ItemList && _sub == Sub.ItemActions)
+        if (mode == MenuMode.Item && _sub == Sub.ItemActions)
             ItemMenusOpened++;
         _lastMode = mode;
     }
@@ -243,8 +243,11 @@ public partial class BattleScreen : Node2D, IGameFrameTick
 
     private int SpellCount() => Math.Min(4, _view.SpellOptions.Count);
 
+    /// <summary>Whether row <paramref name="row"/> of the open item, trade or equip list holds an entry.</summary>
+    private bool Present(int row) => row is >= 0 and < 4 && ItemPlaces()[row] is not null;
+
     private static bool SelectionMode(MenuMode mode) => mode is
-        MenuMode.SpellList or MenuMode.ItemList or MenuMode.TradeList;
+        MenuMode.Spell or MenuMode.Item or MenuMode.Trade;
 
     // The item rows of the open list. On the equip list the nothing option
     // takes the last row.
@@ -405,11 +408,11 @@ public partial class BattleScreen : Node2D, IGameFrameTick
                     OpenItemList(ItemPurpose.Give);
                 break;
             case 2:
-                bool hand = _view.EquipOptions(EquipKind.Hand).Count > 0;
-                bool feet = _view.EquipOptions(EquipKind.Feet).Count > 0;
+                bool hand = _view.EquipOptions(EquipKind.Weapon).Count > 0;
+                bool feet = _view.EquipOptions(EquipKind.Ring).Count > 0;
                 // Returns before any stage opens, so the actions window stays up with the note.
                 if (!hand && !feet) { Note("You have nothing to equip."); return; }
-                StartEquipStage(hand ? EquipKind.Hand : EquipKind.Feet);
+                StartEquipStage(hand ? EquipKind.Weapon : EquipKind.Ring);
                 break;
             default: OpenItemList(ItemPurpose.Drop); break;
         }
@@ -466,7 +469,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick
         DropsMade++;
         _dropSlot = -1;
         // The list returns only if the view still shows an item list after the drop.
-        if (_view.Stage == ViewStage.Menu && _view.MenuMode == MenuMode.ItemList)
+        if (_view.Stage == ViewStage.Menu && _view.MenuMode == MenuMode.Item)
             _sub = Sub.ItemList;
     }
 
@@ -497,8 +500,8 @@ public partial class BattleScreen : Node2D, IGameFrameTick
         EquipsMade++;
         // After the hand stage, the feet stage follows when there is feet gear. Otherwise the
         // equip menu closes.
-        if (_equipKind == EquipKind.Hand && _view.EquipOptions(EquipKind.Feet).Count > 0)
-            StartEquipStage(EquipKind.Feet);
+        if (_equipKind == EquipKind.Weapon && _view.EquipOptions(EquipKind.Ring).Count > 0)
+            StartEquipStage(EquipKind.Ring);
         else
             LeaveEquip();
     }
@@ -507,8 +510,8 @@ public partial class BattleScreen : Node2D, IGameFrameTick
     private void LeaveEquipStage()
     {
         // Steps back only when the hand stage has options. Otherwise B leaves outright.
-        if (_equipKind == EquipKind.Feet && _view.EquipOptions(EquipKind.Hand).Count > 0)
-            StartEquipStage(EquipKind.Hand);
+        if (_equipKind == EquipKind.Ring && _view.EquipOptions(EquipKind.Weapon).Count > 0)
+            StartEquipStage(EquipKind.Weapon);
         else
             LeaveEquip();
     }
@@ -548,7 +551,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick
             return 1;
         }
 
-        bool spells = _view.MenuMode == MenuMode.SpellList;
+        bool spells = _view.MenuMode == MenuMode.Spell;
         var places = spells ? null : ItemPlaces();
         // With nothing to show, no window slides in.
         if (spells ? _view.SpellOptions.Count == 0 : places!.All(p => p is null))

@@ -4,6 +4,7 @@ using System.Linq;
 using Godot;
 using SF2.Core.Battle;
 using SF2.Core.Battle.Loop;
+using SF2.Core.Data;
 using SF2.Core.Data.Graphics;
 
 namespace SF2.Host.Battle;
@@ -25,7 +26,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick {
             {
                 _resumeSub = Sub.ItemList;
                 _purpose = ItemPurpose.Give;
-                _lastMode = MenuMode.Main;
+                _lastMode = MenuMode.Action;
             }
             else
             {
@@ -102,7 +103,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick {
             session?.Session.Result?.ToString() ?? "-",
             _view.Stage,
             _view.Actor,
-            engine is not null && engine.Side == Side.Hero,
+            engine is not null && engine.Side == SF2.Core.Battle.Side.Ally,
             InputReady,
             _view.Busy,
             _field.Mode,
@@ -113,8 +114,8 @@ public partial class BattleScreen : Node2D, IGameFrameTick {
             _view.Cutscene?.EventsShown ?? -1,
             unitCell,
             foeNearest,
-            state.Combatants.Count(c => c.IsActive && c.Side == Side.Hero),
-            state.Combatants.Count(c => c.IsActive && c.Side != Side.Hero),
+            state.Combatants.Count(c => c.IsActive && c.Side == SF2.Core.Battle.Side.Ally),
+            state.Combatants.Count(c => c.IsActive && c.Side != SF2.Core.Battle.Side.Ally),
             SceneText(),
             SceneKind());
     }
@@ -224,7 +225,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick {
         _cursorCold = true;
         foreach (var unit in _units.Values)
         {
-            unit.Script = WalkScript.None;
+            unit.Script = WalkScript.Standing;
             unit.Facing = 3;
             unit.ResetAnimation(unit.EntityIndex + 1);
         }
@@ -254,8 +255,8 @@ public partial class BattleScreen : Node2D, IGameFrameTick {
     /// flight is the activation kind, otherwise the plain turn return.
     private void StartTurnFlight(int cellX, int cellY, (int X, int Y) from)
     {
-        var kind = _cursorCold ? CursorFlightKind.ActivationReturn
-            : CursorFlightKind.TurnReturn;
+        var kind = _cursorCold ? CursorFlightKind.ToUnitAfterLoad
+            : CursorFlightKind.ToUnit;
         _cursorCold = false;
         var move = CursorFlight.Frames(from, (cellX, cellY), kind);
         _flight = new CursorFlight(from, (cellX, cellY), kind);
@@ -296,7 +297,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick {
         // changes again.
         if (source is null || target is null) return;
         _flight = new CursorFlight((source.X, source.Y), (target.X, target.Y),
-            CursorFlightKind.TargetMove);
+            CursorFlightKind.ToTarget);
         _flightShown = true;
         // Target moves leave at once, with no departure delay.
         _flightDelay = 0;
@@ -350,7 +351,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick {
     }
 
     private bool FreeLookActive =>
-        _view.Stage == ViewStage.Idle && !_view.Busy && !_field.Modal
+        _view.Stage == ViewStage.Observe && !_view.Busy && !_field.Modal
         && _view.Scene is null && !_pendingField;
 
     private static PadDirections HeldDirections() => PadInput.CurrentDirections;

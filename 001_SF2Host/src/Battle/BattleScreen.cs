@@ -177,7 +177,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick
     int MoveSfxFor(int combatant)
     {
         var state = _view.State.Combatants.FirstOrDefault(c => c.Index == combatant);
-        int shoes = state is null ? -1 : ItemMenuActions.EquippedSlot(state, _content.BattleData.Items, EquipKind.Shoes);
+        int shoes = state is null ? -1 : ItemMenuActions.EquippedSlot(state, _content.BattleData.Items, EquipKind.Ring);
         // The `!` holds because shoes is -1 whenever the combatant is not found, which gives the
         // ordinary step.
         return shoes >= 0 && state!.Items[shoes].Item == ItemChirrupSandals ? 0x63 : 0x4F;
@@ -202,7 +202,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick
             GD.PushWarning($"The state's battle area is {view.State.Area.Width}x{view.State.Area.Height}, the ROM's table says {map.Width}x{map.Height}.");
 
         _paletteTexture = Art.PaletteTexture(content.BattleMap.Map.Palette, content.SpritePalette);
-        _spriteMaterial = FieldMaterial(_paletteTexture, blink: true);
+        _spriteMaterial = FieldMaterial(_paletteTexture, transparentZero: true);
 
         _world = new Node2D();
         AddChild(_world);
@@ -212,7 +212,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick
         var foreground = _painter.Foreground;
         // The ground draws at Z -2 without blinking. The foreground at 100 shares the blinking
         // sprite material, and the overlay sits above both at 200.
-        _world.AddChild(new Sprite2D { Texture = background, Centered = false, ZIndex = -2, Material = FieldMaterial(_paletteTexture, blink: false) });
+        _world.AddChild(new Sprite2D { Texture = background, Centered = false, ZIndex = -2, Material = FieldMaterial(_paletteTexture, transparentZero: false) });
         _world.AddChild(new Sprite2D { Texture = foreground, Centered = false, ZIndex = 100, Material = _spriteMaterial });
         SetUpPulse(background);
         _overlay = new DrawNode { ZIndex = 200, OnDraw = DrawOverlay };
@@ -234,7 +234,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick
         killLayer.AddChild(new ColorRect { Color = Colors.Black, Size = new Vector2(8, MapViewHeight), MouseFilter = Control.MouseFilterEnum.Ignore });
         AddChild(killLayer);
 
-        var startActor = view.State.Combatants.FirstOrDefault(c => c.Side == SF2.Core.Battle.Side.Attacker && c.IsActive);
+        var startActor = view.State.Combatants.FirstOrDefault(c => c.Side == SF2.Core.Battle.Side.Ally && c.IsActive);
         // With no active attacker the cursor starts at (0, 0). Either way it is clamped inside the
         // area.
         _cursorX = Math.Clamp(startActor?.X ?? 0, 0, _areaWidth - 1);
@@ -511,7 +511,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick
     public bool Settled =>
         !_cam.IsScrolling && !_units.Values.Any(u => u.IsMoving) && !_pendingField &&
         _arriveWait <= 0 && _focusWait <= 0 && (_flight?.IsMoving != true) && !_slides.Busy &&
-        _targetStep is not (TargetStep.Flying or TargetStep.Opening or TargetStep.RedrawWait) &&
+        _targetStep is not (TargetStep.Flying or TargetStep.Opening) &&
         _view.Scene is null;
 
     /// <summary>One line per frame with the battlefield's state.</summary>

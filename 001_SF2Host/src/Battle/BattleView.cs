@@ -507,7 +507,7 @@ public sealed class FieldMenu : IBattleView
         // Party indices that match no party combatant are dropped, so the list can be shorter than
         // the membership.
         var party = SF2.Core.Battle.Loop.BattleParty.Members(_inner.State)
-            .Select(i => _inner.State.Combatants.FirstOrDefault(c => c.Side == Side.Party && c.Index == i))
+            .Select(i => _inner.State.Combatants.FirstOrDefault(c => c.Side == Side.Ally && c.Index == i))
             .OfType<Combatant>().ToArray();
         // With no members the list does not open and the menu stays as it is, so SelectedMember is
         // never read from an empty list.

@@ -119,7 +119,7 @@ public sealed class CutscenePlayback(IReadOnlyList<ScriptEvent> events, ICutscen
 	public bool Waiting { get; private set; }
 
 	// The typing is parked at a button wait, or a hold waits for input.
-	public bool AtButtonWait => _step == Step.HoldDialogue || (_step == Step.Typing && _typingIndex >= 0 && _typingIndex < _typing.Length && _typing[_typingIndex].Kind == TypeKind.WaitForEvent);
+	public bool AtButtonWait => _step == Step.HoldDialogue || (_step == Step.Typing && _typingIndex >= 0 && _typingIndex < _typing.Length && _typing[_typingIndex].Kind == TypeKind.WaitForButton);
 
 	// How many lines have begun.
 	public int TextsBegun { get; private set; }
@@ -580,7 +580,7 @@ public sealed class CutscenePlayback(IReadOnlyList<ScriptEvent> events, ICutscen
 		if (_typingIndex >= 0)
 		{
 			var wait = _typing[_typingIndex];
-			if (wait.Kind == TypeKind.WaitForEvent)
+			if (wait.Kind == TypeKind.WaitForButton)
 			{
 				if (!button)
 				{
@@ -640,7 +640,7 @@ public sealed class CutscenePlayback(IReadOnlyList<ScriptEvent> events, ICutscen
 			if (_stage.RomTextWaits) _bleepNext = true;
 			else OnBleep?.Invoke(_speechSfx);
 		}
-		if (step.Kind == TypeKind.WaitForEvent && step.Arrow)
+		if (step.Kind == TypeKind.WaitForButton && step.Arrow)
 		{
 			_arrowAge = 0;
 			Arrow = BattlesceneWindows.WaitArrowOn(_arrowAge++);
@@ -648,9 +648,9 @@ public sealed class CutscenePlayback(IReadOnlyList<ScriptEvent> events, ICutscen
 		// A step set here with wait w stays on screen for w + 1 ticks, so a glyph lasts Frames +
 		// GlyphOverheadFrames ticks and other steps Frames ticks. For example, a glyph of 2 frames
 		// with an overhead of 1 gets wait 2 and shows for 3 ticks.
-		_wait = step.Kind == TypeKind.WaitForEvent ? 0 : System.Math.Max(0, step.Frames - 1 + (step.Kind == TypeKind.Glyph ? GlyphOverheadFrames : 0));
+		_wait = step.Kind == TypeKind.WaitForButton ? 0 : System.Math.Max(0, step.Frames - 1 + (step.Kind == TypeKind.Glyph ? GlyphOverheadFrames : 0));
 		// Typed is true only while the current step stops for input.
-		Typed = step.Kind is TypeKind.WaitForButton or TypeKind.ClearForButton or TypeKind.WaitForEvent;
+		Typed = step.Kind is TypeKind.WaitForButton;
 	}
 	private void TickMouth()
 	{
@@ -660,7 +660,7 @@ public sealed class CutscenePlayback(IReadOnlyList<ScriptEvent> events, ICutscen
 			return;
 		}
 		// The mouth only flaps while the next glyph is really coming.
-		bool speaking = _step == Step.Typing && !Waiting && !((_typingIndex >= 0 && _typingIndex < _typing.Length) && _typing[_typingIndex].Kind is TypeKind.WaitForButton or TypeKind.ClearForButton or TypeKind.WaitForEvent);
+		bool speaking = _step == Step.Typing && !Waiting && !((_typingIndex >= 0 && _typingIndex < _typing.Length) && _typing[_typingIndex].Kind is TypeKind.WaitForButton);
 		if (!speaking)
 		{
 			// Between words an open mouth closes and rests a little while.

@@ -20,14 +20,14 @@ public static class CutscenePortraits
         => new CutsceneSupport(
             content.Text,
             (BattleState state, int speaker) => PortraitOf(content, state, speaker),
-            (Combatant c) => c.Side != Side.Party
+            (Combatant c) => c.Side != Side.Ally
                 ? content.EnemyName(c.EnemyType.Value)
                 : c.Name ?? $"ALLY {c.Index}",
             (BattleState state, int speaker) => SpeechSfxOf(content, state, speaker));
 
     /// <summary>The map sprite a combatant is drawn with in battle.</summary>
     static int MapSpriteOf(RomContent content, BattleState state, Combatant who)
-        => who.Side == Side.Party
+        => who.Side == Side.Ally
             ? content.CombatantSprites.ForAllyInBattle(who.Index, who.Class.Value, f => state.SetFlags.Contains(f))
             : content.CombatantSprites.ForEnemy(who.EnemyType.Value);
 
@@ -54,7 +54,7 @@ public static class CutscenePortraits
 
         // The portrait number is looked up as a party index. If no such member exists, its class
         // is null and the portrait is kept as is.
-        return state.Combatants.FirstOrDefault(c => c.Side == Side.Party && c.Index == portrait)?.Class switch
+        return state.Combatants.FirstOrDefault(c => c.Side == Side.Ally && c.Index == portrait)?.Class switch
         {
             12 => 47,
             26 => 48,

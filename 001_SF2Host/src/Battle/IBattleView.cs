@@ -34,7 +34,7 @@ public interface IBattleView
     IReadOnlyList<(int X, int Y)> PathFromStart(int x, int y) => [(x, y)];
     int MenuStart => 0;
     IReadOnlyList<bool> MenuEnabled => System.Array.Empty<bool>();
-    MenuMode MenuMode => MenuMode.Normal;
+    MenuMode MenuMode => MenuMode.None;
     IReadOnlyList<SpellOption> SpellOptions => System.Array.Empty<SpellOption>();
     IReadOnlyList<ItemOption> ItemOptions => System.Array.Empty<ItemOption>();
     void ChooseSpellAtLevel(int index, int level) { }

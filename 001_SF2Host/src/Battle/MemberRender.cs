@@ -71,6 +71,9 @@ public static class MemberRender
                         if (ci != 0) image.SetPixel(tx * 8 + px, ty * 8 + py, colors[ci]);
                     }
             }
+        // The window's own pixels (the mini-status bars) go over its tiles.
+        foreach (var (x, y, index) in win.Pixels)
+            if (x >= 0 && y >= 0 && x < pw && y < ph) image.SetPixel(x, y, colors[index]);
 
         if (portrait is not null)
         {

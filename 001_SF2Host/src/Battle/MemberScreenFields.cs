@@ -18,7 +18,7 @@ public sealed class MemberScreenSource(RomContent content, Func<BattleState> sta
     public BattleState State => state();
     public MemberScreenGraphics Layouts => content.MemberLayouts;
 
-    public bool IsAlly(Combatant c) => c.Side == Side.Alliance;
+    public bool IsAlly(Combatant c) => c.Side == SF2.Core.Battle.Side.Ally;
     /// <summary>
     /// An ally with no stored name shows as ALLY plus its index. An enemy is named by its type,
     /// which must be set.

@@ -397,7 +397,7 @@ public sealed class SessionView : IBattleView
     public IReadOnlyList<(int X, int Y)> PathFromStart(int x, int y) => _ui.PathFromStart(x, y).Select(p => (p.X, p.Y)).ToArray();
     public int MenuStart => _ui.MenuStart;
     public IReadOnlyList<bool> MenuEnabled => Busy ? [] : _ui.MenuEnabled;
-    public MenuMode MenuMode => Busy ? MenuMode.Choosing : _ui.MenuMode;
+    public MenuMode MenuMode => Busy ? MenuMode.None : _ui.MenuMode;
     public IReadOnlyList<SpellOption> SpellOptions => Busy ? [] : _ui.SpellOptions;
     public IReadOnlyList<ItemOption> ItemOptions => Busy ? [] : _ui.ItemOptions;
     public IReadOnlyList<ItemOption> TradeOptions => Busy ? [] : _ui.TradeOptions;
@@ -813,7 +813,7 @@ public sealed class SessionView : IBattleView
         _target = null;
         _targetWindow = false;
         _actorFacesDown = false;
-        _turnSounds = _turn.Events.OfType<SoundCommandPlayed>().Select(e => e.Sound).ToList();
+        _turnSounds = _turn.Events.OfType<SF2.Core.Battle.Loop.SoundCommandPlayed>().Select(e => e.Sound).ToList();
         _turnSoundIndex = 0;
         // The first and last scene command: everything ahead of the first plays before any scene.
         _firstSceneSound = _turnSounds.FindIndex(s => (s.Command & 0xff) == 0xfd);

@@ -16,7 +16,7 @@ public static class CampModel
     /// Builds the camp's state from the ROM: the new-game setup, then
     /// either the preset party or the named fixture.
     /// </summary>
-    public static BattleState Start(BattleSessionData data, int battle, ushort seed, string? fixture)
+    public static BattleState Start(BattleSessionData data, int battle, ushort seed, string? scenario)
     {
         var state = BattleStart.FromRom(data, battle, seed);
         var game = new GameState { Saved = state };
@@ -24,10 +24,10 @@ public static class CampModel
         // party.
         state.Rng = new RngState(seed, 0);
         NewGame.Run(game, data.Battle);
-        if (fixture is null)
+        if (scenario is null)
             PartyPreset.Apply(state, data);
         else
-            Fixture(state, data, fixture);
+            Fixture(state, data, scenario);
         state.Battle = null;
         return state;
     }

@@ -309,16 +309,52 @@ public sealed partial class CampWorld : Node2D
     private readonly List<Warp> _warps = [];
 
     /// <summary>
+    /// Writes the whole world as one PNG: every map's footprint painted at once, land and sea as
+    /// the tour shows them, coloured through the overworld palette, and the sea colour between
+    /// the footprints.
+    /// </summary>
+    public void SaveAtlas(string path)
+    {
+        var atlas = Image.CreateEmpty(WorldWidth, WorldHeight, false, Image.Format.Rgba8);
+        atlas.Fill(_seaColour);
+        foreach (Chunk chunk in _chunks)
+        {
+            MapGraphics graphics = _content.FieldMap(chunk.Map);
+            MapLayout layout = graphics.ResolveLayout(_isFlagSet);
+            int stride = chunk.AreaWidth * 24;
+            byte[] picture = new byte[stride * chunk.AreaHeight * 24];
+            // The same blocks PaintStep paints, all in one go.
+            for (int painted = 0; painted < chunk.AreaWidth * chunk.AreaHeight; painted++)
+            {
+                int x = chunk.AreaX + painted % chunk.AreaWidth;
+                int y = chunk.AreaY + painted / chunk.AreaWidth;
+                int block = _land[_worldBlocksX * (chunk.BlockY + y) + chunk.BlockX + x] ? layout[x, y].Block : chunk.Sea;
+                FieldPainter.PaintBlock(picture, null, stride, painted % chunk.AreaWidth * 24, painted / chunk.AreaWidth * 24, graphics, null, block);
+            }
+            int left = (int)PixelX(chunk), top = (int)PixelY(chunk);
+            for (int py = 0; py < chunk.AreaHeight * 24; py++)
+                for (int px = 0; px < stride; px++)
+                {
+                    (byte r, byte g, byte b) = _palette[picture[py * stride + px]].ToRgb8();
+                    atlas.SetPixel(left + px, top + py, Color.Color8(r, g, b));
+                }
+        }
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path))!);
+        atlas.SavePng(path);
+        GD.Print($"CAMP WORLD ATLAS: {WorldWidth}x{WorldHeight} pixels, {_chunks.Length} maps, written to {path}");
+    }
+
+    /// <summary>
     /// Neighbours are 63 blocks apart although a map is 64 wide, so one map's last column or row
     /// lies on the next map's first. An east warp from column 63 lands on column 1 of a map whose
     /// column 0 is that same seam.
     /// </summary>
     private static (int X, int Y) Step(FieldDirection direction) => direction switch
     {
-        FieldDirection.North => (0, -63),
-        FieldDirection.South => (0, 63),
-        FieldDirection.West => (-63, 0),
-        FieldDirection.East => (63, 0),
+        FieldDirection.Up => (0, -63),
+        FieldDirection.Down => (0, 63),
+        FieldDirection.Left => (-63, 0),
+        FieldDirection.Right => (63, 0),
         _ => throw new NotSupportedException($"a scroll warp moves straight, not {direction}"),
     };
 
@@ -328,10 +364,10 @@ public sealed partial class CampWorld : Node2D
     /// </summary>
     private static (int?, int?, int?, int?) Cells(FieldDirection direction) => direction switch
     {
-        FieldDirection.North => (null, 0, null, 62),
-        FieldDirection.South => (null, 63, null, 1),
-        FieldDirection.West => (0, null, 62, null),
-        FieldDirection.East => (63, null, 1, null),
+        FieldDirection.Up => (null, 0, null, 62),
+        FieldDirection.Down => (null, 63, null, 1),
+        FieldDirection.Left => (0, null, 62, null),
+        FieldDirection.Right => (63, null, 1, null),
         _ => throw new NotSupportedException($"a scroll warp moves straight, not {direction}"),
     };
 

@@ -66,7 +66,7 @@ public partial class FieldScreen
         // Previous starts are read before Saved is overwritten, and only when the map stays the
         // same.
         _previousStarts = _state.Field is not null && _state.Saved.Map == sceneMap
-            ? _content.FieldDeclaredStarts(_state, ScriptEntry.Entrance) : null;
+            ? _content.FieldDeclaredStarts(_state, ScriptEntry.MapLoad) : null;
         // Under a hold Saved is cloned, so putting the old map back does not write into the
         // caller's Saved.
         _state.Saved = hold ? BattleStateCopy.Clone(from.Saved) : from.Saved;

@@ -140,6 +140,31 @@ public partial class FieldScreen
         _menu.Begin();
     }
 
+    /// <summary>
+    /// The action button on a field with no game: the game's own interaction over the field's
+    /// state — the person faced talks, else the spot is searched, else the field menu opens — its
+    /// messages and questions shown in the field menu's windows, and its end state taken back.
+    /// </summary>
+    private void OnInteract()
+    {
+        if (MenuOpen)
+        {
+            return;
+        }
+        GameSession session = GameSession.Resume(_state, _content.GameSessionData());
+        IReadOnlyList<GameEvent> events;
+        try
+        {
+            events = session.Interact();
+        }
+        catch (NotSupportedException refused)
+        {
+            GD.Print("FIELD INTERACT REFUSED: " + refused.Message.Replace('\n', ' '));
+            return;
+        }
+        GameMenuScreen().Begin(new SessionMenuRun(session) { Opened = events });
+    }
+
     public bool MenuPress(Command command)
     {
         if (MenuOpen)
@@ -176,6 +201,12 @@ public partial class FieldScreen
         _state.PlayerType = end.PlayerType;
         _state.EgressMap = end.EgressMap;
         _state.Raft = end.Raft;
+        // A warp the menu left pending (EGRESS) loads its map, as a step's warp does.
+        if (field.PendingEvent is { Kind: MapEventKind.Warp } warp)
+        {
+            LoadWarp(warp);
+            return;
+        }
         // The view repaints only if the menu left the shown map in place.
         if (_state.Saved.Map == _shownMap)
         {

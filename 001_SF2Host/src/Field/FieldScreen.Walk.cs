@@ -9,6 +9,7 @@ using SF2.Core.Field.Rules;
 using SF2.Core.Game;
 using SF2.Core.Script;
 using SF2.Host.Audio;
+using Environment = System.Environment;
 namespace SF2.Host.Field;
 
 /// <summary>Free field movement: the player's steps and every slot's walk through the field's actor table.</summary>
@@ -126,7 +127,7 @@ public partial class FieldScreen
                         // In dialogue mode the old destination is kept as the step cell, so
                         // DestinationOf still reports it until the next tick, while the player is
                         // sent to the row's cell.
-                        if (_screen.Game?.Mode == GameMode.Dialogue && (view.DestX != restX || view.DestY != restY))
+                        if (_screen.Game?.Mode == GameMode.Asking && (view.DestX != restX || view.DestY != restY))
                         {
                             _stepCell = (view.DestX, view.DestY, view.Facing);
                             GD.Print($"FIELD WALK re-target: the walk was taking the player to ({view.DestX / Cell},{view.DestY / Cell}), "

@@ -9,6 +9,7 @@ using SF2.Core.Script;
 using SF2.Core.Sound;
 using SF2.Core.Text;
 using SF2.Host.Battle;
+using Side = SF2.Core.Battle.Side;
 
 namespace SF2.Host.Field;
 
@@ -42,6 +43,32 @@ public sealed partial class FieldScriptPlayer : Node2D, ICutsceneStage, IGameFra
                     $"onscreen={(_map.OnScreen(actor.X, actor.Y) ? 1 : 0)} flags={actor.FlagsB:X2} loaded={actor.LoadedFlagsB:X2}");
             }
         }
+    }
+
+    /// <summary>
+    /// The scene-trace capture of this frame: every slot the scene presents, where it is drawn
+    /// (the table's own rows come from <see cref="TraceScene"/> and replace these), and the fade's
+    /// setting with the steps it still has to run.
+    /// </summary>
+    private void TraceSceneV1()
+    {
+        if (!SF2.Host.Field.SceneTrace.On)
+        {
+            return;
+        }
+        long frame = TraceFrameNow();
+        for (int slot = 0; slot < 49 && slot < _field.Entities.Length; slot++)
+        {
+            if (!IsPresent(slot))
+            {
+                continue;
+            }
+            (int x, int y, int facing) = Drawn(slot);
+            FieldEntity row = EntityRow(slot);
+            SF2.Host.Field.SceneTrace.Entity(frame, slot, false, x, y, facing, SceneCounter(slot), row.Sprite, null,
+                row.Layer, _map.OnScreen(x, y));
+        }
+        SF2.Host.Field.SceneTrace.Fade(frame, _fadeSetting, _fadeHold + _fadeSteps.Count);
     }
 
     private void TickEffectShots()
@@ -221,6 +248,8 @@ public sealed partial class FieldScriptPlayer : Node2D, ICutsceneStage, IGameFra
             int shown = playback.DialogueUp
                 ? playback.Page?.Lines.Sum(line => line.Length) ?? -1
                 : -1;
+            // A window's place in tiles, or "-" while it is not placed.
+            static string pi((int Row, int Column)? position) => CellText(position);
             GD.Print($"TEXTTRACE {_frame} dlg={pi(_slides.PositionOf("script-dialogue"))} por={pi(_slides.PositionOf("script-portrait"))} " +
                 $"arrow={(playback.Arrow && playback.DialogueUp ? 1 : 0)} glyphs={shown} scrolly={playback.Page?.ScrollY ?? 0} clear={playback.Page?.ClearRows ?? 0} " +
                 $"waiting={(playback.Waiting ? 1 : 0)} held={(PadInput.AnyHeld ? 1 : 0)}");
@@ -557,7 +586,7 @@ public sealed partial class FieldScriptPlayer : Node2D, ICutsceneStage, IGameFra
         // A portrait within the shiver frames belongs to a party member;
         // some classes show their own portrait instead.
         int speakerClass = _state.Saved.Combatants
-            .FirstOrDefault(c => c.Index == portrait && c.Side == Side.OwnParty)?.Class ?? -1;
+            .FirstOrDefault(c => c.Index == portrait && c.Side == Side.Ally)?.Class ?? -1;
         return speakerClass switch
         {
             12 => 47,

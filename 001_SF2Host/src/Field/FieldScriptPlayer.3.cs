@@ -542,6 +542,66 @@ public sealed partial class FieldScriptPlayer : Node2D, ICutsceneStage, IGameFra
     }
 
     /// <summary>
+    /// The scene's own table, from the field as the script finds it: every slot the scene
+    /// presents stands where it was last drawn (else on its row's cell), a recorded entry actor
+    /// takes its recorded motion, a step the walk had in flight runs on to its cell, and the
+    /// declared loops start for the slots the script's events do not name.
+    /// </summary>
+    private void StartScene(ActscriptLibrary library, (int X, int Y, int Facing)?[]? drawn,
+        IReadOnlyDictionary<int, ActorStart>? starts, HashSet<int> slots, (int X, int Y, int Facing)?[]? movingTo)
+    {
+        _sceneDrawn = drawn!;
+        // Same skip rule as UseVisit.
+        _sceneTicked = !_inGameFrame;
+        _actorsMap = _state.Saved.Map;
+        FieldActors actors = new(new FieldActorsSetup(
+            library,
+            flag => _state.Saved.SetFlags.Contains(flag),
+            index => _field.Layout[index],
+            _state.Saved.Map,
+            () => _field.Area?.RaisedLayerStart() ?? (0, 0),
+            starts ?? _entryStarts,
+            _otherLibraries ?? new[] { _content.FieldEntityActscripts },
+            _inlineActscript,
+            word => PlayScriptSound(SoundCommand.FromWord(word)),
+            FieldNode?.Visit?.Random,
+            _sessionMode,
+            _content.FieldEntityActscripts,
+            null));
+        FieldEntity[] loops = new FieldEntity[49];
+        for (int slot = 0; slot < 49; slot++)
+        {
+            loops[slot] = FieldEntity.Empty;
+            if (slot >= _field.Entities.Length || !IsPresent(slot))
+                continue;
+            FieldEntity row = StateRow(slot);
+            (int x, int y, int facing) = drawn is not null && slot < drawn.Length && drawn[slot] is { } at
+                ? at : (row.X * Cell, row.Y * Cell, row.Facing);
+            if (EntryActors is { } recorded && recorded.TryGetValue(slot, out ActorSnapshot? snapshot))
+                actors.Restore(slot, row, snapshot);
+            else
+                actors.Place(slot, row, x, y, facing, row.Look);
+            // A step in flight runs on where the table knows the slot's physics; otherwise only its
+            // destination is kept.
+            if (movingTo is not null && slot < movingTo.Length && movingTo[slot] is { } to)
+            {
+                if (actors[slot].PhysicsKnown)
+                    actors.ContinueMove(slot, to.X, to.Y);
+                else
+                    actors.SetDestination(slot, to.X, to.Y);
+            }
+            if (!slots.Contains(slot))
+                loops[slot] = row;
+        }
+        IReadOnlyList<int> started = actors.RunDeclaredLoops(loops);
+        _actors = actors;
+        GD.Print(
+            $"FIELD ACTORS scene from the field: map {_actorsMap}, {Enumerable.Range(0, 49).Count(s => actors[s].Present)} slots, " +
+            $"{slots.Count} named by the script, {started.Count} declared loop(s) started");
+        TraceActors();
+    }
+
+    /// <summary>
     /// An entity actscript's declared sound (FIELD S-19-5) - the ROM's
     /// eas_PlaySoundCommand reaches SOUND_DRIVER_LOAD_COMMAND on the shared
     /// bus, so the sink plays it through the field's driver like the

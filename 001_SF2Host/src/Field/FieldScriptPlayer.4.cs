@@ -63,10 +63,31 @@ namespace SF2.Host.Field
             int x0 = _actors[slot].X, y0 = _actors[slot].Y;
             Act(r);
             _moves++;
-            var (x, y) = r.Actions.Aggregate((x0, y0), (p, a) => (p.Item1 + a.DeltaX, p.Item2 + a.DeltaY));
+            var (x, y) = r.Actions.Aggregate((x0, y0), (p, a) => (p.Item1 + DeltaOf(a).X, p.Item2 + DeltaOf(a).Y));
             GD.Print($"FIELD SCRIPT move: entity {r.Entity} from ({x0 / Cell},{y0 / Cell}) to ({x / Cell},{y / Cell}) " +
                 $"({(r.Actions.Count == 0 ? "" : string.Join(",", r.Actions.Select(a => a.Kind)))})");
             return 0;
+        }
+
+        /// <summary>
+        /// An action's move in camera units: its signed-byte amount of cells along the move's
+        /// direction, up being negative; a facing, wait or jump moves nothing.
+        /// </summary>
+        private static (int X, int Y) DeltaOf(EntityAction action)
+        {
+            int amount = (sbyte)action.Amount * Cell;
+            return action.Kind switch
+            {
+                EntityActionKind.MoveRight => (amount, 0),
+                EntityActionKind.MoveUp => (0, -amount),
+                EntityActionKind.MoveLeft => (-amount, 0),
+                EntityActionKind.MoveDown => (0, amount),
+                EntityActionKind.MoveUpRight => (amount, -amount),
+                EntityActionKind.MoveUpLeft => (-amount, -amount),
+                EntityActionKind.MoveDownLeft => (-amount, amount),
+                EntityActionKind.MoveDownRight => (amount, amount),
+                _ => (0, 0),
+            };
         }
 
         /// <summary>
@@ -190,25 +211,25 @@ namespace SF2.Host.Field
         /// <summary>
         /// Each supported fade maps to a palette row and a step count. Any other fade throws
         /// NotSupportedException. The first steps-1 entries of the row are skipped and counted as
-        /// hold frames. The wait is therefore hold + remaining + 2. For Black (row 1, 3 steps) with
+        /// hold frames. The wait is therefore hold + remaining + 2. For InFromBlack (row 1, 3 steps) with
         /// a 10-entry row, that is 2 + 8 + 2 = 12 frames.
         /// </summary>
         private int Fade(ScreenFade fade)
         {
             var (row, steps) = fade switch
             {
-                ScreenFade.Black => (1, 3),
-                ScreenFade.SlowBlack => (1, 6),
-                ScreenFade.White => (2, 3),
-                ScreenFade.SlowWhite => (2, 6),
-                ScreenFade.FromBlack => (3, 1),
-                ScreenFade.FromWhite => (4, 1),
-                ScreenFade.Half => (9, 6),
-                ScreenFade.ToWhiteSlow => (10, 6),
-                ScreenFade.FromWhiteSlow => (14, 6),
-                ScreenFade.FromBlackSlow => (15, 6),
-                ScreenFade.FromBlackQuick => (3, 3),
-                ScreenFade.ToBlackQuick => (4, 3),
+                ScreenFade.InFromBlack => (1, 3),
+                ScreenFade.SlowInFromBlack => (1, 6),
+                ScreenFade.OutToBlack => (2, 3),
+                ScreenFade.SlowOutToBlack => (2, 6),
+                ScreenFade.InFromWhite => (3, 1),
+                ScreenFade.OutToWhite => (4, 1),
+                ScreenFade.HalfOutToBlack => (9, 6),
+                ScreenFade.HalfInFromBlack => (10, 6),
+                ScreenFade.Tint => (14, 6),
+                ScreenFade.FlickerOnce => (15, 6),
+                ScreenFade.MapInFromWhite => (3, 3),
+                ScreenFade.MapOutToWhite => (4, 3),
                 _ => throw new NotSupportedException($"the field's playback does not present the fade {fade}"),
             };
             _fadeSteps.Clear();

@@ -22,7 +22,7 @@ public sealed partial class FieldScriptPlayer : Node2D, ICutsceneStage, IGameFra
     private readonly WindowSlides _slides = new();
     private readonly Dictionary<string, ImageTexture> _textures = new();
     private readonly List<ScriptEvent> _all = new();
-    private readonly List<(string, int)> _effectShotsPending = new();
+    private readonly List<(string Name, int Frame)> _effectShotsPending = new();
     private readonly Queue<int> _fadeSteps = new();
 
     public bool EntityInterrupt { get; set; } = true;

@@ -13,6 +13,7 @@ using SF2.Core.Sound;
 using SF2.Core.Text;
 using SF2.Host.Battle;
 using Godot;
+using Environment = System.Environment;
 
 namespace SF2.Host.Field;
 
@@ -42,7 +43,7 @@ public sealed partial class FieldScriptPlayer : Node2D, ICutsceneStage, IGameFra
     FieldScriptWorld _world = null!;
     // The shared cell offsets (FieldEntity.DrawnAt): the scene moves through them directly,
     // and the map only reads them when the player steps.
-    (int, int, int)?[] _drawn = null!, _drawnTo = null!;
+    (int X, int Y, int Facing)?[] _drawn = null!, _drawnTo = null!;
     public new Action<SoundCommand>? Sound { get; set; }
     public Func<bool>? MusicWaiting { get; set; }
     public static int? AutoTextWait { get; set; }
@@ -347,7 +348,7 @@ public sealed partial class FieldScriptPlayer : Node2D, ICutsceneStage, IGameFra
         // handed in.
         _otherLibraries = begunOn == state.Saved.Map || library is not null ? null :
             new[] { content.FieldEntityActscripts, content.FieldSceneActscripts(begunOn) };
-        _entryStarts = starts ?? content.FieldDeclaredStarts(state, ScriptEntry.LoadMap);
+        _entryStarts = starts ?? content.FieldDeclaredStarts(state, ScriptEntry.MapLoad);
         // The scene itself starts when the first events are handed over.
         _sceneSetup = (_sceneRefs, drawn, movingTo, null);
         _members = new MemberScreenSource(content, () => state.Saved);
@@ -397,7 +398,7 @@ public sealed partial class FieldScriptPlayer : Node2D, ICutsceneStage, IGameFra
             {
                 if (_visit is { } visit && PlaysOnVisit(visit, s.library, events))
                     UseVisit(visit);
-                else if (_seedEntry is { } seed && seed.Rows.Any(r => r.Role.HasFlag(EntityRoles.Player)))
+                else if (_seedEntry is { } seed && seed.Rows.Any(r => r.Slot == FieldScreen.PlayerSlot && r.Row.Present))
                     StartSceneAt(seed, s.library);
                 else StartScene(s.library, s.drawn, s.starts, ActorSlots(events), s.movingTo);
             }

@@ -7,6 +7,7 @@ using SF2.Core.Data.Maps;
 using SF2.Core.Field;
 using SF2.Core.Field.Rules;
 using SF2.Core.Game;
+using Environment = System.Environment;
 
 namespace SF2.Host.Field;
 

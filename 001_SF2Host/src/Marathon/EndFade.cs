@@ -21,7 +21,7 @@ public sealed partial class EndFade : CanvasLayer
 
     // FADETRACE: the event and the (black) level only.
     static readonly bool Trace =
-        Environment.GetEnvironmentVariable("SF2_FADE_TRACE") == "1";
+        System.Environment.GetEnvironmentVariable("SF2_FADE_TRACE") == "1";
     // clock tick of the most recent event (a fade step is exactly three game
     // frames, so a phase boundary is always a frame boundary)
     static long Clock => GameClock.Current?.Frame ?? -1;

@@ -27,11 +27,11 @@ public static class MarathonHost
     // the save slot recorded in a written save
     public static int Slot { get; set; }
 
-    public static GameState Empty(BattleSessionData data, int battle, ushort seed)
+    public static GameState Empty(BattleSessionData data, int battle = 1, ushort seed = StartSeed)
     {
         BattleState state = BattleStart.FromRom(data, battle, seed);
         // Set explicitly so the game's generator starts from the given seed.
-        state.Rng = new RngState(seed);
+        state.Rng = new RngState(seed, 0);
         return new GameState
         {
             Saved = state,
@@ -41,17 +41,19 @@ public static class MarathonHost
         };
     }
 
-    public static MarathonData Data(RomContent content, bool auto) => new(
+    /// <summary>The marathon's data from the loaded ROM: the battle tables, the vanilla schedule,
+    /// the service tables and the battle options; <paramref name="baseLevels"/> is a scripted
+    /// run's (--auto, --flow), whose battles play themselves.</summary>
+    public static MarathonData Data(RomContent content, bool baseLevels) => new(
         content.SessionData(),
         MarathonSchedule.Vanilla,
         content.ServiceTables,
-        Battle: new BattleSessionOptions(
-            EnemyPolicy.TestTarget,
+        BattleOptions: new BattleSessionOptions(
+            EnemyPolicy.RefuseUntilAiPorted,
             content.AiPolicy(),
             new RomLevelUp(content.BattleData), // in-battle level-up from the ROM's own tables
-            AutoAi: auto,
-            EnemyNames: content.EnemyNames, // the ROM's enemy monster names
-            SuppressBgm: true));
+            AutoBattle: baseLevels,
+            EnemyNames: content.EnemyNames)); // the ROM's enemy monster names
 
     // ?smoke: the whole promotion order, so the converters can cross it: a prepared
     // would-be Centaur (Anri, TargetClass 9, Kingdom item Pass the source's way),

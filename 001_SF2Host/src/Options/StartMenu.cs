@@ -270,7 +270,7 @@ public partial class StartMenu : Node2D, IGameFrameTick
             tw.Frame();
             for (var i = 0; i < ModeEntries.Length; i++)
             {
-                RomText.Write(tw, 2, 1 + i, ModeEntries[i].Label, selected: i == _cursor);
+                RomText.Write(tw, 2, 1 + i, ModeEntries[i].Label, orange: i == _cursor);
             }
             return tw;
         });

@@ -50,7 +50,7 @@ public static class ServiceWindows
             int tile = cell * 10;
             if (first + cell >= items.Count)
                 continue;
-            IndexedImage icon = icons.ItemIcon(items[first + cell], chosen: false);
+            IndexedImage icon = icons.ItemIcon(items[first + cell], highlighted: false);
             // The icon is 16 by 24 pixels, cut into tiles two across and three down, so sub 3 is
             // the right tile of the middle row.
             for (int sub = 0; sub < 6; sub++)

@@ -110,7 +110,7 @@ public sealed class SoakMonkey
         int roll = _rng.Next(100);
         switch (context.Screen)
         {
-            case SoakScreen.Logo:
+            case SoakScreen.SegaLogo:
             case SoakScreen.Intro:
             case SoakScreen.Title:
                 if (roll < 50) return (new[] { Button.C }, Tap());
@@ -126,7 +126,7 @@ public sealed class SoakMonkey
                 if (roll < 95) return (new[] { Button.B }, Tap());
                 return (new[] { Button.Start }, Tap());
             case SoakScreen.Camp:
-            case SoakScreen.Services:
+            case SoakScreen.Service:
                 if (roll < 45) return (new[] { Direction() }, _rng.Next(1, 10));
                 if (roll < 80) return (new[] { Button.C }, Tap());
                 return (new[] { Button.B }, Tap());

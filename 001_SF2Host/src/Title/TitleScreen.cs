@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using Godot;
+using SF2.Core.Data;
 using SF2.Core.Data.Graphics;
 using SF2.Host.Battle;
 
