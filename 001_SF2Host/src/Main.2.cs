@@ -472,7 +472,7 @@ public partial class Main : Node2D, IGameFrameTick
             battles, battleContent.SceneTables, battleContent.BattleData, SceneMotionFor(battleContent),
             CutscenePortraits.For(battleContent));
         GD.Print($"SF2 marathon: battle {battles.State.Battle}, "
-            + $"{battles.State.Combatants.Count(c => c.IsActive && c.Side == Side.Player)} allies, "
+            + $"{battles.State.Combatants.Count(c => c.IsActive && c.Side == Side.Ally)} allies, "
             + $"gold {battles.State.Gold}.");
         ShowBattle(battleContent, session, $"Marathon: battle {battles.State.Battle}, the party carried over.");
     }

@@ -20,6 +20,7 @@ using SF2.Host.Battle;
 using SF2.Host.Field;
 using SF2.Host.Services;
 using SF2.Host.Title;
+using Side = SF2.Core.Battle.Side;
 
 namespace SF2.Host;
 
@@ -132,11 +133,11 @@ public partial class Main : Node2D, IGameFrameTick
 
     void StartServices()
     {
-        var content = Content();
+        var content = Content(_battle);
         var session = content.SessionData();
         // a preset party at battle level 20 (--services-level sets another)
         int svcLevel = _args.TryGetValue("services-level", out var lv) ? int.Parse(lv, CultureInfo.InvariantCulture) : 20;
-        var battle = PartyPreset.Apply(BattleStart.FromRom(session), session, svcLevel);
+        var battle = PartyPreset.Apply(BattleStart.FromRom(session, _battle, _seed), session, svcLevel);
         var state = new GameState { Saved = battle, MessageSpeed = 2, EgressMap = 3 };
         state.Saved.Gold = _args.TryGetValue("services-gold", out var gv)
             ? uint.Parse(gv, CultureInfo.InvariantCulture) : 5000;
@@ -180,7 +181,7 @@ public partial class Main : Node2D, IGameFrameTick
         // A loaded state's own battle number is used over the switch's number.
         var content = Content(external?.State.Battle ?? battle);
         var session = content.SessionData();
-        var start = external ?? new StartStateView(BattleStart.FromRom(session, battle), "the ROM");
+        var start = external ?? new StartStateView(BattleStart.FromRom(session, battle, _seed), "the ROM");
         // The state must carry a battle number; .Value throws on null.
         int b = start.State.Battle!.Value;
         // the natural new-game start: battle 1 with no preset level
@@ -218,7 +219,7 @@ public partial class Main : Node2D, IGameFrameTick
         // --readonly shows the start state as it is, with no battle session.
         if (!_args.ContainsKey("readonly"))
         {
-            var session2 = new BattleSession(state, session, new BattleSessionOptions(EnemyPolicy.UseQueue, content.AiPolicy(), new RomLevelUp(session.Battle), _args.ContainsKey("auto"), false, content.EnemyNames, battleTest, battleTest ? 3 : 0, ClassPriorityPolicy.Rom));
+            var session2 = new BattleSession(state, session, new BattleSessionOptions(EnemyPolicy.RefuseUntilAiPorted, content.AiPolicy(), new RomLevelUp(session.Battle), _args.ContainsKey("auto"), false, content.EnemyNames, battleTest, battleTest ? 3 : 0, ClassPriorityPolicy.Refuse));
             view = new SessionView(session2, content.SceneTables, content.BattleData, SceneMotionFor(content), CutscenePortraits.For(content));
         }
         else
@@ -272,7 +273,7 @@ public partial class Main : Node2D, IGameFrameTick
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(f => int.Parse(f, CultureInfo.InvariantCulture)).ToArray();
         if (flags.Any(f => f is < 0 or > 1023)) throw new ArgumentException("--flags: game flags are 0 to 1023.");
-        var content = Content();
+        var content = Content(_battle);
         // A fresh state is always built first. --field-state then replaces it, but the map still
         // comes from --field for the check below.
         var state = DebugField.Build(content, map, x, y, facing, flags);
@@ -314,7 +315,7 @@ public partial class Main : Node2D, IGameFrameTick
             string path = ProjectPath(savePath);
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
             // The story save is stamped with the current tester-apples setting.
-            File.WriteAllText(path, SF2.Host.Options.TesterApples.Stamp(SaveGame.Serialize(SaveGame.Capture(state)), SF2.Host.Options.HostOptions.State.TesterApples));
+            File.WriteAllText(path, SF2.Host.Options.TesterApples.Stamp(SaveGame.Serialize(SaveGame.Capture(state, 0)), SF2.Host.Options.HostOptions.State.TesterApples));
             GD.Print($"SF2 field: the state is written as a story save in {path} (map {state.Saved.Map}, flags [{string.Join(",", state.Saved.SetFlags)}]).");
         }
         // --camera is used only with exactly two parts. A --camera-scroll without four parts is
@@ -365,9 +366,9 @@ public partial class Main : Node2D, IGameFrameTick
         // gives null.
         ScriptEntry? source = _args.GetValueOrDefault("entry-source") switch
         {
-            "init" => ScriptEntry.Init,
-            "zone" => ScriptEntry.Zone,
-            "entity" or "area" or "item" => ScriptEntry.Entity,
+            "init" => ScriptEntry.MapLoad,
+            "zone" => ScriptEntry.ZoneEvent,
+            "entity" or "area" or "item" => ScriptEntry.Interaction,
             _ => null,
         };
         IReadOnlyDictionary<int, ActorSnapshot>? actors = null;

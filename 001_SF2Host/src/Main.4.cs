@@ -2,14 +2,11 @@ using System;
 using System.Globalization;
 using System.Linq;
 using Godot;
+using Environment = System.Environment;
+using Side = SF2.Core.Battle.Side;
 using SF2.Core;
 using SF2.Core.Battle;
 using SF2.Core.Data.Graphics;
-using SF2.Core.Audio;
-using SF2.Core.Menu;
-using SF2.Core.Rng;
-using SF2.Core.Save;
-using SF2.Core.Scripting;
 using SF2.Core.Sound;
 using SF2.Core.Text;
 using SF2.Core.Field;
@@ -21,7 +18,6 @@ using SF2.Host.Options;
 using SF2.Host.Audio;
 using SF2.Host.Services;
 using SF2.Host.Title;
-using SF2.Import.Rom;
 
 namespace SF2.Host;
 
@@ -33,7 +29,7 @@ public partial class Main : Node2D, IGameFrameTick
     private static SceneMotion SceneMotionFor(RomContent content) => new(
         content.SceneAnimations, content.Fade, content.Text,
         content.SceneGraphics,
-        c => c.Side != Side.Friendly
+        c => c.Side != Side.Ally
             ? content.EnemyName(c.EnemyType!.Value)
             : c.Name ?? $"ALLY {c.Index}",
         i => i >= 0 && i < content.BattleData.Spells.Names.Length
@@ -70,13 +66,13 @@ public partial class Main : Node2D, IGameFrameTick
         // Hero 0 at his square when he is on the board - otherwise the first
         // active ally.
         Combatant host = battle.Combatants.FirstOrDefault(c => c.Index == 0 && c.X >= 0)
-            ?? battle.Combatants.First(c => c.Side == Side.Friendly && c.IsActive);
+            ?? battle.Combatants.First(c => c.Side == Side.Ally && c.IsActive);
         // The host's square is relative to the battle area, so the map tile adds the area's
         // corner: an area at (10,4) and a host at (3,2) read tile (13,6).
         int area = SF2.Core.Sound.MapMusic.MusicAt(
             content.MapAreas, battle.Area.X + host.X, battle.Area.Y + host.Y);
-        // The command is the one for the player's turn.
-        SoundCommand command = BattleMusic.PlayMapMusic(area, ourTurn: true);
+        // The command is the one for a battle.
+        SoundCommand command = BattleMusic.PlayMapMusic(area, inBattle: true);
         GD.Print($"SF2 music: map {battle.Map}, area music {area:X2} -> battle music {command.Command:X2} "
             + $"(combatant 0 at {host.X},{host.Y}).");
 

@@ -9,21 +9,15 @@ using System.Text.Json.Serialization;
 using Godot;
 using SF2.Core.Battle;
 using SF2.Core.Battle.Loop;
-using SF2.Core.Data.Events;
 using SF2.Core.Data.Graphics;
-using SF2.Core.Data.Map;
 using SF2.Core.Field;
 using SF2.Core.Field.Events;
 using SF2.Core.Game;
 using SF2.Core.Sound;
-using SF2.Core.Telemetry;
 using SF2.Host.Battle;
 using SF2.Host.Field;
 using SF2.Host.Marathon;
-using SF2.Host.Sound;
-using SF2.Host.Telemetry;
 using SF2.Import;
-using SF2.Import.Data;
 
 namespace SF2.Host;
 
@@ -133,14 +127,14 @@ public partial class Main : Node2D, IGameFrameTick
                 // shows before the fade in starts.
                 _endFade.HoldBlack();
                 GD.Print($"MARATHON FADE: out reached black after {_endFade.Frames} frames (frame {_frame}), the battle ends on black");
-                var exit = marathon.EndBattle().OfType<BattleEnded>().FirstOrDefault()?.Exit;
+                var exit = marathon.EndBattle().OfType<SF2.Core.Game.BattleEnded>().FirstOrDefault()?.Exit;
                 var progress = marathon.State.Marathon;
                 GD.Print($"MARATHON: {progress?.LastOutcome} at battle {exit?.Battle}, now {marathon.Mode}, before battle {progress?.NextBattle} (frame {_frame}), " +
                     $"retries {progress?.Retries}, won [{string.Join(",", progress?.Won ?? Array.Empty<int>())}], gold {marathon.State.Saved.Gold}, " +
                     $"placement map {exit?.Placement.Map} ({exit?.Placement.X},{exit?.Placement.Y}) facing {exit?.Placement.Facing?.ToString() ?? "-"}");
-                // GameMode.GameOver after EndBattle means no battle is left in the schedule, so
+                // GameMode.Finished after EndBattle means no battle is left in the schedule, so
                 // the run quits instead of opening the camp.
-                if (marathon.Mode == GameMode.GameOver)
+                if (marathon.Mode == GameMode.Finished)
                 {
                     GD.Print("MARATHON COMPLETE: the schedule's last battle is won, the run is over.");
                     _audio?.Stop();
@@ -160,7 +154,7 @@ public partial class Main : Node2D, IGameFrameTick
                 _audio?.Play(BattleSounds.BattlesceneFadeOut());
                 GD.Print($"MARATHON FADE: out begins (frame {_frame})");
             }
-            else if (marathon.Mode == GameMode.Battle && _endPhase == 0 && _view is SessionView { Session.Phase: BattlePhase.Over } result && !result.Busy)
+            else if (marathon.Mode == GameMode.Battle && _endPhase == 0 && _view is SessionView { Session.Phase: BattlePhase.Finished } result && !result.Busy)
             {
                 // The battle screen stops processing while the end of battle plays out, so input
                 // cannot act on the finished battle.
@@ -176,12 +170,12 @@ public partial class Main : Node2D, IGameFrameTick
                 // waits until frame 590.
                 _nextAt = (int)(_frame + _flowDelay);
                 GD.Print($"MARATHON: battle {result.Session.State.Battle} {result.Session.Result} (frame {_frame}) -> " +
-                    $"fade to black, then " + (result.Session.Result == BattleOutcome.Won ? "the camp and the next battle" : "the camp and the retry"));
+                    $"fade to black, then " + (result.Session.Result == BattleOutcome.Victory ? "the camp and the next battle" : "the camp and the retry"));
             }
         }
         // Checking ProcessMode makes this run once per battle, because it disables the screen it
         // checks.
-        if (_marathon == null && _gameScreen == null && _screen is { ProcessMode: not ProcessModeEnum.Disabled } && _view is SessionView { Session.Phase: BattlePhase.Over } result3 && !result3.Busy)
+        if (_marathon == null && _gameScreen == null && _screen is { ProcessMode: not ProcessModeEnum.Disabled } && _view is SessionView { Session.Phase: BattlePhase.Finished } result3 && !result3.Busy)
         {
             _screen.ProcessMode = ProcessModeEnum.Disabled;
             GD.Print($"BATTLE: battle {result3.Session.State.Battle} {result3.Session.Result} (frame {_frame}), the picture is held where the last action left it");

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using SF2.Core.Data;
 using SF2.Core.Game;
-using SF2.Core.Scenes;
 using SF2.Core.Sound;
 using SF2.Host.Audio;
 using SF2.Host.Battle;
@@ -18,6 +17,7 @@ using SF2.Host.Services;
 using SF2.Host.Soak;
 using SF2.Host.Title;
 using Godot;
+using Environment = System.Environment;
 
 namespace SF2.Host;
 
