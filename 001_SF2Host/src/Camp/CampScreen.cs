@@ -176,7 +176,7 @@ public partial class CampScreen : Node2D, IGameFrameTick
     /// The hub is up only with no field service, no camp-run service, and the session outside
     /// Service mode.
     /// </summary>
-    private bool _inHub => _external is null && !_inService && _session.Mode != GameMode.Service;
+    private bool _inHub => _external is null && !_inService && _session.Mode != GameMode.Asking;
     private bool _typing => _stepIndex >= 0 && _stepIndex < _steps.Length && !_waitForButton;
     private Palette UiPalette => _content.SpritePalette;
     private BattleUiGraphics Ui => _content.Ui;
@@ -341,7 +341,7 @@ public partial class CampScreen : Node2D, IGameFrameTick
         {
             // The camp's own service ends when the session leaves Service mode while the camp
             // still thinks it is in one.
-            if (_inService && _session.Mode != GameMode.Service)
+            if (_inService && _session.Mode != GameMode.Asking)
                 CommitService();
             else
                 SettleQuestion();
@@ -409,7 +409,7 @@ public partial class CampScreen : Node2D, IGameFrameTick
         }
         // Questions are answered only off the hub, while the session is in Service mode and has
         // one pending.
-        if (!_inHub && _session.Mode == GameMode.Service && _session.Pending is { } pending)
+        if (!_inHub && _session.Mode == GameMode.Asking && _session.Pending is { } pending)
         {
             PressQuestion(pending, command);
             return;
@@ -646,7 +646,7 @@ public partial class CampScreen : Node2D, IGameFrameTick
 
     private void Answer(Answer answer)
     {
-        if (_session.Mode != GameMode.Service)
+        if (_session.Mode != GameMode.Asking)
             throw new InvalidOperationException("no service is asking");
         // The question and dialogue are cleared before the session answers, so whatever it asks
         // next is prepared from scratch.

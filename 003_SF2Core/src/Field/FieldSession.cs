@@ -663,7 +663,7 @@ public sealed class FieldSession
     private static void SetControlledActscript(GameState state)
     {
         var field = FieldOf(state);
-        var kind = state.PlayerType == PlayerVehicle.OnFoot
+        var kind = state.PlayerType == PlayerVehicle.Bowie
             ? EntityActscriptKind.PlayerControl : EntityActscriptKind.VehicleControl;
         field.Entities[PlayerEntity] = PlayerOf(field) with
         {

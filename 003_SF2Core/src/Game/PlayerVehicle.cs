@@ -14,7 +14,4 @@ public enum PlayerVehicle
 
     /// <summary>The party rides the raft.</summary>
     Raft = 2,
-
-    /// <summary>On foot: <see cref="Bowie"/>.</summary>
-    OnFoot = Bowie,
 }

@@ -968,7 +968,7 @@ public sealed class ActscriptWorld
         int row = (((ushort)y >> 7) / 3) & 63;
         int index = row * 64 + column;
         MapCellPassage passage = CellAt(index).Passage;
-        if (passage is MapCellPassage.Stairs or MapCellPassage.StairsUp)
+        if (passage is MapCellPassage.StairsUpAlt or MapCellPassage.StairsUp)
         {
             // An index step of -63 is one row up and one column right, and +63 is one row down and
             // one column left. A staircase of this kind rises to the right.

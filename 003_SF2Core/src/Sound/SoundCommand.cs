@@ -79,7 +79,4 @@ public enum SoundKind
 
     /// <summary>255: mute SFX and music.</summary>
     Mute,
-
-    /// <summary>The same kind as <see cref="Sfx"/>: a sound effect.</summary>
-    Effect = Sfx,
 }

@@ -102,9 +102,6 @@ public enum MapCellPassage
     /// decodes to it.
     /// </summary>
     StairsUpAlt = 4,
-
-    /// <summary>The same staircase as <see cref="StairsUpAlt"/>.</summary>
-    Stairs = StairsUpAlt,
 }
 
 public enum MapCellTrigger
