@@ -471,11 +471,17 @@ public class Viewport : Node
     /// <summary>The picture size: the window's content scale size when set, else its size.</summary>
     internal virtual Vector2I PictureSize => new(0, 0);
 
+    /// <summary>Moves a touch's position from screen pixels into the picture's, as the stretch draws it.</summary>
+    private protected virtual void ToContent(InputEvent @event)
+    {
+    }
+
     /// <summary>Dispatches an event: _Input on the nodes of this viewport in reverse tree order, then
     /// _UnhandledInput likewise, skipping nodes that may not process, until the event is handled.</summary>
     internal void PushInput(InputEvent @event)
     {
         _inputHandled = false;
+        ToContent(@event);
         var nodes = new List<Node>();
         CollectTree(nodes, true);
         for (int i = nodes.Count - 1; i >= 0 && !_inputHandled; i--)
@@ -509,6 +515,19 @@ public class Window : Viewport
 
     /// <inheritdoc/>
     internal override Vector2I PictureSize => ContentScaleSize.X > 0 && ContentScaleSize.Y > 0 ? ContentScaleSize : Size;
+
+    /// <summary>The content is scaled by the tighter axis to fit the window and centred (aspect kept).</summary>
+    private protected override void ToContent(InputEvent @event)
+    {
+        Vector2 content = PictureSize, window = Size;
+        float scale = Math.Min(window.X / content.X, window.Y / content.Y);
+        Vector2 margin = (window - content * scale) * 0.5f;
+        switch (@event)
+        {
+            case InputEventScreenTouch touch: touch.Position = (touch.Position - margin) * (1 / scale); break;
+            case InputEventScreenDrag drag: drag.Position = (drag.Position - margin) * (1 / scale); break;
+        }
+    }
 }
 
 /// <summary>A dialog window with an OK button.</summary>
