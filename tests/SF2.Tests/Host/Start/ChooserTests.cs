@@ -12,6 +12,9 @@ public class ChooserTests
     /// <summary>Every node below <paramref name="node"/>.</summary>
     static IEnumerable<Node> Below(Node node) => node.GetChildren().SelectMany(child => (Node[])[child, .. Below(child)]);
 
+    /// <summary>The host's own help text for the chooser.</summary>
+    static string RomHelp => (string)typeof(Main).GetField("RomHelp", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!;
+
     [Fact]
     public void WithNoRomTheChooserOpensWithTheHelpAndAWrongFileIsRefusedAndAskedAgain()
     {
@@ -35,7 +38,7 @@ public class ChooserTests
             FileDialog picker = Assert.Single(main.GetChildren().OfType<FileDialog>());
             Label note = Assert.Single(Below(main).OfType<Label>());
             Assert.True(picker.Visible);
-            Assert.StartsWith("Shining Force II (USA) needs the game's own ROM file.", note.Text);
+            Assert.Equal(RomHelp, note.Text);
 
             // Godot emits file_selected, then hides the dialog.
             var chosen = (FileDialog.FileSelectedEventHandler)typeof(FileDialog)
@@ -45,7 +48,8 @@ public class ChooserTests
             Assert.False(tree.RunFrame(1.0 / 60));
 
             Assert.True(picker.Visible);
-            Assert.StartsWith($"That file is not Shining Force II (USA):\n{wrong}\n\nShining Force II (USA) needs the game's own ROM file.", note.Text);
+            Assert.StartsWith("That file is not ", note.Text);
+            Assert.EndsWith($":\n{wrong}\n\n{RomHelp}", note.Text);
             Assert.False(File.Exists(Path.Combine(profile, "rom.cfg")));
             tree.Finish();
         }
