@@ -45,9 +45,6 @@ public abstract partial class DialogueScreen : Node2D
     /// <summary>The text runs on without waiting for a button (the screen's AutoText).</summary>
     protected abstract bool AutoTyping { get; }
 
-    /// <summary>Past this many pictures the cache starts over.</summary>
-    protected virtual int TextureCap => 300;
-
     /// <summary>The <see cref="Perf"/> counter that times the making of a picture; null for none.</summary>
     protected virtual string? TextureTiming => null;
 
@@ -56,9 +53,9 @@ public abstract partial class DialogueScreen : Node2D
     {
         if (!_textures.TryGetValue(key, out var texture))
         {
-            // Past the cap the whole cache is dropped before the new one is added, rather than
-            // evicting single entries.
-            if (_textures.Count > TextureCap) _textures.Clear();
+            // At more than 300 textures the whole cache is dropped before the new one is added,
+            // rather than evicting single entries.
+            if (_textures.Count > 300) _textures.Clear();
             var start = Perf.Start();
             _textures[key] = texture = build();
             if (TextureTiming is { } counter) Perf.End(counter, start);

@@ -54,7 +54,7 @@ public partial class Main : Node2D, IGameFrameTick {
     private SoakContext SoakView()
     {
         // The first non-null screen wins, so Battle outranks Story.
-        SoakScreen screen = _logo != null ? SoakScreen.SegaLogo
+        SoakScreen screen = _logo != null ? SoakScreen.Logo
             : _intro != null ? SoakScreen.Intro
             : _menu != null ? SoakScreen.StartMenu
             : _title != null ? SoakScreen.Title

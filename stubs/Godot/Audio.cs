@@ -1,6 +1,6 @@
 // A plain stand-in of the Godot engine's C# API, for running the host without the engine; it is not
-// the engine itself. This file: audio (AudioStreamGenerator and its playback as a ring buffer that the
-// runner drains, AudioStreamPlayer, AudioServer's bus mute). Nothing is played.
+// the engine itself. This file: audio (AudioStreamGenerator and its playback as a ring buffer,
+// AudioStreamPlayer, AudioServer's bus mute). Nothing is played.
 namespace Godot;
 
 /// <summary>A source of sound.</summary>
@@ -31,12 +31,11 @@ public class AudioStreamPlayback : RefCounted
 
 /// <summary>
 /// The playback of an <see cref="AudioStreamGenerator"/>: a ring of stereo frames. The host pushes
-/// frames; the runner takes them out with <see cref="Drain"/> at the mix rate, as the engine's mixer would.
+/// frames; nothing plays them here, so none leave the ring.
 /// </summary>
 public class AudioStreamGeneratorPlayback : AudioStreamPlayback
 {
     private readonly Vector2[] _ring;
-    private int _read;
     private int _write;
 
     /// <summary>A ring of the nearest power of two of frames at or above <paramref name="frames"/>.</summary>
@@ -52,12 +51,6 @@ public class AudioStreamGeneratorPlayback : AudioStreamPlayback
     {
         lock (_ring) return _ring.Length - 1 - Queued;
     }
-
-    /// <summary>True when <paramref name="amount"/> frames fit.</summary>
-    public bool CanPushBuffer(int amount) => GetFramesAvailable() >= amount;
-
-    /// <summary>Pushes one frame; false when the ring is full.</summary>
-    public bool PushFrame(Vector2 frame) => PushBuffer(new ReadOnlySpan<Vector2>(in frame));
 
     /// <summary>Pushes every frame, or none (false) when they do not all fit.</summary>
     public bool PushBuffer(Vector2[] frames) => PushBuffer(frames.AsSpan());
@@ -77,23 +70,8 @@ public class AudioStreamGeneratorPlayback : AudioStreamPlayback
         }
     }
 
-    /// <summary>The runner's hook: takes up to <paramref name="into"/>.Length queued frames out, oldest
-    /// first, and returns how many it took.</summary>
-    public int Drain(Span<Vector2> into)
-    {
-        lock (_ring)
-        {
-            int count = Math.Min(into.Length, Queued);
-            for (int i = 0; i < count; i++)
-            {
-                into[i] = _ring[_read];
-                _read = (_read + 1) & (_ring.Length - 1);
-            }
-            return count;
-        }
-    }
-
-    private int Queued => (_write - _read) & (_ring.Length - 1);
+    /// <summary>The frames in the ring: all that were pushed, as none leave it.</summary>
+    private int Queued => _write;
 }
 
 /// <summary>A node that plays a stream.</summary>
@@ -107,11 +85,8 @@ public class AudioStreamPlayer : Node
     /// <summary>Plays when the node enters the tree.</summary>
     public bool Autoplay { get; set; }
 
-    /// <summary>True between <see cref="Play"/> and <see cref="Stop"/>.</summary>
-    public bool Playing => _playback is not null;
-
     /// <summary>Starts a fresh playback of <see cref="Stream"/>.</summary>
-    public void Play(float fromPosition = 0f) => _playback = Stream?.InstantiatePlayback();
+    public void Play() => _playback = Stream?.InstantiatePlayback();
 
     /// <summary>Stops, dropping the playback.</summary>
     public void Stop() => _playback = null;
@@ -133,15 +108,8 @@ public class AudioStreamPlayer : Node
 /// <summary>The audio buses.</summary>
 public static class AudioServer
 {
-    private static readonly HashSet<int> Muted = new();
-
-    /// <summary>Mutes or unmutes a bus (0 is the master bus).</summary>
+    /// <summary>Mutes or unmutes a bus (0 is the master bus); nothing is played here.</summary>
     public static void SetBusMute(int busIdx, bool enable)
     {
-        if (enable) Muted.Add(busIdx);
-        else Muted.Remove(busIdx);
     }
-
-    /// <summary>True while the bus is muted.</summary>
-    public static bool IsBusMute(int busIdx) => Muted.Contains(busIdx);
 }

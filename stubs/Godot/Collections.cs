@@ -19,9 +19,6 @@ public sealed class Array : IEnumerable<Variant>
         set => _items[index] = value;
     }
 
-    /// <summary>Appends an item.</summary>
-    public void Add(Variant item) => _items.Add(item);
-
     /// <inheritdoc/>
     public IEnumerator<Variant> GetEnumerator() => _items.GetEnumerator();
 

@@ -50,10 +50,6 @@ public class FileAccess : RefCounted
         Read = 1,
         /// <summary>Writing a new or emptied file.</summary>
         Write = 2,
-        /// <summary>Reading and writing an existing file.</summary>
-        ReadWrite = 3,
-        /// <summary>Reading and writing a new or emptied file.</summary>
-        WriteRead = 7,
     }
 
     private static Error _openError;
@@ -67,19 +63,15 @@ public class FileAccess : RefCounted
         string file = ProjectSettings.GlobalizePath(path);
         try
         {
-            FileStream stream = flags switch
-            {
-                ModeFlags.Read => new FileStream(file, FileMode.Open, System.IO.FileAccess.Read, FileShare.ReadWrite),
-                ModeFlags.Write => new FileStream(file, FileMode.Create, System.IO.FileAccess.Write),
-                ModeFlags.ReadWrite => new FileStream(file, FileMode.Open, System.IO.FileAccess.ReadWrite),
-                _ => new FileStream(file, FileMode.Create, System.IO.FileAccess.ReadWrite),
-            };
+            FileStream stream = flags == ModeFlags.Read
+                ? new FileStream(file, FileMode.Open, System.IO.FileAccess.Read, FileShare.ReadWrite)
+                : new FileStream(file, FileMode.Create, System.IO.FileAccess.Write);
             _openError = Error.Ok;
             return new FileAccess(stream);
         }
         catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException)
         {
-            _openError = flags == ModeFlags.Read || flags == ModeFlags.ReadWrite ? Error.FileNotFound : Error.FileCantOpen;
+            _openError = flags == ModeFlags.Read ? Error.FileNotFound : Error.FileCantOpen;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {

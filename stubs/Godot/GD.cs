@@ -17,8 +17,9 @@ public static class GD
     /// <summary>Reports a warning on standard error, as "WARNING: message".</summary>
     public static void PushWarning(string message) => Console.Error.WriteLine("WARNING: " + message);
 
-    /// <summary>Loads a resource: a <see cref="Shader"/> from its source file (res:// or user:// allowed);
-    /// null, with an error, for a missing file or another type.</summary>
+    /// <summary>Loads a resource: a <see cref="Shader"/> from its source file (res:// or user:// allowed;
+    /// nothing is compiled here, so the source is not read); null, with an error, for a missing file or
+    /// another type.</summary>
     public static T Load<T>(string path) where T : class
     {
         string file = ProjectSettings.GlobalizePath(path);
@@ -32,6 +33,6 @@ public static class GD
             PushError($"Resource file not found: {path} (expected type: {typeof(T).Name})");
             return null!;
         }
-        return (T)(object)new Shader { Code = File.ReadAllText(file) };
+        return (T)(object)new Shader();
     }
 }

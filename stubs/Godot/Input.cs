@@ -1,7 +1,7 @@
 // A plain stand-in of the Godot engine's C# API, for running the host without the engine; it is not
 // the engine itself. This file: input (Input, InputMap, the input events and the key, joypad and
 // mouse enums). The runner fills the InputMap (as project.godot's [input] section does in the
-// engine) and feeds events through Input.ParseInputEvent; SceneTree.RunFrame flushes them.
+// engine); events come in through Input.ParseInputEvent, and SceneTree.RunFrame flushes them.
 namespace Godot;
 
 /// <summary>Keyboard keys (those the host names, with the engine's values).</summary>
@@ -64,8 +64,6 @@ public enum JoyAxis : long
 /// <summary>Mouse buttons (those the host names).</summary>
 public enum MouseButton : long
 {
-    /// <summary>No button.</summary>
-    None = 0,
     /// <summary>The left button.</summary>
     Left = 1,
 }
@@ -81,11 +79,11 @@ public class InputEvent : Resource
 
     /// <summary>True when the event presses <paramref name="action"/> (by the input map; an
     /// <see cref="InputEventAction"/> by its name); an echo counts only with <paramref name="allowEcho"/>.</summary>
-    public bool IsActionPressed(StringName action, bool allowEcho = false, bool exactMatch = false) =>
+    public bool IsActionPressed(StringName action, bool allowEcho = false) =>
         InputMap.ActionStatus(this, action, true, out bool pressed, out _) && pressed && (allowEcho || !IsEcho());
 
     /// <summary>True when the event releases <paramref name="action"/>.</summary>
-    public bool IsActionReleased(StringName action, bool exactMatch = false) =>
+    public bool IsActionReleased(StringName action) =>
         InputMap.ActionStatus(this, action, true, out bool pressed, out _) && !pressed;
 
     /// <summary>True for a key's auto-repeat.</summary>
@@ -252,10 +250,6 @@ public static class InputMap
         entry.Events.Add(@event);
     }
 
-    /// <summary>True when <paramref name="event"/> is one of the action's events (pressing or releasing it).</summary>
-    public static bool EventIsAction(InputEvent @event, StringName action, bool exactMatch = false) =>
-        ActionStatus(@event, action, true, out _, out _);
-
     /// <summary>
     /// Whether the event belongs to the action, whether it presses it, and which of the action's
     /// events it matched (an <see cref="InputEventAction"/> counts as one slot past them).
@@ -316,7 +310,7 @@ public static class Input
 #pragma warning restore CS0067
 
     /// <summary>True while the action is held.</summary>
-    public static bool IsActionPressed(StringName action, bool exactMatch = false)
+    public static bool IsActionPressed(StringName action)
     {
         if (!InputMap.HasAction(action))
         {
@@ -327,7 +321,7 @@ public static class Input
     }
 
     /// <summary>Holds the action until <see cref="ActionRelease"/> or a release event of it.</summary>
-    public static void ActionPress(StringName action, float strength = 1f)
+    public static void ActionPress(StringName action)
     {
         if (!InputMap.HasAction(action))
         {

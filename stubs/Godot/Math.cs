@@ -1,7 +1,6 @@
 // A plain stand-in of the Godot engine's C# API, for running the host without the engine; it is not
 // the engine itself. This file: the value types of 2D math (Vector2, Vector2I, Rect2, Rect2I, Color,
 // Colors, Mathf).
-using System.Globalization;
 
 namespace Godot;
 
@@ -36,9 +35,6 @@ public struct Vector2 : IEquatable<Vector2>
     /// <summary>Both components times <paramref name="scale"/>.</summary>
     public static Vector2 operator *(Vector2 vec, float scale) => new(vec.X * scale, vec.Y * scale);
 
-    /// <summary>Both components times <paramref name="scale"/>.</summary>
-    public static Vector2 operator *(float scale, Vector2 vec) => new(vec.X * scale, vec.Y * scale);
-
     /// <summary>True when both components are equal.</summary>
     public static bool operator ==(Vector2 left, Vector2 right) => left.Equals(right);
 
@@ -53,13 +49,10 @@ public struct Vector2 : IEquatable<Vector2>
 
     /// <inheritdoc/>
     public override readonly int GetHashCode() => HashCode.Combine(X, Y);
-
-    /// <summary>"(x, y)", as the engine prints it.</summary>
-    public override readonly string ToString() => $"({X.ToString(CultureInfo.InvariantCulture)}, {Y.ToString(CultureInfo.InvariantCulture)})";
 }
 
 /// <summary>A 2D vector of integers.</summary>
-public struct Vector2I : IEquatable<Vector2I>
+public struct Vector2I
 {
     /// <summary>The X component.</summary>
     public int X;
@@ -79,28 +72,10 @@ public struct Vector2I : IEquatable<Vector2I>
 
     /// <summary>The same vector in floats.</summary>
     public static implicit operator Vector2(Vector2I value) => new(value.X, value.Y);
-
-    /// <summary>True when both components are equal.</summary>
-    public static bool operator ==(Vector2I left, Vector2I right) => left.Equals(right);
-
-    /// <summary>True when a component differs.</summary>
-    public static bool operator !=(Vector2I left, Vector2I right) => !left.Equals(right);
-
-    /// <inheritdoc/>
-    public readonly bool Equals(Vector2I other) => X == other.X && Y == other.Y;
-
-    /// <inheritdoc/>
-    public override readonly bool Equals(object? obj) => obj is Vector2I other && Equals(other);
-
-    /// <inheritdoc/>
-    public override readonly int GetHashCode() => HashCode.Combine(X, Y);
-
-    /// <summary>"(x, y)", as the engine prints it.</summary>
-    public override readonly string ToString() => $"({X}, {Y})";
 }
 
 /// <summary>An axis-aligned rectangle in floats: a position (top-left) and a size.</summary>
-public struct Rect2 : IEquatable<Rect2>
+public struct Rect2
 {
     /// <summary>The top-left corner.</summary>
     public Vector2 Position { readonly get; set; }
@@ -128,27 +103,10 @@ public struct Rect2 : IEquatable<Rect2>
         point.X >= Position.X && point.Y >= Position.Y
         && point.X < Position.X + Size.X && point.Y < Position.Y + Size.Y;
 
-    /// <summary>True when the two rectangles overlap; touching edges count only with <paramref name="includeBorders"/>.</summary>
-    public readonly bool Intersects(Rect2 b, bool includeBorders = false)
-    {
-        if (includeBorders)
-            return !(Position.X > b.Position.X + b.Size.X || Position.X + Size.X < b.Position.X
-                || Position.Y > b.Position.Y + b.Size.Y || Position.Y + Size.Y < b.Position.Y);
-        return !(Position.X >= b.Position.X + b.Size.X || Position.X + Size.X <= b.Position.X
+    /// <summary>True when the two rectangles overlap; touching edges do not count.</summary>
+    public readonly bool Intersects(Rect2 b) =>
+        !(Position.X >= b.Position.X + b.Size.X || Position.X + Size.X <= b.Position.X
             || Position.Y >= b.Position.Y + b.Size.Y || Position.Y + Size.Y <= b.Position.Y);
-    }
-
-    /// <inheritdoc/>
-    public readonly bool Equals(Rect2 other) => Position == other.Position && Size == other.Size;
-
-    /// <inheritdoc/>
-    public override readonly bool Equals(object? obj) => obj is Rect2 other && Equals(other);
-
-    /// <inheritdoc/>
-    public override readonly int GetHashCode() => HashCode.Combine(Position, Size);
-
-    /// <summary>"[P: (x, y), S: (w, h)]", as the engine prints it.</summary>
-    public override readonly string ToString() => $"[P: {Position}, S: {Size}]";
 }
 
 /// <summary>An axis-aligned rectangle in integers: a position (top-left) and a size.</summary>
@@ -159,17 +117,10 @@ public struct Rect2I
 
     /// <summary>Width and height.</summary>
     public Vector2I Size { readonly get; set; }
-
-    /// <summary>A rectangle at <paramref name="position"/> of <paramref name="size"/>.</summary>
-    public Rect2I(Vector2I position, Vector2I size)
-    {
-        Position = position;
-        Size = size;
-    }
 }
 
 /// <summary>A colour of four float channels, 0 to 1.</summary>
-public struct Color : IEquatable<Color>
+public struct Color
 {
     /// <summary>Red.</summary>
     public float R;
@@ -194,24 +145,6 @@ public struct Color : IEquatable<Color>
 
     /// <summary>A colour of four 0-255 channels.</summary>
     public static Color Color8(byte r8, byte g8, byte b8, byte a8 = 255) => new(r8 / 255f, g8 / 255f, b8 / 255f, a8 / 255f);
-
-    /// <summary>True when all four channels are equal.</summary>
-    public static bool operator ==(Color left, Color right) => left.Equals(right);
-
-    /// <summary>True when a channel differs.</summary>
-    public static bool operator !=(Color left, Color right) => !left.Equals(right);
-
-    /// <inheritdoc/>
-    public readonly bool Equals(Color other) => R == other.R && G == other.G && B == other.B && A == other.A;
-
-    /// <inheritdoc/>
-    public override readonly bool Equals(object? obj) => obj is Color other && Equals(other);
-
-    /// <inheritdoc/>
-    public override readonly int GetHashCode() => HashCode.Combine(R, G, B, A);
-
-    /// <summary>"(r, g, b, a)", as the engine prints it.</summary>
-    public override readonly string ToString() => string.Create(CultureInfo.InvariantCulture, $"({R}, {G}, {B}, {A})");
 }
 
 /// <summary>Named colours.</summary>
@@ -233,12 +166,6 @@ public static class Mathf
     /// <summary>A full turn in radians, 2π.</summary>
     public const float Tau = 6.2831855f;
 
-    /// <summary>The smaller of two ints.</summary>
-    public static int Min(int a, int b) => Math.Min(a, b);
-
     /// <summary>The smaller of two floats.</summary>
     public static float Min(float a, float b) => Math.Min(a, b);
-
-    /// <summary>The smaller of two doubles.</summary>
-    public static double Min(double a, double b) => Math.Min(a, b);
 }

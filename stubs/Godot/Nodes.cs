@@ -39,17 +39,6 @@ public class Node : GodotObject
         Disabled = 4,
     }
 
-    /// <summary>Where AddChild puts an internal child; the stand-in keeps every child in one list.</summary>
-    public enum InternalMode : long
-    {
-        /// <summary>An ordinary child.</summary>
-        Disabled = 0,
-        /// <summary>An internal child in front.</summary>
-        Front = 1,
-        /// <summary>An internal child at the back.</summary>
-        Back = 2,
-    }
-
     /// <summary>The engine names of Node's methods, for calls by name.</summary>
     public class MethodName
     {
@@ -73,7 +62,7 @@ public class Node : GodotObject
         set
         {
             _name = value;
-            _parent?.ValidateChildName(this, false);
+            _parent?.ValidateChildName(this);
         }
     }
 
@@ -115,7 +104,7 @@ public class Node : GodotObject
 
     /// <summary>Adds a child. Inside the tree, the child (and its subtree) enters at once, and its _Ready
     /// runs before this returns.</summary>
-    public void AddChild(Node node, bool forceReadableName = false, InternalMode @internal = InternalMode.Disabled)
+    public void AddChild(Node node)
     {
         if (node._parent is not null)
         {
@@ -127,7 +116,7 @@ public class Node : GodotObject
             GD.PushError($"Can't add child '{node.Name}' to itself.");
             return;
         }
-        ValidateChildName(node, forceReadableName);
+        ValidateChildName(node);
         _children.Add(node);
         node._parent = this;
         if (_tree is not null)
@@ -151,10 +140,10 @@ public class Node : GodotObject
     }
 
     /// <summary>The number of children.</summary>
-    public int GetChildCount(bool includeInternal = false) => _children.Count;
+    public int GetChildCount() => _children.Count;
 
     /// <summary>The child at <paramref name="idx"/>; a negative index counts from the end.</summary>
-    public Node GetChild(int idx, bool includeInternal = false)
+    public Node GetChild(int idx)
     {
         if (idx < 0) idx += _children.Count;
         if (idx < 0 || idx >= _children.Count)
@@ -166,7 +155,7 @@ public class Node : GodotObject
     }
 
     /// <summary>The children, in order.</summary>
-    public Node[] GetChildren(bool includeInternal = false) => _children.ToArray();
+    public Node[] GetChildren() => _children.ToArray();
 
     /// <summary>The parent, or null.</summary>
     public Node? GetParent() => _parent;
@@ -214,7 +203,7 @@ public class Node : GodotObject
     }
 
     /// <summary>Puts the node in a group (see <see cref="SceneTree.GetNodesInGroup"/>).</summary>
-    public void AddToGroup(StringName group, bool persistent = false) => _groups.Add(group);
+    public void AddToGroup(StringName group) => _groups.Add(group);
 
     /// <summary>Deletes the node at the end of the current frame (after the process step): it leaves its
     /// parent, its children are deleted with it, and it is no longer a valid instance.</summary>
@@ -229,14 +218,6 @@ public class Node : GodotObject
         }
         QueuedForDeletion = true;
         tree.QueueDelete(this);
-    }
-
-    /// <summary>Sends a notification to this node (its _Notification), then to every descendant in tree
-    /// order. The runner's way to deliver the application's focus and pause notifications.</summary>
-    public void PropagateNotification(int what)
-    {
-        _Notification(what);
-        foreach (Node child in _children.ToArray()) child.PropagateNotification(what);
     }
 
     /// <summary>True when the node is in a group.</summary>
@@ -314,14 +295,14 @@ public class Node : GodotObject
     }
 
     /// <summary>Gives a child with an empty or clashing name a generated one, as the engine does.</summary>
-    private void ValidateChildName(Node child, bool readable)
+    private void ValidateChildName(Node child)
     {
         string name = child._name;
         bool clash = _children.Any(other => other != child && other._name == child._name);
         if (name.Length > 0 && !clash) return;
         long serial = Interlocked.Increment(ref _serial);
         string baseName = name.Length > 0 ? name : EngineClassName(child.GetType());
-        child._name = readable ? baseName + serial : "@" + baseName + "@" + serial;
+        child._name = "@" + baseName + "@" + serial;
     }
 
     /// <summary>The name of the nearest engine class a node type derives from (Node2D for a host's screen).</summary>
@@ -368,9 +349,6 @@ public class SceneTree : GodotObject
     /// <summary>The exit code the last <see cref="Quit"/> gave (0 before any).</summary>
     public int ExitCode { get; private set; }
 
-    /// <summary>Frames run so far by <see cref="RunFrame"/>.</summary>
-    public long FrameCount { get; private set; }
-
     /// <summary>Asks to quit after the current frame with <paramref name="exitCode"/>.</summary>
     public void Quit(int exitCode = 0)
     {
@@ -388,28 +366,24 @@ public class SceneTree : GodotObject
 
     /// <summary>
     /// The runner's step: one frame as the engine orders it. The input events parsed since the last
-    /// frame are flushed (action state, then _Input and _UnhandledInput); then <paramref name="physicsSteps"/>
-    /// physics ticks (_PhysicsProcess in tree order, deferred calls, deletions); then _Process by
+    /// frame are flushed (action state, then _Input and _UnhandledInput); then one physics tick of
+    /// <paramref name="delta"/> (_PhysicsProcess in tree order, deferred calls, deletions); then _Process by
     /// <see cref="Node.ProcessPriority"/>, the deferred calls (which include the queued redraws, so
     /// _Draw runs here) and the deletions; then <see cref="RenderingServerInstance.FramePostDraw"/>.
     /// Returns true when the host asked to quit.
     /// </summary>
-    public bool RunFrame(double delta, int physicsSteps = 1, double physicsDelta = 1.0 / 60.0)
+    public bool RunFrame(double delta)
     {
         Input.FlushBufferedEvents();
-        for (int i = 0; i < physicsSteps; i++)
-        {
-            foreach (Node node in ProcessOrder(false))
-                if (Runs(node)) node._PhysicsProcess(physicsDelta);
-            MessageQueue.Flush();
-            FlushDeleteQueue();
-        }
+        foreach (Node node in ProcessOrder(false))
+            if (Runs(node)) node._PhysicsProcess(delta);
+        MessageQueue.Flush();
+        FlushDeleteQueue();
         foreach (Node node in ProcessOrder(true))
             if (Runs(node)) node._Process(delta);
         MessageQueue.Flush();
         FlushDeleteQueue();
         RenderingServer.Singleton.RaiseFramePostDraw();
-        FrameCount++;
         return QuitRequested;
     }
 
@@ -461,9 +435,6 @@ public class Viewport : Node
 
     /// <summary>Stops the event being dispatched further (to later _Input and to _UnhandledInput).</summary>
     public void SetInputAsHandled() => _inputHandled = true;
-
-    /// <summary>True once the current event was marked handled.</summary>
-    public bool IsInputHandled() => _inputHandled;
 
     /// <summary>The viewport's picture. Nothing is rendered here: its image is blank (opaque black).</summary>
     public ViewportTexture GetTexture() => _texture ??= new ViewportTexture(this);
@@ -545,8 +516,6 @@ public class AcceptDialog : Window
 /// <summary>A file chooser window. Headless, no one chooses: its events are never raised.</summary>
 public class FileDialog : AcceptDialog
 {
-    private readonly List<string> _filters = new();
-
     /// <summary>What the dialog chooses.</summary>
     public enum FileModeEnum : long
     {
@@ -578,7 +547,8 @@ public class FileDialog : AcceptDialog
     /// <summary>Whether the file mode sets the title.</summary>
     public bool ModeOverridesTitle { get; set; } = true;
 
-    /// <summary>Adds a file filter such as "*.gen, *.md".</summary>
-    public void AddFilter(string filter, string description = "") =>
-        _filters.Add(description.Length > 0 ? filter + ";" + description : filter);
+    /// <summary>Adds a file filter such as "*.gen, *.md"; headless, there is no list to filter.</summary>
+    public void AddFilter(string filter, string description = "")
+    {
+    }
 }

@@ -29,7 +29,7 @@ public class GodotObject : IDisposable
     /// <summary>Marks the object freed.</summary>
     protected virtual void Dispose(bool disposing) => Freed = true;
 
-    /// <summary>Receives the notifications sent to this object (see <see cref="Node.PropagateNotification"/>).</summary>
+    /// <summary>Receives the notifications sent to this object; the stand-in sends none.</summary>
     public virtual void _Notification(int what)
     {
     }
@@ -94,8 +94,6 @@ public enum Error : long
 {
     /// <summary>No error.</summary>
     Ok = 0,
-    /// <summary>A generic failure.</summary>
-    Failed = 1,
     /// <summary>Not available here.</summary>
     Unavailable = 2,
     /// <summary>The file does not exist.</summary>
@@ -104,8 +102,6 @@ public enum Error : long
     FileCantOpen = 12,
     /// <summary>The file cannot be written.</summary>
     FileCantWrite = 13,
-    /// <summary>The file cannot be read.</summary>
-    FileCantRead = 14,
     /// <summary>Cannot open.</summary>
     CantOpen = 19,
     /// <summary>The text could not be parsed.</summary>

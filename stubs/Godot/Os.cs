@@ -65,10 +65,6 @@ public static class DisplayServer
     {
         /// <summary>A normal window.</summary>
         Windowed = 0,
-        /// <summary>Minimized.</summary>
-        Minimized = 1,
-        /// <summary>Maximized.</summary>
-        Maximized = 2,
         /// <summary>Borderless full screen.</summary>
         Fullscreen = 3,
         /// <summary>Exclusive full screen.</summary>
@@ -99,29 +95,29 @@ public static class DisplayServer
     public static bool IsTouchscreenAvailable() => false;
 
     /// <summary>-1: no rate to report.</summary>
-    public static float ScreenGetRefreshRate(int screen = -1) => -1f;
+    public static float ScreenGetRefreshRate() => -1f;
 
     /// <summary>An empty rectangle: no screen.</summary>
     public static Rect2I ScreenGetUsableRect(int screen = -1) => new();
 
     /// <summary>0.</summary>
-    public static int WindowGetCurrentScreen(int windowId = 0) => 0;
+    public static int WindowGetCurrentScreen() => 0;
 
     /// <summary>Windowed.</summary>
-    public static WindowMode WindowGetMode(int windowId = 0) => WindowMode.Windowed;
+    public static WindowMode WindowGetMode() => WindowMode.Windowed;
 
     /// <summary>Does nothing headless.</summary>
-    public static void WindowSetMode(WindowMode mode, int windowId = 0)
+    public static void WindowSetMode(WindowMode mode)
     {
     }
 
     /// <summary>Does nothing headless.</summary>
-    public static void WindowSetPosition(Vector2I position, int windowId = 0)
+    public static void WindowSetPosition(Vector2I position)
     {
     }
 
     /// <summary>Does nothing headless.</summary>
-    public static void WindowSetSize(Vector2I size, int windowId = 0)
+    public static void WindowSetSize(Vector2I size)
     {
     }
 

@@ -29,9 +29,6 @@ public readonly struct Variant
     public static implicit operator Variant(bool from) => new(from);
 
     /// <summary>An integer.</summary>
-    public static implicit operator Variant(int from) => new((long)from);
-
-    /// <summary>An integer.</summary>
     public static implicit operator Variant(long from) => new(from);
 
     /// <summary>A float, kept as a double.</summary>
@@ -74,9 +71,6 @@ public readonly struct Variant
 
     /// <summary>The engine object held, or null.</summary>
     public GodotObject AsGodotObject() => (_value as GodotObject)!;
-
-    /// <summary>Same as <see cref="AsString"/>.</summary>
-    public override string ToString() => AsString();
 
     /// <summary>The value converted for a parameter of <paramref name="type"/> (calls by name).</summary>
     internal object? ToObject(Type type)
@@ -145,9 +139,6 @@ public sealed class NodePath
     /// <summary>The path <paramref name="path"/>.</summary>
     public NodePath(string path) => _path = path ?? "";
 
-    /// <summary>The path of a string.</summary>
-    public static implicit operator NodePath(string from) => new(from);
-
     /// <summary>The path.</summary>
     public override string ToString() => _path;
 }
@@ -164,9 +155,6 @@ public readonly struct Callable
 
     /// <summary>A callable of an action of one argument.</summary>
     public static Callable From<T0>(Action<T0> action) => new(action);
-
-    /// <summary>A callable of an action of two arguments.</summary>
-    public static Callable From<T0, T1>(Action<T0, T1> action) => new(action);
 
     /// <summary>A callable of an action of three arguments.</summary>
     public static Callable From<T0, T1, T2>(Action<T0, T1, T2> action) => new(action);

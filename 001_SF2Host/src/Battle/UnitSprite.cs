@@ -41,7 +41,6 @@ public sealed class UnitSprite
         Combatant = combatant;
         Node = node;
         EntityIndex = entityIndex;
-        MoveType = moveType;
         AnimCounter = animation;
         Place(cellX, cellY);
     }
@@ -54,9 +53,6 @@ public sealed class UnitSprite
 
     /// <summary>Its place among the battle's entities, in the order the sprites were made.</summary>
     public int EntityIndex { get; }
-
-    /// <summary>The combatant's move type.</summary>
-    public int MoveType { get; }
 
     /// <summary>The facing it is drawn in.</summary>
     public int Facing { get; set; } = 3;

@@ -4,7 +4,6 @@ namespace SF2.Host.Battle;
 public enum ViewStage
 {
     None,
-    Idle,
     Observe,
     Steer,
     Menu,

@@ -51,9 +51,13 @@ public partial class FieldMenuScreen : QuestionScreen, IGameFrameTick
     /// <summary>True while a menu run goes on or its windows are still on screen.</summary>
     public bool Open => _run is not null || _slides.Any;
 
+    /// <summary>The menus opened, for the report.</summary>
     public int MenusOpened { get; private set; }
+    /// <summary>The messages shown, for the report.</summary>
     public int MessagesShown { get; private set; }
+    /// <summary>The questions asked, for the report.</summary>
     public int QuestionsAsked { get; private set; }
+    /// <summary>The answers given, for the report.</summary>
     public int AnswersGiven { get; private set; }
 
     /// <inheritdoc/>

@@ -45,9 +45,11 @@ public partial class ServiceScreen : QuestionScreen, IGameFrameTick
     /// in order, for the host to play once the screen has finished.</summary>
     public IReadOnlyList<GameEvent> Leftover => _leftover;
 
-    /// <summary>The questions answered, the lines shown and the saves asked for.</summary>
+    /// <summary>The questions answered.</summary>
     public int AnswersGiven { get; private set; }
+    /// <summary>The lines shown.</summary>
     public int MessagesShown { get; private set; }
+    /// <summary>The saves asked for.</summary>
     public int SavesMade { get; private set; }
 
     private readonly Queue<MessageShown> _messages = new();

@@ -110,7 +110,7 @@ public sealed class SoakMonkey
         int roll = _rng.Next(100);
         switch (context.Screen)
         {
-            case SoakScreen.SegaLogo:
+            case SoakScreen.Logo:
             case SoakScreen.Intro:
             case SoakScreen.Title:
                 if (roll < 50) return (new[] { Button.C }, Tap());

@@ -4,7 +4,7 @@ namespace SF2.Host.Soak;
 public enum SoakScreen
 {
     Other,
-    SegaLogo,
+    Logo,
     Intro,
     StartMenu,
     Title,

@@ -27,7 +27,7 @@ public static class ItemTableImporter
                 rom.U16(at + 6), (ItemTypeFlags)rom.U8(at + 8), new SpellEntry(rom.U8(at + 9)),
                 effects.MoveToImmutable())
             {
-                // An item missing from the break list never breaks, so it keeps the default type.
+                // An item missing from the break list never breaks.
                 BreakType = breakTypes.GetValueOrDefault(id),
             });
         }

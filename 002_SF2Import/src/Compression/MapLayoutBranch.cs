@@ -10,11 +10,9 @@ public enum MapLayoutBranch
     /// </summary>
     NewBlock = 0,
 
-    /// <summary>A run of cells, each a copy of the cell one row up.</summary>
-    RunFromAbove = 1,
+    CopyAbove = 1,
 
-    /// <summary>A run of cells, each a copy of its left neighbour.</summary>
-    RunFromLeft = 2,
+    CopyLeft = 2,
 
     LeftHistory = 3,
 

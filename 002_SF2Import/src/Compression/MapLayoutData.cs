@@ -118,7 +118,7 @@ public static class MapLayoutData
 
 					RecordEntry(
 						branches,
-						fromLeft ? MapLayoutBranch.RunFromLeft : MapLayoutBranch.RunFromAbove);
+						fromLeft ? MapLayoutBranch.CopyLeft : MapLayoutBranch.CopyAbove);
 				}
 			}
 			else

@@ -25,7 +25,7 @@ public static partial class MapGraphicsImporter
             throw new NotSupportedException($"The tile animation at ${address:X} copies {copyTiles} tiles of tileset {tileset}, which has {tileSet.TileCount}: the ROM would copy stale buffer bytes.");
         // Only the first copyTiles tiles are kept, so a step's SourceTile indexes this trimmed set
         // and not the whole tileset.
-        var source = new TileSet(ImmutableArray.Create<byte>(tileSet.Pixels.Slice(0, copyTiles * MdPatterns.TilePixels)));
+        var source = new TileSet(ImmutableArray.Create<byte>(tileSet.Pixels.Slice(0, copyTiles * TileSet.PixelsPerTile)));
 
         var steps = ImmutableArray.CreateBuilder<TileAnimationStep>();
         uint entry = address + 4;

@@ -77,9 +77,9 @@ public static class MapSpriteImporter
             int row = tileIndex % 3;
             // Frame 0 uses tiles 0-8 and frame 1 uses tiles 9-17.
             var tile = tiles.Tile(frame * 9 + tileIndex);
-            for (int y = 0; y < MdPatterns.TileHeight; y++)
-                for (int x = 0; x < MdPatterns.TileWidth; x++)
-                    pixels[(row * MdPatterns.TileHeight + y) * 24 + column * MdPatterns.TileWidth + x] = tile[y * MdPatterns.TileWidth + x];
+            for (int y = 0; y < TileSet.TileSize; y++)
+                for (int x = 0; x < TileSet.TileSize; x++)
+                    pixels[(row * TileSet.TileSize + y) * 24 + column * TileSet.TileSize + x] = tile[y * TileSet.TileSize + x];
         }
         return new IndexedImage(24, 24, pixels.MoveToImmutable());
     }

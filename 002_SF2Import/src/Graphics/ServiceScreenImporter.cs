@@ -13,26 +13,15 @@ namespace SF2.Import.Graphics;
 /// A diamond menu is one entry of <c>pt_tiles_Menu</c>
 /// (<see cref="BattleUiImporter.MenuTilesPointerTable"/>) and one of the menu name table
 /// (<see cref="BattleUiImporter.MenuNamesPointerTable"/>), drawn from the icon tiles that
-/// a long cell points at. The code names that cell for two menus only: the battle's main
-/// menu (<see cref="BattleUiImporter.PointerToMainMenuTiles"/>) and the item menu
-/// (<see cref="BattleSelectionImporter.PointerToItemMenuTiles"/>). The field menu and the
-/// shop screen have no address in the code at all.
+/// a long cell points at. Of the menus the services open, the code names that cell for the
+/// item menu only (<see cref="BattleSelectionImporter.PointerToItemMenuTiles"/>). The field
+/// menu and the shop screen have no address in the code at all.
 /// </remarks>
 public static class ServiceScreenImporter
 {
     /// <summary>
-    /// The menus in <c>pt_tiles_Menu</c>: the menu name table follows it directly, so the
-    /// table holds ($11180 - $1115C) / 4 = 9 longs.
-    /// </summary>
-    public const int MenuCount =
-        (int)(BattleUiImporter.MenuNamesPointerTable - BattleUiImporter.MenuTilesPointerTable) / 4;
-
-    /// <summary>The menu index the battle's main menu is read with (<see cref="BattleUiImporter"/>).</summary>
-    public const int MainMenuIndex = 1;
-
-    /// <summary>
-    /// A diamond menu whose tile pointer cell the code names: the battle's main menu and the
-    /// item menu. Every other menu throws <see cref="NotSupportedException"/>.
+    /// A diamond menu whose tile pointer cell the code names: the item menu. Every other menu
+    /// throws <see cref="NotSupportedException"/>.
     /// </summary>
     /// <param name="rom">The ROM image.</param>
     /// <param name="menuIndex">The menu's index in <c>pt_tiles_Menu</c>.</param>
@@ -44,16 +33,13 @@ public static class ServiceScreenImporter
     /// <see cref="BattleUiImporter.BuildDiamondTiles"/> builds them) and its four names.
     /// </summary>
     /// <param name="rom">The ROM image.</param>
-    /// <param name="menuIndex">The menu's index in <c>pt_tiles_Menu</c>, 0 to 8.</param>
+    /// <param name="menuIndex">The menu's index in <c>pt_tiles_Menu</c>.</param>
     /// <param name="pointerToTiles">
     /// The long cell that holds the address of the menu's icon tiles; icon n starts
     /// n * <see cref="BattleUiImporter.IconBytes"/> bytes after that address.
     /// </param>
     public static BattlefieldMenuGraphics ImportDiamondMenu(RomImage rom, int menuIndex, uint pointerToTiles)
     {
-        if ((uint)menuIndex >= MenuCount)
-            throw new ArgumentOutOfRangeException(nameof(menuIndex), $"pt_tiles_Menu has {MenuCount} menus (0-{MenuCount - 1}).");
-
         // Read the same way as the battle's main menu: the entry packs four icon numbers, most
         // significant byte first, and bit 31 marks it as such a list.
         var entry = rom.U32(BattleUiImporter.MenuTilesPointerTable + 4u * (uint)menuIndex);
@@ -99,12 +85,11 @@ public static class ServiceScreenImporter
             "The shop screen's inventory layout, price tag and highlight tiles have no address in the code.");
 
     /// <summary>
-    /// The long cell that points at a menu's icon tiles, for the two menus the code names it
-    /// for.
+    /// The long cell that points at a menu's icon tiles, for the item menu, the one the code
+    /// names it for.
     /// </summary>
     private static uint TilePointerCell(int menuIndex) => menuIndex switch
     {
-        MainMenuIndex => BattleUiImporter.PointerToMainMenuTiles,
         BattleSelectionImporter.ItemMenuIndex => BattleSelectionImporter.PointerToItemMenuTiles,
         _ => throw new NotSupportedException(
             $"The cell that points at diamond menu {menuIndex}'s icon tiles is not named in the code; " +

@@ -6,8 +6,4 @@ namespace SF2.Import.Text;
 /// <summary>
 /// Provenance records where each string came from and is diagnostic only.
 /// </summary>
-public sealed record TextImport(TextData Data, ImmutableArray<StringProvenance> Provenance, ImmutableArray<uint> BankAddresses)
-{
-    /// <summary>Strings in every bank but the last; a string's global id is bank * StringsPerBank + index.</summary>
-    public const int StringsPerBank = TextRomLayout.StringsPerFullBank;
-}
+public sealed record TextImport(TextData Data, ImmutableArray<StringProvenance> Provenance, ImmutableArray<uint> BankAddresses);

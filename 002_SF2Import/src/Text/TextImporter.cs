@@ -35,7 +35,7 @@ public static class TextImporter
             int index = 0;
             // A string is one length byte and that many bytes of encoded symbols; the bank's strings
             // stop once fewer than two bytes are left before its end.
-            while (index < TextImport.StringsPerBank && cursor + 2 <= bankEnd)
+            while (index < TextRomLayout.StringsPerFullBank && cursor + 2 <= bankEnd)
             {
                 int length = rom.U8(cursor);
                 // A zero length is rejected even when it fits, as is a string that runs past the
@@ -49,7 +49,7 @@ public static class TextImporter
 
                 // Global IDs are bank * StringsPerBank + index. They stay contiguous only because
                 // every bank but the last must be full.
-                int global = bank * TextImport.StringsPerBank + index;
+                int global = bank * TextRomLayout.StringsPerFullBank + index;
                 strings.Add(new GameString(global, tokens.ToArray().ToImmutableArray()));
                 // Records the length byte's address, the declared length and the bytes the decoder
                 // loaded.
@@ -64,9 +64,9 @@ public static class TextImporter
             if (cursor > bankEnd || bankEnd - cursor > 1)
                 throw new InvalidDataException(
                     $"Text bank {bank}: strings end at ${cursor:X} but the bank ends at ${bankEnd:X}.");
-            if (bank + 1 < bankAddresses.Length && index != TextImport.StringsPerBank)
+            if (bank + 1 < bankAddresses.Length && index != TextRomLayout.StringsPerFullBank)
                 throw new InvalidDataException(
-                    $"Text bank {bank} holds {index} strings; only the last bank may hold fewer than {TextImport.StringsPerBank}.");
+                    $"Text bank {bank} holds {index} strings; only the last bank may hold fewer than {TextRomLayout.StringsPerFullBank}.");
         }
 
         var data = new TextData(strings.ToImmutable(), map, FontImporter.Import(rom));

@@ -1,4 +1,5 @@
 using SF2.Core.Data.Graphics;
+
 namespace SF2.Core.Data;
 
 /// <summary>

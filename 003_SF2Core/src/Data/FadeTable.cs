@@ -1,5 +1,5 @@
-using SF2.Core.Data.Graphics;
 using System.Collections.Immutable;
+using SF2.Core.Data.Graphics;
 
 namespace SF2.Core.Data;
 

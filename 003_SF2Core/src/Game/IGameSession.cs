@@ -1,5 +1,3 @@
-using SF2.Core.Battle.Loop;
-
 namespace SF2.Core.Game;
 
 /// <summary>A running game: the story's or the marathon's.</summary>
@@ -14,15 +12,6 @@ public interface IGameSession
     /// <summary>The question waiting for its answer, or null when none is.</summary>
     Question? Pending { get; }
 
-    /// <summary>The running battle, or null outside <see cref="GameMode.Battle"/>.</summary>
-    BattleSession? Battle { get; }
-
     /// <summary>Answers the pending question and runs on until the next one, returning what was shown.</summary>
     IReadOnlyList<GameEvent> Answer(Answer answer);
-
-    /// <summary>Leaves a finished battle and returns what was shown on the way out.</summary>
-    IReadOnlyList<GameEvent> EndBattle();
-
-    /// <summary>Suspends the running battle and ends the session, returning the state to save.</summary>
-    GameState SuspendBattle();
 }

@@ -406,7 +406,7 @@ public sealed class MarathonSession : IGameSession
         {
             switch (join.Kind)
             {
-                case MarathonJoinKind.JoinPlayerControlled:
+                case MarathonJoinKind.Join:
                 case MarathonJoinKind.JoinWithAi:
                     // An ally already in Joined does not join again, but a JoinWithAi for it still
                     // switches its AI control on.

@@ -1,5 +1,6 @@
-using SF2.Core.Data.Graphics;
 using SF2.Core.Data;
+using SF2.Core.Data.Graphics;
+
 namespace SF2.Core.Graphics;
 
 /// <summary>

@@ -1,7 +1,7 @@
-using SF2.Core.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SF2.Core.Data;
 using SF2.Core.Data.Graphics;
 
 namespace SF2.Core.Script;

@@ -63,7 +63,7 @@ public sealed record MovePath(int Actor, IReadOnlyList<GridPoint> Cells);
 /// <see cref="State"/> read before the call stays as it was. The menus, targets and ranges are
 /// worked out on a fork of the machine, so asking never touches the grids of the pending turn.
 /// </remarks>
-public sealed partial class BattleSession
+public sealed class BattleSession
 {
     /// <summary>index = <c>ITEM_NOTHING</c>: an empty item slot.</summary>
     const int NoItem = 127;

@@ -1,4 +1,3 @@
-
 namespace SF2.Core.Battle.Loop;
 
 /// <summary>

@@ -1,4 +1,3 @@
-
 namespace SF2.Core.Battle.Loop;
 
 /// <summary>レベルが上がり、成長が反映された時に発生するイベントです。</summary>

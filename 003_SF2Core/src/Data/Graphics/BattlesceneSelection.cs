@@ -1,6 +1,6 @@
-using SF2.Core.Battle.Loop;
 using System;
 using SF2.Core.Battle;
+using SF2.Core.Battle.Loop;
 using SF2.Core.Battle.Rules;
 
 namespace SF2.Core.Data.Graphics;

@@ -2,9 +2,7 @@ namespace SF2.Core.Field.Events;
 
 /// <summary>
 /// A ROM routine that a map event handler calls (<c>JSR</c>/<c>JMP</c>). SF2.Import's
-/// HandlerRoutines ties each registered routine to its ROM address; the handler decoder and
-/// encoder also name some of those routines after the idiom they take part in, and those names
-/// stand here as aliases of the registered routine, so that both sides meet on one value.
+/// HandlerRoutines ties each registered routine to its ROM address.
 /// </summary>
 public enum MapEventRoutine
 {

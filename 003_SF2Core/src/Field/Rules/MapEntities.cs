@@ -1,10 +1,10 @@
-using SF2.Core.Data;
 using System;
 using System.Collections.Immutable;
 using System.Linq;
 using SF2.Core.Battle;
 using SF2.Core.Battle.Loop;
 using SF2.Core.Battle.Rules;
+using SF2.Core.Data;
 using SF2.Core.Data.Battles;
 using SF2.Core.Data.Graphics;
 using SF2.Core.Data.MapSetups;
