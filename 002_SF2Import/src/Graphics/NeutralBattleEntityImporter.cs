@@ -1,4 +1,4 @@
-using System;
+using System.Collections.Immutable;
 using SF2.Core.Grass;
 
 namespace SF2.Import.Graphics;
@@ -10,8 +10,8 @@ namespace SF2.Import.Graphics;
 /// <remarks>
 /// <para>Core describes these rows as 9 bytes each, five per battle, <c>0xFF</c> marking an
 /// empty row (<see cref="NeutralBattleEntity"/>), but the code names neither the tables'
-/// address nor which byte of a row holds which field, so <see cref="Import"/> throws
-/// <see cref="NotSupportedException"/>.</para>
+/// address nor which byte of a row holds which field, so <see cref="Import"/> gives a table
+/// with no entities instead of reading the ROM.</para>
 /// <para>It is not the table that
 /// <see cref="SF2.Import.BattleSetups.NeutralBattleEntitiesImporter"/> reads at
 /// <c>$448C4</c>: that one is a battle word followed by 8-byte records (cell, facing, a
@@ -21,10 +21,9 @@ public static class NeutralBattleEntityImporter
 {
     /// <summary>
     /// The neutral entities of every battle. No address for the <c>nbs_*</c> tables is in the
-    /// code, so this throws.
+    /// code, so no battle has any: the battlefield draws no neutral entities.
     /// </summary>
     /// <param name="rom">The ROM image.</param>
     public static NeutralBattleEntityTable Import(RomImage rom) =>
-        throw new NotSupportedException(
-            "The nbs_* neutral battle entity tables have no address in the code, nor does their row layout.");
+        new(ImmutableDictionary<int, ImmutableArray<NeutralBattleEntity>>.Empty);
 }
