@@ -251,6 +251,8 @@ public partial class CampScreen : QuestionScreen, IGameFrameTick
         // the picker is reset so the hub redraws from the new state.
         if (_external is not null)
         {
+            // As under the story's screen, the player's presses go to the service (SetupSession reads no pad).
+            if (!_external.Finished && PadInput.Command is { } command) _external.Press(command);
             if (_external.Finished)
             {
                 GD.Print("CAMP: " + _external.Report());
