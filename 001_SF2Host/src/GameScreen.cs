@@ -18,9 +18,10 @@ namespace SF2.Host;
 /// <summary>
 /// The story mode's screen: one <see cref="GameSession"/> played through the screens that show
 /// it. The field walks the session's steps and plays what they tell (its scenes, lines and yes/no
-/// prompts) on a <see cref="FieldScriptPlayer"/>; a question the field has no window for — the
-/// church, the shop, the field menu — opens a <see cref="ServiceScreen"/> on the session; a battle
-/// the field starts goes to the host's battle screen and, once finished, back to the field.
+/// prompts) on a <see cref="FieldScriptPlayer"/>; the field menu opens on the field's own
+/// <see cref="FieldMenuScreen"/>, and the church, the shop and the caravan on a
+/// <see cref="ServiceScreen"/>, both answering the session; a battle the field starts goes to the
+/// host's battle screen and, once finished, back to the field.
 /// </summary>
 public partial class GameScreen : Node2D, IGameFrameTick
 {
@@ -61,10 +62,11 @@ public partial class GameScreen : Node2D, IGameFrameTick
     /// <summary>The session this screen plays.</summary>
     public GameSession Session => _session;
 
-    /// <summary>The screen up takes a press: the battle, the service, or the field to walk on.</summary>
+    /// <summary>The screen up takes a press: the battle, the service, the field menu, or the field to walk on.</summary>
     public bool InputReady =>
         _battleScreen is { } battle ? battle.InputReady
         : _service is { } service ? service.InputReady
+        : _menu is { } menu ? menu.InputReady
         : Walkable && _field!.InputReady;
 
     /// <summary>A press is awaited anywhere: what <see cref="InputReady"/> says, or a scene's prompt.</summary>
@@ -77,6 +79,7 @@ public partial class GameScreen : Node2D, IGameFrameTick
     public bool Settled =>
         _battleScreen is { } battle ? battle.Settled
         : _service is { } service ? service.Settled
+        : _menu is { } menu ? menu.Settled
         : _script is { } script ? !script.Running || script.PressReady
         : _field?.Settled ?? true;
 
@@ -89,6 +92,8 @@ public partial class GameScreen : Node2D, IGameFrameTick
     private FieldScreen? _field;
     private FieldScriptPlayer? _script;
     private ServiceScreen? _service;
+    /// <summary>The field's menu screen while it runs a menu of the session, until the field has taken what it did.</summary>
+    private FieldMenuScreen? _menu;
     private BattleScreen? _battleScreen;
     /// <summary>What opens once the playing scene ends: the service's events, from its first one.</summary>
     private (IReadOnlyList<GameEvent> Events, int First, GameState Before)? _serviceDue;
@@ -175,6 +180,12 @@ public partial class GameScreen : Node2D, IGameFrameTick
             if (service.Finished) CloseService();
             return;
         }
+        // The field menu has closed: the field takes what the session did and the events the menu did not show.
+        if (_menu is { Open: false } menu)
+        {
+            _menu = null;
+            Present(menu.Leftover);
+        }
         _log?.Tick();
     }
 
@@ -224,8 +235,8 @@ public partial class GameScreen : Node2D, IGameFrameTick
     private void Present(IReadOnlyList<GameEvent> events)
     {
         var pending = _session.Pending;
-        // Lines that open a service belong to the service's screen: the run of lines just before
-        // its question.
+        // Lines that open a service or the field menu belong to its screen: the run of lines just
+        // before its question.
         var end = events.Count;
         if (IsServiceQuestion(pending))
             while (end > 0 && events[end - 1] is MessageShown or SpeakerSet or SpeakerPortraitOpened or SaveRequested)
@@ -246,7 +257,7 @@ public partial class GameScreen : Node2D, IGameFrameTick
         Next();
     }
 
-    /// <summary>A question whose window is the service screen's.</summary>
+    /// <summary>A question whose window is the service screen's or the field menu screen's.</summary>
     private static bool IsServiceQuestion(Question? question) =>
         question is DiamondMenuQuestion or MembersListQuestion or ShopScreenQuestion or EquipMenuQuestion;
 
@@ -388,10 +399,22 @@ public partial class GameScreen : Node2D, IGameFrameTick
         }
     }
 
-    /// <summary>The church, the shop or the field's menus, on the service screen over the field.</summary>
+    /// <summary>
+    /// The church, the shop or the caravan on the service screen over the field, and the field
+    /// menu's questions on the field's own menu screen; either shows the events from
+    /// <paramref name="first"/> on.
+    /// </summary>
     private void OpenService(IReadOnlyList<GameEvent> events, int first, GameState before)
     {
         var menu = (_session.Pending as DiamondMenuQuestion)?.Menu;
+        if (menu is not (DiamondMenu.Church or DiamondMenu.Shop or DiamondMenu.Caravan))
+        {
+            _menu = _field!.GameMenuScreen();
+            _menu.Begin(new SessionMenuRun(_session) { Opened = events.Skip(first).ToList() });
+            _services++;
+            GD.Print($"STORY: the field menu opens on map {_session.State.Saved.Map}.");
+            return;
+        }
         var kind = menu == DiamondMenu.Church ? ServiceKind.Church : ServiceKind.Shop;
         int? portrait = null;
         if (menu is DiamondMenu.Church or DiamondMenu.Shop)

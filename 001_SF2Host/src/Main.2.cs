@@ -13,6 +13,7 @@ using SF2.Core.Sound;
 using SF2.Host.Audio;
 using SF2.Host.Battle;
 using SF2.Host.Camp;
+using SF2.Host.Field;
 using SF2.Host.Marathon;
 using SF2.Host.Options;
 using SF2.Host.Services;
@@ -52,12 +53,13 @@ public partial class Main : Node2D, IGameFrameTick
         if (!story)
             _storyData = null;
         _storyPending = story && _storyData == null;
-        // --auto-text steps the text of the battle, witch, camp and service screens.
+        // --auto-text steps the text of the battle, witch, camp, service and field menu screens.
         bool probe = _args.ContainsKey("auto-text");
         SessionView.AutoText = probe;
         WitchScreen.AutoText = probe;
         CampScreen.AutoText = probe;
         ServiceScreen.AutoText = probe;
+        FieldMenuScreen.AutoText = probe;
         WitchScreen.LogSteps = _args.ContainsKey("debug-log");
         var name = _args.GetValueOrDefault("name") ?? "BOWIE";
         var difficulty = _args.TryGetValue("difficulty", out var d)

@@ -29,6 +29,7 @@ public partial class FieldMenuScreen : QuestionScreen, IGameFrameTick
     private const int NoItem = 127, NoSpell = 63;
 
     private readonly Queue<GameEvent> _events = new();
+    private List<GameEvent> _leftover = new();
     private Func<GameState> _state = null!;
     private Action<GameState>? _commit;
     private IMenuRun? _run;
@@ -50,6 +51,16 @@ public partial class FieldMenuScreen : QuestionScreen, IGameFrameTick
 
     /// <summary>True while a menu run goes on or its windows are still on screen.</summary>
     public bool Open => _run is not null || _slides.Any;
+
+    /// <summary>Takes a press: a menu run shows a line or a question, and nothing slides.</summary>
+    public bool InputReady => _run is not null && !_slides.Busy && (_message is not null || _question is not null);
+
+    /// <summary>Nothing slides, types or waits to be typed.</summary>
+    public bool Settled => !_slides.Busy && _message is null && !Typing && _events.Count == 0;
+
+    /// <summary>The events of the last menu run this screen does not show (a map's entry after
+    /// EGRESS, a map script), in order, for a game's host to play once the menu has closed.</summary>
+    public IReadOnlyList<GameEvent> Leftover => _leftover;
 
     /// <summary>The menus opened, for the report.</summary>
     public int MenusOpened { get; private set; }
@@ -90,6 +101,7 @@ public partial class FieldMenuScreen : QuestionScreen, IGameFrameTick
         run ??= new ServiceMenuRun(new ServiceRun(
             context => FieldMenuRules.FieldMenu(context, _content.FieldData.Menu(context.State)), _state()));
         _run = run;
+        _leftover = new();
         MenusOpened++;
         ClearWindows();
         IReadOnlyList<GameEvent> opened;
@@ -240,6 +252,7 @@ public partial class FieldMenuScreen : QuestionScreen, IGameFrameTick
                 break;
             default:
                 GD.Print($"FIELD MENU not shown: {e.GetType().Name}");
+                _leftover.Add(e);
                 break;
         }
     }

@@ -182,9 +182,16 @@ public partial class FieldScreen
 
     public string MenuReport() => _menu?.Report() ?? "";
 
-    /// <summary>The menu's end state becomes the field's.</summary>
+    /// <summary>
+    /// The menu's end state becomes the field's. Under a game the session keeps it, and the game's
+    /// screen hands it to the field (<see cref="Adopt"/>) once the menu has closed.
+    /// </summary>
     private void CommitMenu(GameState end)
     {
+        if (_game is not null)
+        {
+            return;
+        }
         FieldState field = _state.Field!;
         FieldState source = end.Field!;
         // The menu's arrays are taken as they are, not copied; the area is not taken.

@@ -4,13 +4,14 @@ namespace SF2.Host.Field;
 /// stay in lock-step because every client runs the identical state machine.</summary>
 public sealed class SessionMenuRun(GameSession session) : IMenuRun
 {
-    public GameState State => session.State;
+    /// <summary>The game as the menu left it: the session's copy while it asks, else its state.</summary>
+    public GameState State => session.Waiting ?? session.State;
     public Question? Pending => session.Pending;
     /// <summary>
     /// Finished means no question is pending.
     /// </summary>
     public bool Finished => session.Pending is null;
-    /// <summary>The events of the <see cref="GameSession"/>'s own construction (its opening reveal).</summary>
+    /// <summary>The events the menu opens with: those the <see cref="GameSession"/> told when it opened it.</summary>
     public IReadOnlyList<GameEvent> Opened { get; init; } = Array.Empty<GameEvent>();
     /// <summary>
     /// Start never advances the session; it only returns the opening events, empty unless Opened
