@@ -111,7 +111,7 @@ internal static class TinyField
     }
 
     /// <summary>A library of one looping line, which every well-known label names.</summary>
-    static ActscriptLibrary Actscripts()
+    public static ActscriptLibrary Actscripts()
     {
         var loop = new ActLabel(0);
         var program = new ActscriptProgram([new ActLine([loop], new ActBranch(loop))]);
