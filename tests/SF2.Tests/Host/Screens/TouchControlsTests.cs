@@ -6,15 +6,11 @@ namespace SF2.Tests.Host.Screens;
 [Collection(nameof(StandIn))]
 public class TouchControlsTests
 {
-    static readonly string[] PadActions = ["sf2_up", "sf2_down", "sf2_left", "sf2_right", "sf2_a", "sf2_b", "sf2_c", "sf2_start"];
-
     /// <summary>A tree with the pad's key latch and the touch controls, its window the game's own size.</summary>
     static (SceneTree Tree, TouchControls Touch) Game()
     {
-        SceneTree tree = StandIn.Tree();
+        SceneTree tree = HostKeys.Fresh();
         tree.Root.Size = tree.Root.ContentScaleSize = new Vector2I(TouchControls.ViewWidth, TouchControls.ViewHeight);
-        PadInput.Reset();
-        foreach (string action in PadActions) Input.ActionRelease(action);   // none left held by an earlier tree
         tree.Root.AddChild(new PadInput.PadLatch());
         var touch = new TouchControls();
         tree.Root.AddChild(touch);
