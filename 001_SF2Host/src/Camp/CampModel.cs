@@ -25,7 +25,7 @@ public static class CampModel
         state.Rng = new RngState(seed, 0);
         NewGame.Run(game, data.Battle);
         if (scenario is null)
-            state = PartyPreset.Apply(state, data);
+            state = PartyPreset.Apply(state, data, PartyPreset.BattleLevel(data, battle));
         else
             Fixture(state, data, scenario);
         state.Battle = null;

@@ -161,7 +161,7 @@ public sealed partial class IntroScreen : Node2D, IGameFrameTick
         var report = _field.ScriptReport();
         // A refused script leaves _done false and _finished uninvoked, so the intro halts here
         // until Start, a tap or a click skips it.
-        if (report.StartsWith("FIELD SCRIPT REFUSED", StringComparison.Ordinal))
+        if (report.StartsWith("refused: ", StringComparison.Ordinal))
         {
             GD.Print($"INTRO: script {_index + 1} was refused, the intro stops: {report}");
             _running = false;

@@ -128,7 +128,7 @@ public static class FieldMenuRules
             // MP.
             if (spellIndex == SpellEgress && IsOverworld(game.Saved.Map))
             {
-                Egress(context, data, member);
+                Egress(context, data, member, spellIndex, level);
                 return true;
             }
             FieldText.Say(context, NothingHappened, []);
@@ -150,7 +150,7 @@ public static class FieldMenuRules
         SayCastSpell(context, caster, spellIndex, level);
         // MP is spent once a target is picked, before the status is read, so a cast that cures
         // nothing still costs MP.
-        DecreaseMp(game.Saved, data, caster);
+        DecreaseMp(game.Saved, data, caster, spellIndex, level);
 
         Combatant combatant = Combatant(game.Saved, member);
         StatusEffects status = combatant.Status;
@@ -187,10 +187,10 @@ public static class FieldMenuRules
 
     /// <summary>Spends the caster's MP and warps to the save point chosen for the egress map, placing the raft when the
     /// save point names one.</summary>
-    private static void Egress(ServiceContext context, FieldMenuData data, int caster)
+    private static void Egress(ServiceContext context, FieldMenuData data, int caster, int spellIndex, int level)
     {
         GameState game = context.State;
-        DecreaseMp(game.Saved, data, caster);
+        DecreaseMp(game.Saved, data, caster, spellIndex, level);
         var (placement, raft) = Savepoints.GetSavepointForMap(game.Saved, data.Exits, game.EgressMap);
         // A save point without a raft keeps the current raft.
         if (raft is not null)
@@ -459,10 +459,10 @@ public static class FieldMenuRules
         return null;
     }
 
-    /// <summary>Subtracts the spell cost from the caster's MP, clamped.</summary>
-    private static void DecreaseMp(BattleState state, FieldMenuData data, int caster)
+    /// <summary>Subtracts the cost of the spell cast, at the level cast, from the caster's MP, clamped.</summary>
+    private static void DecreaseMp(BattleState state, FieldMenuData data, int caster, int spellIndex, int level)
     {
-        int cost = data.Battle.Spells.Find(new SpellEntry(0)).MpCost;
+        int cost = data.Battle.Spells.Find(new SpellEntry((byte)(spellIndex | (level - 1) << 6))).MpCost;
         Combatant combatant = Combatant(state, caster);
         combatant.Mp = BattleDerivedStats.DecreaseAndClampByte(combatant.Mp, cost, combatant.MpMax);
     }

@@ -56,7 +56,7 @@ public class StoryMenuTests
         HostKeys.Press(tree, Key.Left, Key.C, Key.C, Key.C, Key.Down, Key.C, Key.X);
 
         Assert.False(session.State.Saved.Combatants[1].Status.Poison);
-        Assert.True(session.State.Saved.Combatants[0].Mp < 10);
+        Assert.Equal(10 - 4, session.State.Saved.Combatants[0].Mp);      // DETOX's own cost, not HEAL's
         tree.Finish();
     }
 

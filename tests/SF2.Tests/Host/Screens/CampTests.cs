@@ -1,4 +1,9 @@
+using System.Collections.Immutable;
+using SF2.Core.Battle;
+using SF2.Core.Data;
+using SF2.Core.Data.Battles;
 using SF2.Core.Game;
+using SF2.Host.Camp;
 
 namespace SF2.Tests.Host.Screens;
 
@@ -65,5 +70,26 @@ public class CampTests
         Assert.Equal([Party.Sword], camp.State.Saved.CaravanItems.Select(i => (int)i));
         Assert.Contains(Party.Gem, camp.State.Saved.Combatants[0].Items.Select(s => s.Item));
         Assert.DoesNotContain(Party.Sword, camp.State.Saved.Combatants[0].Items.Select(s => s.Item));
+    }
+
+    /// <summary>The camp that <c>--camp 1</c> opens: battle 0 has no enemy (level 1), battle 1 one enemy of level 5.</summary>
+    [Fact]
+    public void TheCampsPresetPartyIsBuiltForTheBattleItServes()
+    {
+        var none = new PlacementBehavior(MoveOrder.None, 0, MoveOrder.None, 0, 0);
+        EnemyDefinition foe = new(0, 0, 0, 5, 10, 0, 5, 5, 5, 4, 0, 0, [], [], 0, 0, 0);
+        var data = Party.Marathon().Battle with
+        {
+            Setups = [new BattleSetup(0, [], [], [], []), new BattleSetup(1, [], [new EnemyPlacement(0, 3, 3, 0, new ItemSlot(Party.Nothing, false, false, false, false), none)], [], [])],
+            EnemyDefinitions = [foe],
+            RandomBattles = [],
+            NeutralEntities = [],
+            Terrains = [.. Enumerable.Range(0, 2).Select(b => new BattleTerrain(b, [.. new byte[BattleTerrain.CellCount]]))],
+            MapCoordinates = [.. Enumerable.Range(0, 2).Select(b => new BattleMapCoordinates(b, 0, 0, 0, 10, 10, null, null))],
+        };
+
+        BattleState camp = CampModel.Start(data, 1, seed: 0x1234, scenario: null);
+
+        Assert.Equal(5, camp.Combatants[0].Level);
     }
 }
