@@ -186,6 +186,8 @@ public partial class GameScreen : Node2D, IGameFrameTick
             _menu = null;
             Present(menu.Leftover);
         }
+        // A scene the field's player refused (it has logged why) is closed as a finished one is.
+        if (_script is { Running: false }) SceneDone();
         _log?.Tick();
     }
 
