@@ -56,7 +56,8 @@ public partial class GameScreen : Node2D, IGameFrameTick
     /// <summary>Every battle is fought at <see cref="M2Strength"/>, the recordings' fixed party.</summary>
     public bool M2StrengthFixture { get; init; }
 
-    /// <summary>Where the field's view starts, in cells; null for the player's place.</summary>
+    /// <summary>Where the field's view starts, in camera units, which <see cref="FieldScreen.PlaceView"/> takes (as
+    /// --field's --camera gives them); null for the player's place.</summary>
     public (int X, int Y)? StartView { get; init; }
 
     /// <summary>The session this screen plays.</summary>

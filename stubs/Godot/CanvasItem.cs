@@ -1,16 +1,12 @@
 // A plain stand-in of the Godot engine's C# API, for running the host without the engine; it is not
 // the engine itself. This file: the 2D nodes (CanvasItem, Node2D, Sprite2D, CanvasLayer, Control,
 // ColorRect, Label), materials and shaders, fonts and text enums, and RenderingServer. Nothing is
-// rendered: each canvas item keeps the draw calls of its last _Draw as a list of commands.
+// rendered: a canvas item's draw calls draw nothing.
 namespace Godot;
-
-/// <summary>One recorded draw call: the method's name (such as "DrawTexture") and its arguments in order.</summary>
-public sealed record DrawCommand(string Method, object?[] Arguments);
 
 /// <summary>A node that draws in 2D: visibility, z order, material, and its draw calls.</summary>
 public class CanvasItem : Node
 {
-    private readonly List<DrawCommand> _commands = new();
     private bool _visible = true;
     private bool _pendingUpdate;
 
@@ -37,9 +33,6 @@ public class CanvasItem : Node
 
     /// <summary>The tint of this item only (not its children).</summary>
     public Color SelfModulate { get; set; } = new(1, 1, 1, 1);
-
-    /// <summary>The draw calls of the last _Draw, in order (cleared at each redraw).</summary>
-    public IReadOnlyList<DrawCommand> DrawCommands => _commands;
 
     /// <summary>Where the item's draw calls are made; called at the frame's deferred flush after
     /// <see cref="QueueRedraw"/>, while the item is visible in the tree.</summary>
@@ -68,44 +61,48 @@ public class CanvasItem : Node
         MessageQueue.Push(RedrawCallback);
     }
 
-    /// <summary>Records an arc.</summary>
-    public void DrawArc(Vector2 center, float radius, float startAngle, float endAngle, int pointCount, Color color, float width = -1f, bool antialiased = false) =>
-        Record(nameof(DrawArc), center, radius, startAngle, endAngle, pointCount, color, width, antialiased);
+    /// <summary>Draws nothing here (the engine draws an arc).</summary>
+    public void DrawArc(Vector2 center, float radius, float startAngle, float endAngle, int pointCount, Color color, float width = -1f, bool antialiased = false)
+    {
+    }
 
-    /// <summary>Records a circle.</summary>
-    public void DrawCircle(Vector2 position, float radius, Color color, bool filled = true, float width = -1f, bool antialiased = false) =>
-        Record(nameof(DrawCircle), position, radius, color, filled, width, antialiased);
+    /// <summary>Draws nothing here (the engine draws a circle).</summary>
+    public void DrawCircle(Vector2 position, float radius, Color color, bool filled = true, float width = -1f, bool antialiased = false)
+    {
+    }
 
-    /// <summary>Records a polygon of one colour, optionally textured.</summary>
-    public void DrawColoredPolygon(Vector2[] points, Color color, Vector2[]? uvs = null, Texture2D? texture = null) =>
-        Record(nameof(DrawColoredPolygon), points, color, uvs, texture);
+    /// <summary>Draws nothing here (the engine draws a polygon of one colour, optionally textured).</summary>
+    public void DrawColoredPolygon(Vector2[] points, Color color, Vector2[]? uvs = null, Texture2D? texture = null)
+    {
+    }
 
-    /// <summary>Records a rectangle, filled or outlined.</summary>
-    public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1f, bool antialiased = false) =>
-        Record(nameof(DrawRect), rect, color, filled, width, antialiased);
+    /// <summary>Draws nothing here (the engine draws a rectangle, filled or outlined).</summary>
+    public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1f, bool antialiased = false)
+    {
+    }
 
-    /// <summary>Records a text.</summary>
+    /// <summary>Draws nothing here (the engine draws a text).</summary>
     public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, Color? modulate = null,
         TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound,
-        TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) =>
-        Record(nameof(DrawString), font, pos, text, alignment, width, fontSize, modulate ?? new Color(1, 1, 1, 1), justificationFlags, direction, orientation);
+        TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal)
+    {
+    }
 
-    /// <summary>Records a texture drawn at a position.</summary>
-    public void DrawTexture(Texture2D texture, Vector2 position, Color? modulate = null) =>
-        Record(nameof(DrawTexture), texture, position, modulate ?? new Color(1, 1, 1, 1));
+    /// <summary>Draws nothing here (the engine draws a texture at a position).</summary>
+    public void DrawTexture(Texture2D texture, Vector2 position, Color? modulate = null)
+    {
+    }
 
-    /// <summary>Records a texture drawn into a rectangle.</summary>
-    public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = null, bool transpose = false) =>
-        Record(nameof(DrawTextureRect), texture, rect, tile, modulate ?? new Color(1, 1, 1, 1), transpose);
+    /// <summary>Draws nothing here (the engine draws a texture into a rectangle).</summary>
+    public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = null, bool transpose = false)
+    {
+    }
 
     /// <inheritdoc/>
     private protected override void EnteredTree() => QueueRedraw();
 
-    private void Record(string method, params object?[] arguments) => _commands.Add(new DrawCommand(method, arguments));
-
     private void RedrawCallback()
     {
-        _commands.Clear();
         if (IsInsideTree() && IsVisibleInTree()) _Draw();
         _pendingUpdate = false;
     }
@@ -178,8 +175,6 @@ public class CanvasLayer : Node
 /// <summary>A user-interface item with a rectangle.</summary>
 public class Control : CanvasItem
 {
-    private readonly Dictionary<StringName, int> _fontSizes = new();
-
     /// <summary>How the control takes mouse events.</summary>
     public enum MouseFilterEnum : long
     {
@@ -207,14 +202,15 @@ public class Control : CanvasItem
     /// <summary>How the control takes mouse events.</summary>
     public MouseFilterEnum MouseFilter { get; set; }
 
-    /// <summary>The last anchor preset set.</summary>
-    public LayoutPreset? AnchorsPreset { get; private set; }
+    /// <summary>Sets the anchors to a preset: here nothing is laid out, so the preset is dropped.</summary>
+    public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false)
+    {
+    }
 
-    /// <summary>Sets the anchors to a preset (kept, not laid out).</summary>
-    public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false) => AnchorsPreset = preset;
-
-    /// <summary>Overrides a theme font size, such as "font_size".</summary>
-    public void AddThemeFontSizeOverride(StringName name, int fontSize) => _fontSizes[name] = fontSize;
+    /// <summary>Overrides a theme font size, such as "font_size": here no text is drawn, so the size is dropped.</summary>
+    public void AddThemeFontSizeOverride(StringName name, int fontSize)
+    {
+    }
 }
 
 /// <summary>A rectangle of one colour.</summary>
@@ -282,7 +278,7 @@ public class TextServer : GodotObject
     }
 }
 
-/// <summary>A font (no glyphs here: text is recorded, not drawn).</summary>
+/// <summary>A font (no glyphs here: text is not drawn).</summary>
 public class Font : Resource
 {
 }
@@ -299,26 +295,21 @@ public class Material : Resource
 {
 }
 
-/// <summary>A shader program's source (loaded with <see cref="GD.Load{T}"/>).</summary>
+/// <summary>A shader program (loaded with <see cref="GD.Load{T}"/>).</summary>
 public class Shader : Resource
 {
-    /// <summary>The shader's source text.</summary>
-    public string Code { get; set; } = "";
 }
 
 /// <summary>A material of a shader and the values of its uniforms.</summary>
 public class ShaderMaterial : Material
 {
-    private readonly Dictionary<StringName, Variant> _parameters = new();
-
     /// <summary>The shader.</summary>
     public Shader? Shader { get; set; }
 
-    /// <summary>Sets the uniform <paramref name="param"/>.</summary>
-    public void SetShaderParameter(StringName param, Variant value) => _parameters[param] = value;
-
-    /// <summary>The uniform's value last set (empty if never set).</summary>
-    public Variant GetShaderParameter(StringName param) => _parameters.TryGetValue(param, out Variant value) ? value : default;
+    /// <summary>Sets the uniform <paramref name="param"/>: here nothing is rendered, so the value is dropped.</summary>
+    public void SetShaderParameter(StringName param, Variant value)
+    {
+    }
 }
 
 /// <summary>The renderer. Nothing is rendered here; a draw only raises the post-draw event.</summary>

@@ -1,8 +1,6 @@
 // A plain stand-in of the Godot engine's C# API, for running the host without the engine; it is not
 // the engine itself. This file: the platform (OS with the command line, DisplayServer as the engine's
 // headless display, JavaScriptBridge as off the web).
-using System.Runtime.InteropServices;
-
 namespace Godot;
 
 /// <summary>The operating system and the command line.</summary>
@@ -38,13 +36,8 @@ public static class OS
     public static string GetName() =>
         OperatingSystem.IsWindows() ? "Windows" : OperatingSystem.IsMacOS() ? "macOS" : "Linux";
 
-    /// <summary>True for the tags of this build: the OS name in lower case ("linux"...), "pc", and "debug"
-    /// or "release" (never "web", "editor" or "mobile").</summary>
-    public static bool HasFeature(string tagName) =>
-        tagName == GetName().ToLowerInvariant() || tagName == "pc" || tagName == (IsDebugBuild() ? "debug" : "release")
-        || (tagName == "64" && System.Environment.Is64BitProcess)
-        || (tagName == "x86_64" && RuntimeInformation.ProcessArchitecture == Architecture.X64)
-        || (tagName == "arm64" && RuntimeInformation.ProcessArchitecture == Architecture.Arm64);
+    /// <summary>False for the tags that the host asks for: this is neither "web" nor "editor".</summary>
+    public static bool HasFeature(string tagName) => false;
 
     /// <summary>True when the stand-in was built in the Debug configuration.</summary>
     public static bool IsDebugBuild()

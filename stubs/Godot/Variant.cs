@@ -1,5 +1,5 @@
 // A plain stand-in of the Godot engine's C# API, for running the host without the engine; it is not
-// the engine itself. This file: Variant, StringName, NodePath, Callable and Godot.Collections.Array.
+// the engine itself. This file: Variant, StringName, NodePath and Callable.
 using System.Globalization;
 
 namespace Godot;
