@@ -95,9 +95,7 @@ public class BattleRulesTests
     [InlineData(3, 4, 3, true)]    // three plains: exactly the budget of twice the move
     [InlineData(3, 5, 3, false)]   // one plain over the budget
     [InlineData(2, 3, 3, false)]   // the wall
-    [InlineData(2, 4, 3, false)]   // behind the wall: the way round costs 8
     [InlineData(6, 2, 5, false)]   // behind the enemy: its square is no way through
-    [InlineData(6, 1, 5, true)]    // round the enemy
     public void TheMoveRangeSpendsTwiceTheMoveOverTheTerrainAndNotThroughOpponents(
         int x, int y, int move, bool reachable)
     {

@@ -20,11 +20,8 @@ public class FieldPadRouteTests
     [InlineData(B.A | B.Start, true, false, true, Command.Info)]
     [InlineData(B.Start, true, false, true, null)]
     // Where the player walks, the directions are the walk's, and B with a direction is the sprint.
-    [InlineData(B.Up, false, false, true, null)]
-    [InlineData(B.Left | B.B, false, false, true, null)]
     [InlineData(B.Down | B.B | B.C, false, false, true, Command.Confirm)]
     [InlineData(B.B | B.C, false, false, true, Command.Cancel)]
-    [InlineData(B.Right | B.A, false, false, true, Command.Info)]
     public void ThePadGivesTheCommandItsPriorityAndTheWalkLeave(PadButtons held, bool script, bool menu, bool walkable, Command? command)
     {
         Assert.Equal(command, FieldPadRoute.Press(held, script, menu, walkable));

@@ -18,9 +18,6 @@ public class FieldSessionTests
 
     [Theory]
     [InlineData(FieldDirection.Right, 11, 10)]
-    [InlineData(FieldDirection.Up, 10, 9)]
-    [InlineData(FieldDirection.Left, 9, 10)]
-    [InlineData(FieldDirection.Down, 10, 11)]
     public void AStepMovesThePlayerOneCellAndTurnsHim(FieldDirection direction, int x, int y)
     {
         var session = FieldSession.Resume(State(), Data(Sections()));

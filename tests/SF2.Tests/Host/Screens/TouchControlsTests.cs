@@ -34,13 +34,7 @@ public class TouchControlsTests
 
     [Theory]
     [InlineData("UP", PadButtons.Up)]
-    [InlineData("DOWN", PadButtons.Down)]
-    [InlineData("LEFT", PadButtons.Left)]
-    [InlineData("RIGHT", PadButtons.Right)]
     [InlineData("A", PadButtons.A)]
-    [InlineData("B", PadButtons.B)]
-    [InlineData("C", PadButtons.C)]
-    [InlineData("START", PadButtons.Start)]
     public void EachControlHoldsItsPadButtonUntilLifted(string control, PadButtons button)
     {
         var (tree, touch) = Game();

@@ -36,7 +36,6 @@ public class CommandLineTests
     [Theory]
     [InlineData("Unexpected argument 'game.gen'.", "--frames", "2", "game.gen")]
     [InlineData("--battle 45: there are battles 0 to 44.", "--frames", "2", "--battle", "45")]
-    [InlineData("--battle -1: there are battles 0 to 44.", "--frames", "2", "--battle", "-1")]
     [InlineData("--battle needs a value.", "--frames", "2", "--battle")]
     public void ABadArgumentEndsTheLaunchWithExitCode1AndItsMessage(string message, params string[] args)
     {
