@@ -7,6 +7,7 @@ using SF2.Core.Game.Rules;
 using SF2.Core.Field.Events;
 using BattleDerivedStats = SF2.Core.Battle.Rules.DerivedStats;
 using EquipKind = SF2.Core.Battle.Rules.EquipKind;
+using Targeting = SF2.Core.Battle.Rules.Targeting;
 
 namespace SF2.Core.Field.Rules;
 
@@ -462,7 +463,7 @@ public static class FieldMenuRules
     /// <summary>Subtracts the cost of the spell cast, at the level cast, from the caster's MP, clamped.</summary>
     private static void DecreaseMp(BattleState state, FieldMenuData data, int caster, int spellIndex, int level)
     {
-        int cost = data.Battle.Spells.Find(new SpellEntry((byte)(spellIndex | (level - 1) << 6))).MpCost;
+        int cost = data.Battle.Spells.Find(new SpellEntry((byte)Targeting.EntryByte(new SpellSlot(spellIndex, level)))).MpCost;
         Combatant combatant = Combatant(state, caster);
         combatant.Mp = BattleDerivedStats.DecreaseAndClampByte(combatant.Mp, cost, combatant.MpMax);
     }

@@ -34,13 +34,20 @@ public class StoryMenuTests
         var tables = new ServiceTables([], [], [Antidote], [], Data.Classes.Promotions, [], [], []);
         var menu = new FieldMenuData(Data, tables, null!, [], [], new AreaDescriptionSection(0, []), events);
         var session = GameSession.Resume(state, new GameSessionData(Party.Marathon().Battle, TinyField.Data(Sections(), events, menu)));
-        SceneTree tree = HostKeys.Tree();
-        var screen = new GameScreen();
-        tree.Root.AddChild(screen);
-        screen.BeginNewGame(BlankContent.Make(Data), new Shader(), session, Path.Combine(StandIn.Folder(), "story.json"), null, false, false);
+        SceneTree tree = Play(session, Data);
         HostKeys.Press(tree, Key.Z);                     // A: the field menu
         Assert.IsType<DiamondMenuQuestion>(session.Pending);
         return (tree, session);
+    }
+
+    /// <summary>A GameScreen that plays <paramref name="session"/> as the story runs it, on blank content over <paramref name="data"/>.</summary>
+    internal static SceneTree Play(GameSession session, BattleData data)
+    {
+        SceneTree tree = HostKeys.Tree();
+        var screen = new GameScreen();
+        tree.Root.AddChild(screen);
+        screen.BeginNewGame(BlankContent.Make(data), new Shader(), session, Path.Combine(StandIn.Folder(), "story.json"), null, false, false);
+        return tree;
     }
 
     [Fact]

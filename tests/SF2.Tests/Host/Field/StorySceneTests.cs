@@ -1,7 +1,6 @@
 using Godot;
 using SF2.Core.Data.MapSetups;
 using SF2.Core.Game;
-using SF2.Host;
 using SF2.Tests.Host.Screens;
 using static SF2.Tests.Host.Field.TinyField;
 
@@ -21,10 +20,7 @@ public class StorySceneTests
         var events = Events(new EntityEventTable([new MapSetupEntityEvent(128, default, new MapEventHandlerRef(1))],
             new DefaultMapSetupEntityEvent(default, new MapEventHandlerRef(0))));
         var session = GameSession.Resume(state, new GameSessionData(Party.Marathon().Battle, TinyField.Data(Sections(), events)));
-        SceneTree tree = HostKeys.Tree();
-        var screen = new GameScreen();
-        tree.Root.AddChild(screen);
-        screen.BeginNewGame(BlankContent.Make(Party.Data), new Shader(), session, Path.Combine(StandIn.Folder(), "scene.json"), null, false, false);
+        SceneTree tree = StoryMenuTests.Play(session, Party.Data);
 
         HostKeys.Press(tree, Key.C, Key.Z);              // C: talk, a scene the field refuses; A: the field menu
 
