@@ -83,9 +83,9 @@ public sealed class Sn76489(int sampleRate)
         {
             _noisePhase -= 1.0;
             bool feedback = (_lfsr & 1) != 0;
+            if ((_noiseRegister & 4) != 0) feedback ^= (_lfsr & 8) != 0;   // white noise taps
             _lfsr >>= 1;
-            if (feedback && (_noiseRegister & 4) != 0) _lfsr ^= 0b1001;   // white noise taps
-            else if (feedback) _lfsr |= 0x8000;
+            if (feedback) _lfsr |= 0x8000;
         }
         return (_lfsr & 1) == 0 ? -Level(_attenuation[3]) : Level(_attenuation[3]);
     }
