@@ -23,6 +23,9 @@ public struct Vector2 : IEquatable<Vector2>
     /// <summary>(0, 0).</summary>
     public static Vector2 Zero => new(0, 0);
 
+    /// <summary>(1, 1).</summary>
+    public static Vector2 One => new(1, 1);
+
     /// <summary>The straight-line distance to <paramref name="to"/>.</summary>
     public readonly float DistanceTo(Vector2 to) => MathF.Sqrt((X - to.X) * (X - to.X) + (Y - to.Y) * (Y - to.Y));
 

@@ -377,6 +377,7 @@ public partial class BattleScreen : Node2D, IGameFrameTick
         }
 
         var (left, top) = _cam.Pixel;
+        _world.Scale = Vector2.One;
         _world.Position = new Vector2(-left, -top - 8);
     }
 
