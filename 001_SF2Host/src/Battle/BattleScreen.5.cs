@@ -21,6 +21,9 @@ public partial class BattleScreen : Node2D, IGameFrameTick
     private const int NothingRow = 3;
     private const byte NothingIcon = 128;
 
+    // Whether the last update saw a menu or targeting stage.
+    private bool _wasReachable;
+
     private void DrawScene(CanvasItem c)
     {
         var show = _view.Scene;
@@ -219,8 +222,9 @@ public partial class BattleScreen : Node2D, IGameFrameTick
             HostSound(68);
         }
         bool reachable = stage is ViewStage.Menu or ViewStage.Target;
-        if (reachable)
+        if (reachable && !_wasReachable)
             _noteUntil = 0;
+        _wasReachable = reachable;
 
         // The count moves on even while busy or in a menu, so lines logged then are never noted
         // later. Only the newest line of a batch becomes the note.
