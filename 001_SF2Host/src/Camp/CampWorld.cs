@@ -461,6 +461,7 @@ public sealed partial class CampWorld : Node2D
             for (int y = 0; y < 64; y++)
                 for (int x = 0; x < 64; x++)
                 {
+                    if (chunk.BlockX + x >= _worldBlocksX || chunk.BlockY + y >= _worldBlocksY) continue;
                     int block = layout[x, y].Block;
                     // Maps overlap on their seam, so where two chunks write the same cell, the one
                     // later in the array decides.
@@ -477,9 +478,9 @@ public sealed partial class CampWorld : Node2D
                 // A missing trigger coordinate spans the whole side: a warp with TriggerX 63 and
                 // no TriggerY marks all of column 63.
                 int left = chunk.BlockX + (warp.TriggerX ?? 0);
-                int right = chunk.BlockX + (warp.TriggerX ?? 63);
+                int right = Math.Min(chunk.BlockX + (warp.TriggerX ?? 63), _worldBlocksX - 1);
                 int top = chunk.BlockY + (warp.TriggerY ?? 0);
-                int bottom = chunk.BlockY + (warp.TriggerY ?? 63);
+                int bottom = Math.Min(chunk.BlockY + (warp.TriggerY ?? 63), _worldBlocksY - 1);
                 for (int y = top; y <= bottom; y++)
                     for (int x = left; x <= right; x++)
                         reached[y * _worldBlocksX + x] = true;
@@ -489,7 +490,7 @@ public sealed partial class CampWorld : Node2D
                 if (warp.Map is int to && warp.DestX is int destX && warp.DestY is int destY)
                 {
                     Chunk? target = chunks.FirstOrDefault(c => c.Map == to);
-                    if (target is not null)
+                    if (target is not null && target.BlockX + destX < _worldBlocksX && target.BlockY + destY < _worldBlocksY)
                         reached[(target.BlockY + destY) * _worldBlocksX + target.BlockX + destX] = true;
                 }
             }
@@ -799,7 +800,7 @@ public sealed partial class CampWorld : Node2D
     {
         var view = new Rect2((float)_cameraX, (float)_cameraY, (float)_viewWidth, (float)_viewHeight);
         // Where the held pictures leave part of the view open, the sea shows.
-        if (!Covers(view)) canvas.DrawRect(new Rect2(0, 0, ViewWidth, ViewHeight), _seaColour);
+        if (!Covers(view)) canvas.DrawRect(view, _seaColour);
         foreach (Chunk chunk in _chunks)
         {
             if (!_textures.TryGetValue(chunk.Map, out ImageTexture? texture)) continue;

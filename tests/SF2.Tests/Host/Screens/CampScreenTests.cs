@@ -1,6 +1,9 @@
+using System.Reflection;
 using Godot;
 using SF2.Core.Battle;
+using SF2.Core.Data.Maps;
 using SF2.Core.Game;
+using SF2.Host;
 using SF2.Host.Camp;
 
 namespace SF2.Tests.Host.Screens;
@@ -32,5 +35,19 @@ public class CampScreenTests
         Assert.Equal(60u - 30, session.State.Saved.Gold);
         Assert.True(camp.HubOpen);
         tree.Finish();
+    }
+
+    [Fact]
+    public void TheCampsWorldIsBuiltOverAMapWhoseAreaStopsShortOfItsEdge()
+    {
+        RomContent content = BlankContent.Make(Party.Data);
+        MapSections sections = content.FieldSections(0);
+        var held = (Dictionary<int, MapSections>)typeof(RomContent)
+            .GetField("_fieldSections", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(content)!;
+        held[0] = sections with { Areas = [sections.Areas[0] with { MainLayerEndX = 61, MainLayerEndY = 61 }] };
+
+        var world = new CampWorld(content, new Shader(), _ => false);
+
+        Assert.NotNull(world);
     }
 }
