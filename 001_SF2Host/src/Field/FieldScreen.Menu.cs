@@ -302,6 +302,7 @@ public partial class FieldScreen
         // Binding happens once per table; the callbacks read this field's state, flags and layout.
         if (_bound == owned)
         {
+            (_visit, _visitMap) = (owned, owned.Map);
             return owned;
         }
         owned.Bind(flag => _state.Saved.SetFlags.Contains(flag),
