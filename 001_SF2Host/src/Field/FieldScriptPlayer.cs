@@ -670,6 +670,7 @@ public sealed partial class FieldScriptPlayer : Node2D, ICutsceneStage, IGameFra
         _map.SpriteDrawn = null;
         _map.Presence = null;
         _map.EntityView = null;
+        _map.Tint = null;
         _map.SetMapPalette(null);
         // The visit's snapshot is released only when this scene used it, and this must happen
         // before _actors is dropped.
