@@ -128,7 +128,7 @@ internal static class SceneTrace
         long frame, int slot, bool vm, int x, int y, int facing, int counter,
         int sprite, int? flagsB, int layer, bool onscreen)
     {
-        if (!On) return;
+        if (!On || _closed) return;
         // A row already captured for this (frame, slot) is replaced only by a vm row.
         if (!vm && _ents.ContainsKey((frame, slot))) return;
         // A vm row always overwrites, even an earlier vm row of the same slot. flagsB 10 prints as
@@ -144,7 +144,7 @@ internal static class SceneTrace
     /// </summary>
     public static void Camera(long frame, int x, int y)
     {
-        if (On) _cams[frame] = string.Create(CultureInfo.InvariantCulture, $"cam {x} {y}");
+        if (On && !_closed) _cams[frame] = string.Create(CultureInfo.InvariantCulture, $"cam {x} {y}");
     }
 
     /// <summary>
@@ -152,7 +152,7 @@ internal static class SceneTrace
     /// </summary>
     public static void Fade(long frame, int setting, int counter)
     {
-        if (On)
+        if (On && !_closed)
             _fades[frame] = string.Create(CultureInfo.InvariantCulture,
                 $"fade setting={setting} counter={counter} mask=-");
     }
@@ -162,7 +162,7 @@ internal static class SceneTrace
     /// </summary>
     public static void Quake(long frame, int amplitude)
     {
-        if (On) _quakes[frame] = string.Create(CultureInfo.InvariantCulture, $"quake {amplitude}");
+        if (On && !_closed) _quakes[frame] = string.Create(CultureInfo.InvariantCulture, $"quake {amplitude}");
     }
 
     /// <summary>
