@@ -32,7 +32,7 @@ public static class M2Strength
     private const int Nothing = 127;
 
     /// <summary>Index = ally; value = weapon id, with the equipped flag in bit 7.</summary>
-    private static readonly int[] Weapons = new[] { 66, 99, 83, 43, 100, 108, Nothing };
+    private static readonly int[] Weapons = new[] { 0x80 | 66, 0x80 | 99, 0x80 | 83, 0x80 | 43, 0x80 | 100, 0x80 | 108, Nothing };
 
     public const string Note = "the M2 playthrough's fixed strength (task F-41's recordings: level 40, ATT 80, DEF 60, AGI 60, MOV 7, HP/MP max 200/60, resist 60, prowess 40, HP/MP 1, the ally's weapon equipped and the rest empty)";
 
