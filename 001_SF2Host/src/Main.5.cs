@@ -428,7 +428,7 @@ public partial class Main : Node2D, IGameFrameTick
             "GUIDE" => PadSource.Button(5),
             "START" => PadSource.Button(6),
             "LS" => PadSource.Button(9),
-            "RS" => PadSource.Button(MusicWitch),
+            "RS" => PadSource.Button(10),
             "LT" => PadSource.Axis(4),
             "RT" => PadSource.Axis(5),
             _ => throw new ArgumentException($"Script step '{step}': unknown pad button '{parts[2]}'."),
