@@ -224,13 +224,15 @@ public static class MapSetupHandlerPrograms
                 }
                 char size = ImmediateSize(o >> 6 & 3, a);
                 int srcLen = EaLength(o >> 3 & 7, o & 7, a + 2, size);
-                int dstLen = EaLength(o >> 6 & 7, o >> 9 & 7, a + 2 + (uint)srcLen, size);
-                return (FlowKind.Next, 2 + srcLen + dstLen);
+                // The other operand is the data register in bits 9-11, which has no extension words.
+                return (FlowKind.Next, 2 + srcLen);
             }
             if (top == 14) // ASL/LSL/ASR/LSR
             {
-                char size = ImmediateSize(o >> 6 & 3, a);
-                return (FlowKind.Next, 2 + EaLength(o >> 3 & 7, o & 7, a + 2, size));
+                // A size of 3, a memory shift, is refused. A register shift holds its count and
+                // type in the opcode word, so nothing follows it.
+                _ = ImmediateSize(o >> 6 & 3, a);
+                return (FlowKind.Next, 2);
             }
             if (top == 10) return (FlowKind.Next, 2 + EaLength(o >> 3 & 7, o & 7, a + 2, 'w')); // line A
             throw Refuse(a);
