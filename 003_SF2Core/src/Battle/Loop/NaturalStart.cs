@@ -84,6 +84,8 @@ public static class NaturalStart
         // HpMax and Hp both take the start value and the saved Hp is ignored. For example, a start
         // of 12 gives 12/12 whatever the overlay left behind.
         c.HpMax = c.Hp = block.Hp.Start;
+        // MP is 0 for every class.
+        c.MpMax = c.Mp = 0;
         // Only Base is replaced. The with-copy keeps the stat record's other members.
         c.Attack = c.Attack with { Base = block.Att.Start };
         c.Defense = c.Defense with { Base = block.Def.Start };
