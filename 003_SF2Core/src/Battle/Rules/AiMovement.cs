@@ -1151,7 +1151,9 @@ namespace SF2.Core.Battle.Rules
             else
             {
                 int order = MoveOrders(mover).Primary;
-                seedX = seedY = GetMoveOrderPosition(state, tables, order).X & 0xFF;
+                AiPosition orderPosition = GetMoveOrderPosition(state, tables, order);
+                seedX = orderPosition.X & 0xFF;
+                seedY = orderPosition.Y & 0xFF;
             }
 
             int budget;
