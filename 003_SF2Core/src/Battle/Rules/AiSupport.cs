@@ -591,7 +591,7 @@ public static class AiSupport
 		// ROM 0x23894: the level only decreases.
 		while (true)
 		{
-			int entry = (chosenLevel << 5) + spellEntryWord & ItemNoUseSpell;
+			int entry = (spellEntryWord & SpellIndexMask) | ((chosenLevel << 6) & ItemNoUseSpell);
 			if (casterMp >= data.Spells.Find(new SpellEntry((byte)entry)).MpCost)
 				break;
 			// The level drops one step at a time until the caster has the MP. Once no level is
