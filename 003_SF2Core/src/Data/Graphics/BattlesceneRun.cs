@@ -119,7 +119,7 @@ public sealed class BattlesceneRun
         BattlesceneAnimations animations, FadeTable fade, IReadOnlyList<BattlesceneStep> steps,
         IBattlesceneText text, BattlesceneRunOptions options)
     { _g = graphics; _choice = choice; _animations = animations; _fade = fade; _steps = steps;
-      _text = text; _o = options; Validate();
+      _text = text; _o = options; _allyCombatant = choice.Ally; _enemyCombatant = choice.Enemy; Validate();
       if (options.SpellTilesets != null && options.SpellTables != null)
           _stage = new SpellStage(options.Jitter, options.SpellTilesets, options.SpellTables,
               choice.EnemySprite, options.Invocations, options.InvocationLayout, options.InvocationMirrorLayout);
