@@ -222,7 +222,8 @@ public sealed class BlazeAnimation : SpellAnimation
                     S.Construct(S.Tables.Piece(MeteorsTable, _large != 0 ? 7 : 3), sprite);
                     S.SetX(sprite, x);
                     // The small explosion sits 8 pixels lower than the large one.
-                    S.SetY(sprite, _large != 0 ? y : y + 8);
+                    S.SetWord(slot, 5, _large != 0 ? S.Word(slot, 5) : S.Word(slot, 5) + 8);
+                    S.SetY(sprite, S.Word(slot, 5));
                     S.Sound(116);
                 }
 
