@@ -38,7 +38,7 @@ public sealed class DetoxAnimation : SpellAnimation
 
         // Slot 0 is the gem; Toggle starts at 1 for it and rises with each spark.
         var gem = S.Allocate(1);
-        S.SetWord(gem, 2, 1);
+        S.SetWord(gem, 1, 1);
         S.Construct(S.Tables.Piece(Graphics, 0), 38);
         S.Countdown = -1;
         S.State = 1;
@@ -123,13 +123,13 @@ public sealed class DetoxAnimation : SpellAnimation
             _phase = 2;
         }
 
-        S.AddWord(0, 2, -1);
-        if (S.Word(0, 2) != 0)
+        S.AddWord(0, 1, -1);
+        if (S.Word(0, 1) != 0)
         {
             return;
         }
 
-        S.SetWord(0, 2, S.Random(8) + 2);
+        S.SetWord(0, 1, S.Random(8) + 2);
         // A Toggle cap of 25 keeps live sparks within the 24 spark slots.
         if (S.Toggle >= 25)
         {
