@@ -127,7 +127,7 @@ public sealed class Minimap
 		// For example, 48 by 48 blocks exceed 0x600, giving 1536 / 48 - 1 = 31, which is cut to
 		// 28.
 		if ((sideX + 1) * (sideY + 1) > 0x600)
-			sideY = 0x600 / (sideY + 1) - 1 & 0x7FFC;
+			sideY = 0x600 / (sideX + 1) - 1 & 0x7FFC;
 
 		// Each tile covers two-by-two blocks, so a side of 47 gives 24 tiles and a side of 28
 		// gives 15.
