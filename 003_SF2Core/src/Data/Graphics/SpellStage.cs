@@ -595,7 +595,7 @@ public static class SpellTints
                     // SpriteInfoUpdate truncates its 32-bit result to the 16-bit palette word
                     // at 0x232(A2); for the 4-bit nibbles that is the sum's low nibble before
                     // the extra shift (5f24-5f26).
-                    var grey = Math.Min(14, 2 * (red + 2 * green + (blue >> 1)) / 3) >> 1;
+                    var grey = ((2 * (red + 2 * green + (blue >> 1)) / 3) & 0xf) >> 1;
                     red = green = blue = grey;
                     break;
             }
