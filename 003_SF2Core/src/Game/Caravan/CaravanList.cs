@@ -116,7 +116,7 @@ public static class CaravanList
         {
             return false;
         }
-        SayWithPortrait(context, 37, [item]);
+        SayWithPortrait(context, 37, [item & ItemIndexMask]);
         return true;
     }
 
