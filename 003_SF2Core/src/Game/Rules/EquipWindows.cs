@@ -63,7 +63,7 @@ public static class EquipWindows
                     member,
                     EquipKind.Weapon,
                     weapons,
-                    oldSlot >= 0 ? oldSlot : null));
+                    RowOf(weapons, oldSlot)));
 
                 // B at the weapon window closes both.
                 if (weapon.Choice == null)
@@ -91,7 +91,7 @@ public static class EquipWindows
                 member,
                 EquipKind.Ring,
                 rings,
-                oldRing >= 0 ? oldRing : null));
+                RowOf(rings, oldRing)));
 
             // B at the ring window restarts the weapon window, unless there was none.
             if (ring.Choice == null)
@@ -202,6 +202,13 @@ public static class EquipWindows
         {
             ItemMenuActions.EquipItemBySlot(context.State.Saved, items, combatant, 0);
         }
+    }
+
+    // The window row whose entry names the given inventory slot, or null when none does.
+    private static int? RowOf(EquipEntry[] positions, int slot)
+    {
+        int row = Array.FindIndex(positions, e => e.Slot == slot);
+        return row >= 0 ? row : null;
     }
 
     /// <summary>EquipItemByIndex..Part3: unequip what is in the old slot, then equip the new one.</summary>
