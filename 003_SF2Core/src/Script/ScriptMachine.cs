@@ -465,6 +465,7 @@ public sealed class ScriptMachine
                 if (wait) RequirePresent(sd.Entity, command);
                 _world.SetEntityDestination(sd.Entity, sd.X, sd.Y);
                 _events.Add(At(new EntityWalkStarted(sd.Entity, sd.X, sd.Y, wait), sd.Entity));
+                if (wait) _world.Yielded();
                 break;
 
             case EntityShiver es:
