@@ -96,7 +96,7 @@ public sealed class WindowSlides
     }
 
     /// <summary>Where the window is, or null while it is still waiting to open.</summary>
-    public (int Row, int Column)? PositionOf(string id) =>
+    public (int X, int Y)? PositionOf(string id) =>
         _tracks.TryGetValue(id, out var track) && track.State != State.Waiting ? track.Position : null;
 
     /// <summary>True if any window is tracked (including still-leaving windows).</summary>
@@ -122,9 +122,9 @@ public sealed class WindowSlides
         string id,
         Texture2D texture,
         int priority,
-        (int Row, int Column) open,
-        (int Row, int Column) origin,
-        Func<(int Row, int Column)>? exit = null,
+        (int X, int Y) open,
+        (int X, int Y) origin,
+        Func<(int X, int Y)>? exit = null,
         int length = 4,
         int lead = 1,
         string? group = null,
@@ -471,14 +471,14 @@ public sealed class WindowSlides
         public string Group = "";
         public int Priority;
         public Texture2D Texture = null!;
-        public (int Row, int Column) Open;
-        public (int Row, int Column) Origin;
-        public (int Row, int Column) Exit;
-        public Func<(int Row, int Column)>? ExitChooser;
+        public (int X, int Y) Open;
+        public (int X, int Y) Origin;
+        public (int X, int Y) Exit;
+        public Func<(int X, int Y)>? ExitChooser;
         public int Length = 4;
         public int Lead = 1;
         public State State;
-        public (int Row, int Column) Position;
+        public (int X, int Y) Position;
         public bool Shown;
         public bool Sound = true;
         public bool SoundedOpen;

@@ -249,7 +249,7 @@ public sealed partial class FieldScriptPlayer : Node2D, ICutsceneStage, IGameFra
                 ? playback.Page?.Lines.Sum(line => line.Length) ?? -1
                 : -1;
             // A window's place in tiles, or "-" while it is not placed.
-            static string pi((int Row, int Column)? position) => CellText(position);
+            static string pi((int X, int Y)? position) => CellText(position);
             GD.Print($"TEXTTRACE {_frame} dlg={pi(_slides.PositionOf("script-dialogue"))} por={pi(_slides.PositionOf("script-portrait"))} " +
                 $"arrow={(playback.Arrow && playback.DialogueUp ? 1 : 0)} glyphs={shown} scrolly={playback.Page?.ScrollY ?? 0} clear={playback.Page?.ClearRows ?? 0} " +
                 $"waiting={(playback.Waiting ? 1 : 0)} held={(PadInput.AnyHeld ? 1 : 0)}");
