@@ -1603,12 +1603,12 @@ internal sealed class BattleMachine
         if (enemy is null || before is null)
             return;
         int[] enemyAfter = enemy.Items.Select(i => i.Item).ToArray();
-        int slot = before.Where((item, i) => item != enemyAfter[i]).DefaultIfEmpty(-1).First();
-        if (slot < 0)
+        int item = before.Where((entry, i) => entry != enemyAfter[i]).DefaultIfEmpty(-1).First();
+        if (item < 0)
             return;
         // The actor took the drop when its own inventory changed.
         bool taken = !dealer.Items.Select(i => i.Item).SequenceEqual(dealerBefore);
-        Events.Add(new ItemDropped(target, slot, taken ? actor : -1));
+        Events.Add(new ItemDropped(target, item, taken ? actor : -1));
     }
 
     /// <summary>
