@@ -14,7 +14,7 @@ using System.Linq;
 namespace SF2.Core.Field;
 
 /// <summary>
-/// An exploration session (task F-1): one map entered on foot, stepped across until
+/// An exploration session: one map entered on foot, stepped across until
 /// the player warps out of it or a battle is triggered.
 ///
 /// The session holds a copy of the state it is handed and returns the mutated copy
