@@ -1,7 +1,0 @@
-using Godot;
-
-namespace SF2.Host;
-
-public partial class Main : Node2D, IGameFrameTick
-{
-}
