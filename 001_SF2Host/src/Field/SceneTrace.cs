@@ -42,6 +42,11 @@ internal static class SceneTrace
     public static bool On => Path is not null;
 
     /// <summary>
+    /// Whether rows are still taken: capture is on and End or Refused has not closed it.
+    /// </summary>
+    private static bool Capturing => On && !_closed;
+
+    /// <summary>
     /// An owner takes the trace when it is the <see cref="Wanted"/>-th
     /// distinct owner seen; only that owner writes script markers.
     /// </summary>
@@ -49,7 +54,7 @@ internal static class SceneTrace
     {
         // Once closed, even the owner is refused, so no start, marker or end is taken after End or
         // Refused.
-        if (!On || _closed) return false;
+        if (!Capturing) return false;
         if (!_seen.Any(o => o == owner)) _seen.Add(owner);
         // Until an owner is chosen, any caller arriving while exactly Wanted distinct owners have
         // been seen becomes it. Once set, it never changes.
@@ -116,7 +121,7 @@ internal static class SceneTrace
     /// </summary>
     public static void Sound(long frame, int word, string kind)
     {
-        if (!On || _closed) return;
+        if (!Capturing) return;
         // X4 pads to at least four digits: word 26 gives `snd 001A`.
         _sounds.Add((frame, string.Create(CultureInfo.InvariantCulture, $"snd {word:X4} {kind}")));
     }
@@ -128,7 +133,7 @@ internal static class SceneTrace
         long frame, int slot, bool vm, int x, int y, int facing, int counter,
         int sprite, int? flagsB, int layer, bool onscreen)
     {
-        if (!On || _closed) return;
+        if (!Capturing) return;
         // A row already captured for this (frame, slot) is replaced only by a vm row.
         if (!vm && _ents.ContainsKey((frame, slot))) return;
         // A vm row always overwrites, even an earlier vm row of the same slot. flagsB 10 prints as
@@ -144,7 +149,7 @@ internal static class SceneTrace
     /// </summary>
     public static void Camera(long frame, int x, int y)
     {
-        if (On && !_closed) _cams[frame] = string.Create(CultureInfo.InvariantCulture, $"cam {x} {y}");
+        if (Capturing) _cams[frame] = string.Create(CultureInfo.InvariantCulture, $"cam {x} {y}");
     }
 
     /// <summary>
@@ -152,7 +157,7 @@ internal static class SceneTrace
     /// </summary>
     public static void Fade(long frame, int setting, int counter)
     {
-        if (On && !_closed)
+        if (Capturing)
             _fades[frame] = string.Create(CultureInfo.InvariantCulture,
                 $"fade setting={setting} counter={counter} mask=-");
     }
@@ -162,7 +167,7 @@ internal static class SceneTrace
     /// </summary>
     public static void Quake(long frame, int amplitude)
     {
-        if (On && !_closed) _quakes[frame] = string.Create(CultureInfo.InvariantCulture, $"quake {amplitude}");
+        if (Capturing) _quakes[frame] = string.Create(CultureInfo.InvariantCulture, $"quake {amplitude}");
     }
 
     /// <summary>
