@@ -1,4 +1,3 @@
-using System.Reflection;
 using Godot;
 using SF2.Core.Battle;
 using SF2.Core.Data.Maps;
@@ -42,9 +41,8 @@ public class CampScreenTests
     {
         RomContent content = BlankContent.Make(Party.Data);
         MapSections sections = content.FieldSections(0);
-        var held = (Dictionary<int, MapSections>)typeof(RomContent)
-            .GetField("_fieldSections", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(content)!;
-        held[0] = sections with { Areas = [sections.Areas[0] with { MainLayerEndX = 61, MainLayerEndY = 61 }] };
+        BlankContent.Get<Dictionary<int, MapSections>>(content, "_fieldSections")[0] =
+            sections with { Areas = [sections.Areas[0] with { MainLayerEndX = 61, MainLayerEndY = 61 }] };
 
         var world = new CampWorld(content, new Shader(), _ => false);
 
