@@ -3,6 +3,7 @@ using SF2.Core.Battle;
 using SF2.Core.Battle.Loop;
 using SF2.Core.Battle.Rules;
 using SF2.Core.Data;
+using SF2.Core.Data.Battles;
 using static SF2.Tests.Core.TinyBattle;
 
 namespace SF2.Tests.Core;
@@ -107,6 +108,39 @@ public class BattleRulesTests
         Assert.Equal(reachable, state.Scratch.MovableGrid[Cell(new GridPoint(x, y))] != 0xFF);
         // The opponents' squares are marked only for the flood.
         Assert.Equal(Forest, state.Scratch.Terrain[Cell(FoeAt)]);
+    }
+
+    [Theory]
+    [InlineData(new int[0], 100)]       // normal keeps the table's attack
+    [InlineData(new[] { 78 }, 125)]     // hard: a quarter more
+    [InlineData(new[] { 78, 79 }, 156)] // ouch, like super: a quarter more, twice
+    public void AnEnemysAttackGrowsAQuarterForEachStepOfDifficultyUpToTwo(int[] flags, int attack)
+    {
+        var state = State(0);
+        state.SetFlags = flags;
+        ImmutableArray<ItemSlot> items = [.. Enumerable.Repeat(new ItemSlot(127, false, false, false, false), 4)];
+        var enemy = new EnemyDefinition(0, 0, 0, 1, 30, 0, 100, 10, 5, 3, 0, 0, items,
+            [.. Enumerable.Repeat(new SpellSlot(63, 1), 4)], 0, 0, 0);
+        var behavior = new PlacementBehavior(MoveOrder.None, 15, MoveOrder.None, 15, 0);
+
+        EnemySpawns.InitializeEnemyStats(state, new EnemySpawnData([], [enemy], [], []), Foe,
+            new EnemyPlacement(0, FoeAt.X, FoeAt.Y, 0, items[0], behavior));
+
+        Assert.Equal(attack, state.Combatants[32].Attack.Base);
+    }
+
+    [Fact]
+    public void AnEnemysTargetPricingLeavesNoAllyMarkedAsAnObstacle()
+    {
+        var state = State(0);
+        state.Combatants[0].X = 40;   // out of the enemy's reach, so nothing is priced
+        state.Scratch.AiTargeting = new AiTargetingScratch { AttackTargets = new byte[48], AttackMovement = new byte[48] };
+        var data = new TargetingData(Data().Battle, LandEffects(), null!, null!);
+
+        Targeting.PrioritizeTargetsForAttackAiCommand(state, data, Foe);
+
+        Assert.Equal(0, state.Scratch.AiTargeting.AttackTargetCount);
+        Assert.Equal(Plain, state.Scratch.Terrain[Cell(new GridPoint(40, AllyAt.Y))]);
     }
 
     [Fact]

@@ -312,16 +312,17 @@ public static class EnemySpawns
     }
 
     /// <summary>
-    /// <c>AdjustEnemyBaseAttForDifficulty</c>: the attack gains a quarter, and on super difficulty a further quarter, every
-    /// step on the <c>5n >> 2</c> formula kept to a byte.
+    /// <c>AdjustEnemyBaseAttForDifficulty</c>: above normal difficulty the attack gains a quarter, and from super difficulty
+    /// up a further quarter, every step on the <c>5n >> 2</c> formula kept to a byte.
     /// </summary>
     private static void AdjustEnemyBaseAttForDifficulty(BattleState state, Combatant combatant)
     {
         var attack = combatant.Attack.Base;
-        // C# binds * before >> before &. Base 100 gives 125, and on super 156. Base 220 gives 275,
-        // which the byte mask makes 19.
-        attack = attack * 5 >> 2 & 0xFF;
-        if (Difficulty(state) == DifficultySuper)
+        // C# binds * before >> before &. Base 100 stays 100 on normal, gives 125 on hard, and 156
+        // on super and ouch. Base 220 gives 275, which the byte mask makes 19.
+        if (Difficulty(state) > 0)
+            attack = attack * 5 >> 2 & 0xFF;
+        if (Difficulty(state) >= DifficultySuper)
         {
             attack = attack * 5 >> 2 & 0xFF;
         }

@@ -390,10 +390,9 @@ public static class Targeting
         int range = combatant.Move.Current * 2;
         BattlefieldMovement.BuildMovementArrays(state.Scratch.TotalMoveCostGrid, state.Scratch.MovableGrid,
             state.Scratch.Terrain, state.Scratch.MoveCosts, range, combatant.X, combatant.Y);
-        // The occupant grid is marked again after the movement arrays are built.
-        // DetermineAttackPosition's free-square test sees this marking, not the wide one made at
-        // the start.
-        if ((range & EnemySideFirst) != 0) BattlefieldOccupancy.UpdateOccupiedByAllies(state, set: false);
+        // The opponents' marks are cleared again after the movement arrays are built, so the
+        // tests that follow see the grid without the wide marking made at the start.
+        if ((attacker & EnemySideFirst) != 0) BattlefieldOccupancy.UpdateOccupiedByAllies(state, set: false);
         else BattlefieldOccupancy.UpdateOccupiedByEnemies(state, set: false);
     }
 
