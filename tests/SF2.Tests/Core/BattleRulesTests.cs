@@ -118,15 +118,15 @@ public class BattleRulesTests
     {
         var state = State(0);
         state.SetFlags = flags;
-        ImmutableArray<ItemSlot> items = [.. Enumerable.Repeat(new ItemSlot(127, false, false, false, false), 4)];
-        var enemy = new EnemyDefinition(0, 0, 0, 1, 30, 0, 100, 10, 5, 3, 0, 0, items,
-            [.. Enumerable.Repeat(new SpellSlot(63, 1), 4)], 0, 0, 0);
+        Combatant foe = state.Combatants[32];   // its item and spell slots are all empty
+        var enemy = new EnemyDefinition(0, 0, 0, 1, 30, 0, 100, 10, 5, 3, 0, 0, [.. foe.Items],
+            [.. foe.Spells], 0, 0, 0);
         var behavior = new PlacementBehavior(MoveOrder.None, 15, MoveOrder.None, 15, 0);
 
         EnemySpawns.InitializeEnemyStats(state, new EnemySpawnData([], [enemy], [], []), Foe,
-            new EnemyPlacement(0, FoeAt.X, FoeAt.Y, 0, items[0], behavior));
+            new EnemyPlacement(0, FoeAt.X, FoeAt.Y, 0, foe.Items[0], behavior));
 
-        Assert.Equal(attack, state.Combatants[32].Attack.Base);
+        Assert.Equal(attack, foe.Attack.Base);
     }
 
     [Fact]

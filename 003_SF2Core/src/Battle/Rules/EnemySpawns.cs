@@ -320,9 +320,10 @@ public static class EnemySpawns
         var attack = combatant.Attack.Base;
         // C# binds * before >> before &. Base 100 stays 100 on normal, gives 125 on hard, and 156
         // on super and ouch. Base 220 gives 275, which the byte mask makes 19.
-        if (Difficulty(state) > 0)
+        var difficulty = Difficulty(state);
+        if (difficulty > 0)
             attack = attack * 5 >> 2 & 0xFF;
-        if (Difficulty(state) >= DifficultySuper)
+        if (difficulty >= DifficultySuper)
         {
             attack = attack * 5 >> 2 & 0xFF;
         }
